@@ -1,0 +1,1123 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+using ZXing;
+using ZXing.Common;
+using ZXing.QrCode.Internal;
+
+public class main : MonoBehaviour
+{
+  private const float WAIT_BEFORE_QUIT = 2.5f;
+  public Button bLogo;
+  public Button bExam;
+  public Button bBook;
+  public Button bAssistant;
+  public Button bUser;
+  public Button bDict;
+  public Button bSetting;
+  public Button bQuit;
+  public Button bMenu;
+  public Button bHelp;
+  public Button bCloseHelp;
+  public Button bCloseTip;
+  public Button bTip;
+  public Button bTipOk;
+  public Button bContinueYes;
+  public Button bContinueNo;
+  public Button bWhite;
+  public Button bYellow;
+  public Button bGreen;
+  public Button bBlue;
+  public Button bPurple;
+  public Button bStart;
+  public Button bLink;
+  public Button bQuitYes;
+  public Button bQuitNo;
+  public Button bMainClose;
+  public Button bShowDataIntro;
+  public Button bDataIntroClose;
+  public GameObject pTip;
+  public GameObject PanelLogin;
+  public GameObject pBox;
+  public GameObject pMain;
+  public GameObject pHelp;
+  public GameObject pContinue;
+  public GameObject pDataIntro;
+  public Image iQcode;
+  public Image iBanner;
+  public GameObject pQuit;
+  public GameObject vLesson;
+  public GameObject vWord;
+  public ToggleGroup tgLesson;
+  public ToggleGroup tgWord;
+  public GameObject pWord;
+  public Button bWordOk;
+  public Text tWordWord;
+  public Text tWordIpa;
+  public Text tWordExplain;
+  public Text tWordSen1;
+  public Text tWordSen2;
+  public Text tDataIntro;
+  public Text tQuitDay;
+  public Text tQuit1;
+  public Text tQuit2;
+  public Text tVer;
+  public Text tVerMenu;
+  public Text tLoginTip;
+  public Text tLoginTipDay;
+  public Text tHelp;
+  public Text tScore;
+  public Text tRemainDay;
+  public Image iLogo;
+  public GameObject sA;
+  public Text tTalk;
+  public Text tLesson;
+  public AudioSource LoginAudio;
+  public AudioSource MenuAudio;
+  public Animator aMenu;
+  public bool MenuFold = true;
+
+  private ModalWaitting modalWaitting;
+  private int tmpCurrentBoxId;
+  private int tmpCurrentLessonId;
+  private bool forceLearn;
+  private int YellowLesson;
+  private int GreenLesson;
+  private int BlueLesson;
+  private int PurpleLesson;
+  private List<int> tmpWordList = new List<int>();
+  private List<AppData.LessonInfo> tmpLessonList = new List<AppData.LessonInfo>();
+
+  private void Awake()
+  {
+    bLogo.onClick.AddListener(OnLogoClick);
+    bExam.onClick.AddListener(OnExamClick);
+    bBook.onClick.AddListener(OnBookClick);
+    bAssistant.onClick.AddListener(OnAssistantClick);
+    bUser.onClick.AddListener(OnDataClick);
+    bDict.onClick.AddListener(OnDictClick);
+    bSetting.onClick.AddListener(OnSettingClick);
+    bQuit.onClick.AddListener(OnQuitClick);
+    bQuitYes.onClick.AddListener(OnQuitYesClick);
+    bQuitNo.onClick.AddListener(OnQuitNoClick);
+    bHelp.onClick.AddListener(OnHelpClick);
+    bCloseHelp.onClick.AddListener(OnCloseHelpClick);
+    bLink.onClick.AddListener(OnLinkClick);
+    bMenu.onClick.AddListener(OnMenuButtonClick);
+    bTip.onClick.AddListener(OnTipClick);
+    bTipOk.onClick.AddListener(OnTipOkClick);
+    bMainClose.onClick.AddListener(OnMainCloseClick);
+    bShowDataIntro.onClick.AddListener(OnShowDataIntroClick);
+    bDataIntroClose.onClick.AddListener(OnDataIntroCloseClick);
+    bContinueYes.onClick.AddListener(OnContinueYesClick);
+    bContinueNo.onClick.AddListener(OnContinueNoClick);
+    bWordOk.onClick.AddListener(OnWordOkClick);
+    bWhite.onClick.AddListener(OnWhiteClick);
+    bYellow.onClick.AddListener(OnYellowClick);
+    bGreen.onClick.AddListener(OnGreenClick);
+    bBlue.onClick.AddListener(OnBlueClick);
+    bPurple.onClick.AddListener(OnPurpleClick);
+    bCloseTip.onClick.AddListener(OnCloseTipClick);
+    bStart.onClick.AddListener(OnStartClick);
+    if (Global.DebugMode == 1)
+    {
+      tVer.text = "DEBUG MODE - v" + Global.MajorVer + "." + Global.MinorVer + "." + Global.RevisionVer;
+      tVerMenu.text = "DEBUG MODE - v" + Global.MajorVer + "." + Global.MinorVer + "." + Global.RevisionVer;
+    }
+    else
+    {
+      tVer.text = "v" + Global.MajorVer + "." + Global.MinorVer + "." + Global.RevisionVer;
+      tVerMenu.text = "v" + Global.MajorVer + "." + Global.MinorVer + "." + Global.RevisionVer;
+    }
+  }
+
+  private void Start()
+  {
+    this.modalWaitting = ModalWaitting.Instance();
+    if (Global.StartIn == 0)
+    {
+      this.LoginAudio.Play();
+      Global.StartIn = 1;
+      this.PanelLogin.gameObject.SetActive(true);
+      this.pBox.gameObject.SetActive(false);
+      Global.BookPer bookPer = Global.GetBookPer(Global.User.CurrentBookId);
+      if (bookPer != null)
+      {
+        if (bookPer.RemainDay < 11)
+        {
+          this.tRemainDay.text = "当前课本" + bookPer.ExpireDate.ToLongDateString() + "到期，剩余" + bookPer.RemainDay.ToString() + "天（小于10天时红字提醒）";
+          this.tRemainDay.color = Color.red;
+        }
+        else
+          this.tRemainDay.text = "当前课本" + bookPer.ExpireDate.ToLongDateString() + "到期，剩余" + bookPer.RemainDay.ToString() + "天";
+      }
+      else if (Global.User.UserGroup == (byte) 1)
+      {
+        this.tRemainDay.text = "您是超级用户，当前课本使用期限无限";
+        this.tRemainDay.color = Color.blue;
+      }
+      else
+        this.tRemainDay.text = "";
+      if (Global.User.ContinuousLoginDays < 0)
+      {
+        int continuousLoginDays = -Global.User.ContinuousLoginDays;
+        this.tLoginTip.text = "尊敬的用户,您已中断签到";
+        this.tScore.text = Global.User.LoginPoint.ToString();
+        this.tLoginTipDay.text = continuousLoginDays.ToString();
+      }
+      else
+      {
+        this.tLoginTipDay.text = Global.User.ContinuousLoginDays.ToString();
+        this.tScore.text = Global.User.LoginPoint.ToString();
+      }
+    }
+    if ((UnityEngine.Object) Global.Welcome != (UnityEngine.Object) null)
+      this.iBanner.overrideSprite = Sprite.Create(Global.Welcome, this.iBanner.sprite.textureRect, new Vector2(0.5f, 0.5f));
+    foreach (AppData.LessonInfo lesson in AppData.LessonList)
+    {
+      if (lesson.BookId == Global.User.CurrentBookId)
+      {
+        if (lesson.BoxId == 3)
+          ++this.YellowLesson;
+        else if (lesson.BoxId == 4)
+          ++this.GreenLesson;
+        else if (lesson.BoxId == 5)
+          ++this.BlueLesson;
+        else if (lesson.BoxId == 6)
+          ++this.PurpleLesson;
+      }
+    }
+    SpriteState spriteState = new SpriteState();
+    if (this.YellowLesson == 0)
+    {
+      spriteState.disabledSprite = Resources.Load<Sprite>("main/buttonYellow_disable");
+      this.bYellow.spriteState = spriteState;
+      this.bYellow.interactable = false;
+    }
+    if (this.GreenLesson == 0)
+    {
+      spriteState.disabledSprite = Resources.Load<Sprite>("main/buttonGreen_disable");
+      this.bGreen.spriteState = spriteState;
+      this.bGreen.interactable = false;
+    }
+    if (this.BlueLesson == 0)
+    {
+      spriteState.disabledSprite = Resources.Load<Sprite>("main/buttonBlue_disable");
+      this.bBlue.spriteState = spriteState;
+      this.bBlue.interactable = false;
+    }
+    if (this.PurpleLesson == 0)
+    {
+      spriteState.disabledSprite = Resources.Load<Sprite>("main/buttonPurple_disable");
+      this.bPurple.spriteState = spriteState;
+      this.bPurple.interactable = false;
+    }
+    bool flag = UnityEngine.Microphone.devices.Length != 0;
+    this.pMain.gameObject.SetActive(false);
+  }
+
+  private void ShowBox(int boxId)
+  {
+    this.tLesson.gameObject.SetActive(true);
+    this.bStart.gameObject.SetActive(true);
+    this.bHelp.gameObject.SetActive(false);
+    this.tmpCurrentBoxId = boxId;
+    Global.Log("Show box ： " + (object) boxId);
+    this.pMain.gameObject.SetActive(true);
+    this.bWhite.interactable = true;
+    if (this.YellowLesson != 0)
+      this.bYellow.interactable = true;
+    if (this.GreenLesson != 0)
+      this.bGreen.interactable = true;
+    if (this.BlueLesson != 0)
+      this.bBlue.interactable = true;
+    if (this.PurpleLesson != 0)
+      this.bPurple.interactable = true;
+    switch (boxId)
+    {
+      case 2:
+        this.bWhite.interactable = false;
+        break;
+      case 3:
+        this.bYellow.interactable = false;
+        break;
+      case 4:
+        this.bGreen.interactable = false;
+        break;
+      case 5:
+        this.bBlue.interactable = false;
+        break;
+      case 6:
+        this.bPurple.interactable = false;
+        break;
+    }
+    this.FillLesson();
+    if (this.tmpLessonList.Count == 0)
+    {
+      this.FillWord((AppData.LessonInfo) null);
+      this.tLesson.gameObject.SetActive(false);
+      this.bStart.gameObject.SetActive(false);
+      this.bHelp.gameObject.SetActive(false);
+    }
+    else
+    {
+      AppData.LessonInfo lessonInfo = this.tmpLessonList[0];
+      this.tmpCurrentLessonId = lessonInfo.LessonId;
+      this.FillWord(lessonInfo);
+    }
+  }
+
+  private void FillLesson()
+  {
+    Global.Log("fillleeson - " + this.tmpCurrentBoxId + " bookId:" + (object) Global.User.CurrentBookId);
+    this.tmpLessonList.Clear();
+    GameObject[] gameObjectsWithTag = GameObject.FindGameObjectsWithTag("lesson");
+    Global.Log("FillLesson destroy : " + (object) gameObjectsWithTag.Length);
+    foreach (GameObject gameObject in gameObjectsWithTag)
+      UnityEngine.Object.Destroy((UnityEngine.Object) gameObject);
+    List<AppData.LessonInfo> lessonInfoList = new List<AppData.LessonInfo>();
+    foreach (AppData.LessonInfo lesson in AppData.LessonList)
+    {
+      int num = 0;
+      if (lesson.BookId == Global.User.CurrentBookId && (Global.User.RecordLesson == null || lesson.LessonId != Global.User.RecordLesson.LessonId))
+      {
+        if (this.tmpCurrentBoxId == 2)
+        {
+          num = 1;
+          if (lesson.BoxId != 2 && lesson.BoxId != 0 && (Global.GetStudyDays(lesson) <= 0 && lesson.BoxId != 6))
+          {
+            this.forceLearn = true;
+            lessonInfoList.Add(lesson);
+            num = 0;
+          }
+        }
+        else
+        {
+          if (lesson.BoxId != this.tmpCurrentBoxId)
+            continue;
+          num = 1;
+          if (Global.GetStudyDays(lesson) <= 0 && lesson.BoxId != 6)
+          {
+            this.forceLearn = true;
+            lessonInfoList.Add(lesson);
+            num = 0;
+          }
+        }
+        if (num == 1)
+          this.tmpLessonList.Add(lesson);
+      }
+    }
+    this.SortLesson();
+    foreach (AppData.LessonInfo lessonInfo in lessonInfoList)
+      this.tmpLessonList.Insert(0, lessonInfo);
+    if (Global.User.RecordLesson != null)
+      this.tmpLessonList.Insert(0, Global.User.RecordLesson);
+    Global.Log("tmpLessonList : " + (object) this.tmpLessonList.Count);
+    this.vLesson.GetComponent<RectTransform>().sizeDelta = new Vector2(295f, (float) (this.tmpLessonList.Count * 62));
+    for (int index = 0; index < this.tmpLessonList.Count; ++index)
+    {
+      AppData.GetBookById(this.tmpLessonList[index].BookId);
+      this.AddItemToLesson(index, "lesson" + (object) index, this.tmpLessonList[index], this.tmpLessonList[index].BoxId);
+    }
+  }
+
+  private void SortLesson()
+  {
+    for (int index1 = 1; index1 < this.tmpLessonList.Count; ++index1)
+    {
+      for (int index2 = this.tmpLessonList.Count - 1; index2 >= index1; --index2)
+      {
+        if (this.tmpLessonList[index2].LessonNumber < this.tmpLessonList[index2 - 1].LessonNumber)
+        {
+          AppData.LessonInfo lessonInfo = this.tmpLessonList[index2];
+          this.tmpLessonList[index2] = this.tmpLessonList[index2 - 1];
+          this.tmpLessonList[index2 - 1] = lessonInfo;
+        }
+      }
+    }
+  }
+
+  private void OnWhiteClick()
+  {
+    this.ShowBox(2);
+  }
+
+  private void OnYellowClick()
+  {
+    this.ShowBox(3);
+  }
+
+  private void OnGreenClick()
+  {
+    this.ShowBox(4);
+  }
+
+  private void OnBlueClick()
+  {
+    this.ShowBox(5);
+  }
+
+  private void OnPurpleClick()
+  {
+    this.ShowBox(6);
+  }
+
+  private void OnContinueYesClick()
+  {
+    this.pContinue.SetActive(false);
+    this.StartStudy();
+  }
+
+  private void OnContinueNoClick()
+  {
+    this.pContinue.SetActive(false);
+  }
+
+  private void OnStartClick()
+  {
+    AppData.LessonInfo lessonById = AppData.GetLessonById(this.tmpCurrentLessonId, 0);
+    if (lessonById == null)
+      return;
+    if (lessonById.BoxId == 6)
+    {
+      this.pContinue.SetActive(true);
+    }
+    else
+    {
+      this.StartStudy();
+    }
+  }
+  
+  private void StartStudy()
+  {
+    Global.User.CurrentLesson = AppData.GetLessonById(this.tmpCurrentLessonId, 0);
+    Global.User.CurrentBoxId = Global.User.CurrentLesson.BoxId;
+    if (Global.User.CurrentBoxId == 6)
+    {
+      Global.User.CurrentLesson.BoxId = 2;
+      ++Global.User.CurrentLesson.StudyLoop;
+      Global.User.CurrentBoxId = 2;
+    }
+    Global.Log("OnStartClick bookId" + (object) Global.User.CurrentBookId + "LessonId - " + (object) Global.User.CurrentLesson.LessonId + " boxid - " + (object) Global.User.CurrentBoxId);
+    this.modalWaitting.Show("正在加载数据...");
+    Global.Log("====Generating word queue and load audio from net....");
+    AppData.StudyWordList.Clear();
+    if (Global.User.CurrentLesson == null)
+      return;
+    if (Global.User.CurrentLesson.BoxId == 0 || Global.User.CurrentLesson.BoxId == 1 || Global.User.CurrentLesson.BoxId == 6)
+    {
+      if (Global.User.CurrentLesson.BoxId == 6)
+        ++Global.User.CurrentLesson.StudyLoop;
+      Global.User.CurrentLesson.BoxId = 2;
+    }
+    foreach (AppData.LessonInfo.TinyWordInfo word in Global.User.CurrentLesson.WordList)
+    {
+      if (!Global.User.CurrentLesson.IsWordComplete(word.WordId))
+        AppData.StudyWordList.Add(word.WordId);
+    }
+    if (Global.User.CurrentLesson.StudyLoop > 0 && Global.User.CurrentBoxId == 2)
+      Global.User.CurrentLesson.BoxId = 2;
+    WordSort.InitWord(Global.User.CurrentLesson, Global.User.TrueMemoryEngine);
+    if (Global.User.CurrentLesson == null)
+      return;
+    this.StartCoroutine("LoadWordMemAndAudio");
+  }
+  
+  private IEnumerator CheckDownComplete()
+  {
+    while (!Sound.IsDownComplete)
+      yield return new WaitForSeconds(1f);
+    Application.LoadLevel("study");
+    yield break;
+  }
+
+  private IEnumerator LoadWordMemAndAudio()
+  {
+    string wordList = "";
+    string url = "";
+
+    if (Global.User.EnableMem == (byte) 1)
+    {
+      wordList = "[";
+      foreach (AppData.LessonInfo.TinyWordInfo tinyWordInfo in Global.User.CurrentLesson.WordList)
+        wordList = wordList + "\"" + WWW.EscapeURL(AppData.GetWordById(tinyWordInfo.WordId).Word) + "\",";
+      wordList = wordList.Substring(0, wordList.Length - 1);
+      wordList += "]";
+      url = Global.Server + "wordmem.php";
+      SimpleJSON.JSONStr jsonStr = new SimpleJSON.JSONStr();
+      jsonStr.Add("act", "getlist");
+      jsonStr.Add("id", Global.User.UserId.ToString());
+      jsonStr.Add("pwd", Global.User.PassWord);
+      jsonStr.Add("word_list", wordList);
+      Global.Log("LoadWordMem:" + url);
+      WWW result = AppData.POST(url, jsonStr);
+      if (!string.IsNullOrEmpty(result.error))
+      {
+        Global.Log(result.error);
+        this.modalWaitting.ClosePanel();
+        yield break;
+      }
+      yield return result;
+      Global.Log("LoadWordMem return - " + result.text);
+      if (result.text.Trim() == "" || result.text == null)
+      {
+        this.modalWaitting.ClosePanel();
+        yield break;
+      }
+
+      SimpleJSON.JSONNode jsonNode1 = SimpleJSON.JSON.Parse(result.text.Trim());
+      if (jsonNode1["error"].AsInt != 0)
+      {
+        this.modalWaitting.ClosePanel();
+        yield break;
+      }
+      if (jsonNode1["word_list"].Count == 0)
+      {
+        Global.Warn("LoadWordMem AND Empty reply from server!");
+      }
+      else
+      {
+        foreach (AppData.LessonInfo.TinyWordInfo tinyWordInfo in Global.User.CurrentLesson.WordList)
+        {
+          AppData.WordInfo wordById = AppData.GetWordById(tinyWordInfo.WordId);
+          wordById.MemList.Clear();
+          for (int index = 0; index < jsonNode1["word_list"].Count; ++index)
+          {
+            if (jsonNode1["word_list"][index]["word"].Value == wordById.Word)
+            {
+              SimpleJSON.JSONNode jsonNode2 = jsonNode1["word_list"][index];
+              AppData.Mnemonic mnemonic = new AppData.Mnemonic();
+              mnemonic.Id = jsonNode2["id"].AsInt;
+              mnemonic.Word = wordById.Word;
+              mnemonic.Context = jsonNode2["context"].Value;
+              mnemonic.MemType = jsonNode2["mnemonic_type"].AsInt;
+              mnemonic.UserId = jsonNode2["user_id"].AsInt;
+              mnemonic.DateCreate = DateTime.Parse(jsonNode2["datecreated"].Value);
+              mnemonic.UserName = jsonNode2["user_name"].Value;
+              mnemonic.NickName = jsonNode2["nick_name"].Value;
+              mnemonic.IsShared = jsonNode2["is_shared"].AsInt == 1;
+              mnemonic.Used = mnemonic.OldUsed = jsonNode2["used"].AsInt;
+              wordById.MemList.Add(mnemonic);
+            }
+          }
+        }
+      }
+    }
+    List<int> queue = WordSort.GetQueue();
+    // assign it to a different List
+    Sound.WordIdQueue = new List<int>();
+
+    // remove duplicate word
+    foreach (int num in queue)
+    {
+      bool containeWord = false;
+      foreach (int wordId in Sound.WordIdQueue)
+      {
+        if (wordId == num)
+        {
+          containeWord = true;
+          break;
+        }
+      }
+      // not contain, append this num to the queue
+      if (!containeWord)
+        Sound.WordIdQueue.Add(num);
+    }
+
+
+    if (Global.User.CurrentBoxId == 2)
+    {
+      foreach (AppData.LessonInfo.TinyWordInfo tinyWordInfo in Global.User.CurrentLesson.WordList)
+      {
+        bool flag = false;
+        foreach (int wordId in Sound.WordIdQueue)
+        {
+          if (wordId == tinyWordInfo.WordId)
+          {
+            flag = true;
+            break;
+          }
+        }
+        if (!flag)
+          Sound.WordIdQueue.Add(tinyWordInfo.WordId);
+      }
+    }
+    Sound.IsDownComplete = false;
+    this.StartCoroutine(Sound.DownNetAudio(true));
+    this.StartCoroutine("CheckDownComplete");
+  }
+
+  private void OnCloseTipClick()
+  {
+    this.PanelLogin.gameObject.SetActive(false);
+    this.pBox.gameObject.SetActive(true);
+    if (Global.User.Assistant == "AssistantBobo")
+      this.sA.GetComponent<Animator>().runtimeAnimatorController = (RuntimeAnimatorController) Resources.Load<RuntimeAnimatorController>("assistant/BoboAnima/bobo");
+    else if (Global.User.Assistant == "AssistantWanzi")
+      this.sA.GetComponent<Animator>().runtimeAnimatorController = (RuntimeAnimatorController) Resources.Load<RuntimeAnimatorController>("assistant/WanziAnima/wanzi");
+    else if (Global.User.Assistant == "AssistantLily")
+      this.sA.GetComponent<Animator>().runtimeAnimatorController = (RuntimeAnimatorController) Resources.Load<RuntimeAnimatorController>("assistant/LilyAnima/lily");
+    else if (Global.User.Assistant == "AssistantFuzi")
+      this.sA.GetComponent<Animator>().runtimeAnimatorController = (RuntimeAnimatorController) Resources.Load<RuntimeAnimatorController>("assistant/FuziAnima/fuzi");
+    if (Global.User.Remark == "")
+      this.sA.SetActive(false);
+    else
+      this.sA.SetActive(true);
+    this.sA.GetComponent<Animator>().Play("say");
+    this.tTalk.text = Global.User.Remark;
+  }
+
+  private void OnLogoClick()
+  {
+    Global.Log("click logo");
+    Application.OpenURL("http://www.wordbox.example");
+  }
+
+  private void OnLinkClick()
+  {
+    Global.Log("click link");
+    Application.OpenURL("http://www.wordbox.example/point.php?id=" + Global.User.UserId.ToString());
+  }
+
+  private void OnExamClick()
+  {
+    Global.Log("click exam");
+    Application.LoadLevel("exam");
+  }
+
+  private void OnBookClick()
+  {
+    Global.Log("click book");
+    Application.LoadLevel("book");
+  }
+
+  private void OnAssistantClick()
+  {
+    Global.Log("click assistant");
+    Application.LoadLevel("assistant");
+  }
+
+  private void OnDataClick()
+  {
+    Global.Log("click data");
+    this.modalWaitting.Show("正在生成学习报告...");
+    Application.LoadLevel("data");
+  }
+
+  private void OnDictClick()
+  {
+    Global.Log("click dict");
+    Application.LoadLevel("dict");
+  }
+
+  private void OnSettingClick()
+  {
+    Global.Log("click setting");
+    Application.LoadLevel("setting");
+  }
+
+  private void OnQuitClick()
+  {
+    Global.Log("click quit");
+    this.pQuit.SetActive(true);
+    Global.BookPer bookPer = Global.GetBookPer(Global.User.CurrentBookId);
+    if (bookPer != null)
+    {
+      if (bookPer.RemainDay < 11)
+      {
+        this.tQuitDay.text = "当前课本" + bookPer.ExpireDate.ToLongDateString() + "到期，剩余" + bookPer.RemainDay.ToString() + "天（小于10天时红字提醒）";
+        this.tQuitDay.color = Color.red;
+      }
+      else
+        this.tQuitDay.text = "当前课本" + bookPer.ExpireDate.ToLongDateString() + "到期，剩余" + bookPer.RemainDay.ToString() + "天";
+    }
+    else if (Global.User.UserGroup == (byte) 1)
+    {
+      this.tQuitDay.text = "您是超级用户，当前课本使用期限无限";
+      this.tQuitDay.color = Color.blue;
+    }
+    else
+      this.tQuitDay.text = "";
+    float num1 = (float) ((double) Global.User.TodayStudySec / 60.0);
+    float num2 = (float) ((double) Global.User.TodayValidSec / 60.0);
+    float num3 = (float) ((double) Global.User.TodayExamSec / 60.0);
+    float num4 = (float) ((double) (Global.User.TotalStudySec + Global.User.TodayStudySec) / 60.0);
+    float num5 = (float) ((double) (Global.User.TotalValidSec + Global.User.TodayValidSec) / 60.0);
+    float num6 = (float) ((double) (Global.User.TotalExamSec + Global.User.TodayExamSec) / 60.0);
+    int num7 = Global.User.TodayCompleteWord;
+    int num8 = Global.User.TotalCompleteWord + Global.User.TodayCompleteWord;
+    float num9 = 0.0f;
+    if ((double) Global.User.TodayStudySec != 0.0)
+      num9 = (float) (100.0 * (double) (Global.User.TodayValidSec + Global.User.TodayExamSec) / (double) Global.User.TodayStudySec);
+    float num10 = 0.0f;
+    if (Global.User.TotalStudySec + Global.User.TodayStudySec != 0)
+      num10 = (float) (100.0 * (double) (Global.User.TotalValidSec + Global.User.TotalExamSec + Global.User.TodayValidSec + Global.User.TodayExamSec) / (double) (Global.User.TotalStudySec + Global.User.TodayStudySec));
+    this.tQuit1.text = "您今日使用时间为<Color=#20a1e1ff>" + Math.Round((double) num1, 1).ToString() + "</Color>分\n\n您今日有效学习时间为<Color=#20a1e1ff>" + Math.Round((double) num2, 1).ToString() + "</Color>分\n\n您今日测试时间为<Color=#20a1e1ff>" + Math.Round((double) num3, 1).ToString() + "</Color>分\n\n您今日掌握单词为<Color=#20a1e1ff>" + num7.ToString() + "</Color>个\n\n您今日专注度为<Color=#20a1e1ff>" + Math.Round((double) num9, 1).ToString() + "%</Color>\n\n";
+    this.tQuit2.text = "您总计使用时间为<Color=#20a1e1ff>" + Math.Round((double) num4, 1).ToString() + "</Color>分\n\n您总计有效学习时间为<Color=#20a1e1ff>" + Math.Round((double) num5, 1).ToString() + "</Color>分\n\n您总计测试时间为<Color=#20a1e1ff>" + Math.Round((double) num6, 1).ToString() + "</Color>分\n\n您总计掌握单词为<Color=#20a1e1ff>" + num8.ToString() + "</Color>个\n\n您总计专注度为<Color=#20a1e1ff>" + Math.Round((double) num10, 1).ToString() + "%</Color>\n\n";
+    if ((double) num2 == 0.0)
+      this.tDataIntro.text = "<Color=#ff6600ff>有效时间为0</Color>，请点击左侧图标查看各项数据说明";
+    else
+      this.tDataIntro.text = "请点击左侧图标查看各项数据说明";
+    Texture2D texture2D = new Texture2D(150, 150, TextureFormat.RGBA32, false);
+    string contents = "http://info.wordbox.example/word.php?stamp=" + Global.User.Stamp;
+    Dictionary<EncodeHintType, object> hints = new Dictionary<EncodeHintType, object>();
+    hints.Add(EncodeHintType.CHARACTER_SET, (object) "UTF-8");
+    hints.Add(EncodeHintType.MARGIN, (object) 0);
+    hints.Add(EncodeHintType.ERROR_CORRECTION, (object) ErrorCorrectionLevel.H);
+    BitMatrix matrix = new MultiFormatWriter().encode(contents, BarcodeFormat.QR_CODE, 150, 150, (IDictionary<EncodeHintType, object>) hints);
+    int width1 = matrix.Width;
+    int width2 = matrix.Width;
+    for (int y = 0; y < width2; ++y)
+    {
+      for (int x = 0; x < width1; ++x)
+      {
+        if (matrix[y, x])
+          texture2D.SetPixel(x, y, Color.black);
+        else
+          texture2D.SetPixel(x, y, Color.white);
+      }
+    }
+    texture2D.Apply();
+    this.iQcode.overrideSprite = Sprite.Create(texture2D, this.iQcode.sprite.textureRect, new Vector2(0.5f, 0.5f));
+  }
+
+  private void OnQuitYesClick()
+  {
+    this.pQuit.SetActive(false);
+    this.modalWaitting.Show("正在保存数据.....");
+    GameObject.Find("EndAudio").GetComponent<AudioSource>().Play();
+    this.StartCoroutine(this.WaitAndQuit());
+  }
+
+  private void OnQuitNoClick()
+  {
+    this.pQuit.SetActive(false);
+  }
+
+  private void OnHelpClick()
+  {
+    Global.Log("click help");
+    this.pHelp.gameObject.SetActive(true);
+  }
+
+  private void OnCloseHelpClick()
+  {
+    Global.Log("click help");
+    this.pHelp.gameObject.SetActive(false);
+  }
+
+  private void OnTipClick()
+  {
+    this.pTip.SetActive(true);
+  }
+
+  private void OnTipOkClick()
+  {
+    this.pTip.SetActive(false);
+  }
+
+  private void OnShowDataIntroClick()
+  {
+    this.pDataIntro.SetActive(true);
+  }
+
+  private void OnDataIntroCloseClick()
+  {
+    this.pDataIntro.SetActive(false);
+  }
+
+  private void OnMainCloseClick()
+  {
+    this.pMain.SetActive(false);
+    this.bWhite.interactable = true;
+    if (this.YellowLesson != 0)
+      this.bYellow.interactable = true;
+    if (this.GreenLesson != 0)
+      this.bGreen.interactable = true;
+    if (this.BlueLesson != 0)
+      this.bBlue.interactable = true;
+    if (this.PurpleLesson == 0)
+      return;
+    this.bPurple.interactable = true;
+  }
+
+  private void OnWordOkClick()
+  {
+    this.pWord.SetActive(false);
+  }
+
+  private void OnMenuButtonClick()
+  {
+    Global.Log("click menue");
+    this.MenuAudio.Play();
+    if (this.MenuFold)
+    {
+      this.aMenu.Play("main_menu_unfold");
+      this.pMain.gameObject.SetActive(false);
+      this.pBox.gameObject.SetActive(false);
+      this.MenuFold = false;
+    }
+    else
+    {
+      this.aMenu.Play("main_menu_fold");
+      this.pBox.gameObject.SetActive(true);
+      this.pMain.gameObject.SetActive(false);
+      if (this.YellowLesson != 0)
+        this.bYellow.interactable = true;
+      if (this.GreenLesson != 0)
+        this.bGreen.interactable = true;
+      if (this.BlueLesson != 0)
+        this.bBlue.interactable = true;
+      if (this.PurpleLesson != 0)
+        this.bPurple.interactable = true;
+      this.MenuFold = true;
+    }
+  }
+
+  private void CheckLesson(AppData.LessonInfo tmpLesson)
+  {
+    int studyDays = Global.GetStudyDays(tmpLesson);
+    if (Global.User.RecordLesson != null)
+    {
+      if (tmpLesson.LessonId == Global.User.RecordLesson.LessonId)
+      {
+        this.tLesson.text = "您中断了本课的学习，点击开始继续学习";
+        this.bStart.gameObject.SetActive(true);
+        this.bHelp.gameObject.SetActive(false);
+      }
+      else
+      {
+        this.tLesson.text = "您中断了其他课程的学习，请选择列表之中排在第一的课程继续学习";
+        this.bStart.gameObject.SetActive(false);
+        this.bHelp.gameObject.SetActive(true);
+      }
+    }
+    else if (Global.User.CurrentLexiconId == 3)
+    {
+      int num = tmpLesson.StudyLoop + 1;
+      if (tmpLesson.BoxId == 3)
+        this.tLesson.text = "第" + num.ToString() + "遍黄盒子，点击开始随机拼写\n当前为免费课本，为方便用户体验，学完一课当天即可复习，正式课本需按照课程安排进行学习";
+      else if (tmpLesson.BoxId == 4)
+        this.tLesson.text = "第" + num.ToString() + "遍绿盒子，点击开始练习拼写\n当前为免费课本，为方便用户体验，学完一课当天即可复习，正式课本需按照课程安排进行学习";
+      else if (tmpLesson.BoxId == 5)
+        this.tLesson.text = "第" + num.ToString() + "遍蓝盒子，点击开始句子填空\n当前为免费课本，为方便用户体验，学完一课当天即可复习，正式课本需按照课程安排进行学习";
+      else if (tmpLesson.BoxId == 6)
+        this.tLesson.text = "该课已进入紫盒子，点击开始学习第" + (num + 1).ToString() + "遍\n当前为免费课本，为方便用户体验，学完一课当天即可复习，正式课本需按照课程安排进行学习";
+      else
+        this.tLesson.text = "点击开始学习";
+      this.bStart.gameObject.SetActive(true);
+      this.bHelp.gameObject.SetActive(false);
+    }
+    else if (tmpLesson.BoxId == 3 || tmpLesson.BoxId == 4 || (tmpLesson.BoxId == 5 || tmpLesson.BoxId == 6))
+    {
+      if (studyDays <= 0)
+      {
+        int num = tmpLesson.StudyLoop + 1;
+        if (tmpLesson.BoxId == 3)
+        {
+          this.tLesson.text = "第" + num.ToString() + "遍黄盒子，点击开始随机拼写";
+          this.bStart.gameObject.SetActive(true);
+          this.bHelp.gameObject.SetActive(false);
+        }
+        else if (tmpLesson.BoxId == 4)
+        {
+          if (tmpLesson.StudyLoop == 0 && tmpLesson.BookType == (byte) 0)
+            this.tLesson.text = "第" + num.ToString() + "遍绿盒子，点击开始练习拼写";
+          else
+            this.tLesson.text = "第" + num.ToString() + "遍绿盒子，点击开始练习难词拼写";
+          this.bStart.gameObject.SetActive(true);
+          this.bHelp.gameObject.SetActive(false);
+        }
+        else if (tmpLesson.BoxId == 5)
+        {
+          if (tmpLesson.StudyLoop == 0 && tmpLesson.BookType == (byte) 0)
+            this.tLesson.text = "第" + num.ToString() + "遍蓝盒子，点击开始句子填空";
+          else
+            this.tLesson.text = "第" + num.ToString() + "遍蓝盒子，点击开始练习难词填空";
+          this.bStart.gameObject.SetActive(true);
+          this.bHelp.gameObject.SetActive(false);
+        }
+        else
+        {
+          if (tmpLesson.BoxId != 6)
+            return;
+          ++num;
+          this.tLesson.text = "该课已进入紫盒子，点击开始学习第" + num.ToString() + "遍";
+          this.bStart.gameObject.SetActive(true);
+          this.bHelp.gameObject.SetActive(false);
+        }
+      }
+      else if (studyDays <= 10)
+      {
+        int num = tmpLesson.StudyLoop + 1;
+        if (tmpLesson.BoxId == 3)
+        {
+          this.tLesson.text = "该课在第" + num.ToString() + "遍黄盒子，还有" + studyDays.ToString() + "天才可以学习";
+          this.bStart.gameObject.SetActive(false);
+          this.bHelp.gameObject.SetActive(true);
+        }
+        else if (tmpLesson.BoxId == 4)
+        {
+          this.tLesson.text = "该课在第" + num.ToString() + "遍绿盒子，还有" + studyDays.ToString() + "天才可以学习";
+          this.bStart.gameObject.SetActive(false);
+          this.bHelp.gameObject.SetActive(true);
+        }
+        else if (tmpLesson.BoxId == 5)
+        {
+          this.tLesson.text = "该课在第" + num.ToString() + "遍蓝盒子，还有" + studyDays.ToString() + "天才可以学习";
+          this.bStart.gameObject.SetActive(false);
+          this.bHelp.gameObject.SetActive(true);
+        }
+        else
+        {
+          if (tmpLesson.BoxId != 6)
+            return;
+          ++num;
+          this.tLesson.text = "该课已进入紫盒子，还有" + studyDays.ToString() + "天才可以学习第" + num.ToString() + "轮";
+          this.bStart.gameObject.SetActive(false);
+          this.bHelp.gameObject.SetActive(true);
+        }
+      }
+      else
+      {
+        this.tLesson.text = "不可以学习";
+        this.bStart.gameObject.SetActive(false);
+        this.bHelp.gameObject.SetActive(true);
+      }
+    }
+    else
+    {
+      if (this.forceLearn)
+        this.tLesson.text = "建议继续学习列表之中第一个课程";
+      else
+        this.tLesson.text = "点击开始学习";
+      this.bStart.gameObject.SetActive(true);
+      this.bHelp.gameObject.SetActive(false);
+    }
+  }
+
+  private void FillWord(AppData.LessonInfo tmpLesson)
+  {
+    this.tmpWordList.Clear();
+    GameObject[] gameObjectsWithTag = GameObject.FindGameObjectsWithTag("word");
+    Global.Log("word items before destroy:" + (object) gameObjectsWithTag.Length);
+    foreach (GameObject gameObject in gameObjectsWithTag)
+      UnityEngine.Object.Destroy((UnityEngine.Object) gameObject);
+    if (tmpLesson == null)
+      return;
+    this.CheckLesson(tmpLesson);
+    foreach (AppData.LessonInfo.TinyWordInfo word in tmpLesson.WordList)
+    {
+      if (tmpLesson.IsWordDv(word.WordId) || tmpLesson.IsWordFocus(word.WordId))
+        this.tmpWordList.Add(word.WordId);
+    }
+    foreach (AppData.LessonInfo.TinyWordInfo word in tmpLesson.WordList)
+    {
+      if (!tmpLesson.IsWordDv(word.WordId) && !tmpLesson.IsWordFocus(word.WordId))
+        this.tmpWordList.Add(word.WordId);
+    }
+    Global.Log("tmpWordList : " + (object) this.tmpWordList.Count + " isForceLearn " + this.forceLearn.ToString());
+    this.vWord.GetComponent<RectTransform>().sizeDelta = new Vector2(210f, (float) (this.tmpWordList.Count * 45));
+    for (int index = 0; index < this.tmpWordList.Count; ++index)
+    {
+      AppData.WordInfo wordById = AppData.GetWordById(this.tmpWordList[index]);
+      this.AddItemToWord(index, "word" + (object) index, wordById.Word);
+    }
+  }
+
+  private void OnLessonClick(string name)
+  {
+    Global.Log("OnLessonClick: " + name);
+    int index = int.Parse(name.Substring(6));
+    AppData.LessonInfo tmpLesson = this.tmpLessonList[index];
+    this.tmpCurrentLessonId = tmpLesson.LessonId;
+    Global.Log("OnLessonClick bookid - " + (object) tmpLesson.BookId + " lessonid - " + (object) this.tmpCurrentLessonId + " lessonname:" + tmpLesson.BookPosition);
+    this.FillWord(tmpLesson);
+  }
+
+  private void OnWordClick(int wordIndex)
+  {
+    Global.Log("OnWordClick: " + (object) wordIndex);
+    if (wordIndex < 0 || wordIndex >= this.tmpWordList.Count)
+      return;
+    AppData.WordInfo wordById = AppData.GetWordById(this.tmpWordList[wordIndex]);
+    if (wordById == null)
+      return;
+    this.tWordWord.text = wordById.Word;
+    if (wordById.Ipauk == "")
+    {
+      if (wordById.Ipaus == "")
+        this.tWordIpa.text = "";
+      else
+        this.tWordIpa.text = "[" + wordById.Ipaus + "]";
+    }
+    else
+      this.tWordIpa.text = "[" + wordById.Ipauk + "]";
+    this.tWordExplain.text = wordById.Explain;
+    this.tWordSen1.text = "";
+    this.tWordSen2.text = "";
+    if (wordById.SenList.Count > 0)
+      this.tWordSen1.text = wordById.SenList[0].Eng + "\n" + wordById.SenList[0].Chn;
+    if (wordById.SenList.Count > 1)
+      this.tWordSen2.text = wordById.SenList[1].Eng + "\n" + wordById.SenList[1].Chn;
+    this.pWord.SetActive(true);
+  }
+
+  private void AddItemToLesson(int index, string name, AppData.LessonInfo tmpLesson, int boxId)
+  {
+    Toggle toggle = UnityEngine.Object.Instantiate<Toggle>(Resources.Load<Toggle>("LessonItem"));
+    toggle.name = name;
+    if (tmpLesson.LessonName == "")
+      toggle.GetComponentsInChildren<Text>()[0].text = tmpLesson.BookPosition;
+    else
+      toggle.GetComponentsInChildren<Text>()[0].text = tmpLesson.LessonName;
+    toggle.GetComponentsInChildren<Text>()[1].text = "本课单词数： " + (object) tmpLesson.WordList.Count + "      本课当前盒子颜色";
+    int num = tmpLesson.StudyLoop + 1;
+    toggle.GetComponentsInChildren<Text>()[2].text = "第 " + num.ToString() + " 轮";
+    toggle.GetComponent<RectTransform>().position = new Vector3(0.0f, (float) (index * -62), 0.0f);
+    toggle.GetComponent<RectTransform>().localScale = new Vector3(1f, 1f, 1f);
+    toggle.GetComponent<RectTransform>().SetParent((Transform) this.vLesson.transform.GetComponent<RectTransform>(), false);
+    Image[] componentsInChildren = toggle.GetComponentsInChildren<Image>();
+    if (boxId == 3)
+      componentsInChildren[3].color = Color.yellow;
+    else if (boxId == 4)
+      componentsInChildren[3].color = Color.green;
+    else if (boxId == 5)
+      componentsInChildren[3].color = Color.blue;
+    else if (boxId == 6)
+      componentsInChildren[3].color = new Color(0.6f, 0.27f, 0.6f, 1f);
+    else
+      componentsInChildren[3].color = Color.white;
+    if (index == 0)
+      toggle.isOn = true;
+    else
+      toggle.isOn = false;
+    toggle.onValueChanged.AddListener((UnityAction<bool>) (a =>
+    {
+      if (!toggle.isOn)
+        return;
+      this.OnLessonClick(toggle.name);
+    }));
+    toggle.group = this.tgLesson;
+  }
+
+  private void AddItemToWord(int index, string name, string text)
+  {
+    Toggle toggle = UnityEngine.Object.Instantiate<Toggle>(Resources.Load<Toggle>("WordItem"));
+    toggle.name = name;
+    toggle.GetComponentInChildren<Text>().text = text;
+    toggle.GetComponent<RectTransform>().position = new Vector3(0.0f, (float) (index * -45), 0.0f);
+    toggle.GetComponent<RectTransform>().localScale = new Vector3(1f, 1f, 1f);
+    toggle.GetComponent<RectTransform>().SetParent((Transform) this.vWord.transform.GetComponent<RectTransform>(), false);
+    toggle.GetComponentInChildren<Button>().onClick.AddListener((UnityAction) (() => this.OnWordClick(index)));
+    if (index == 0)
+      toggle.isOn = true;
+    else
+      toggle.isOn = false;
+    toggle.group = this.tgWord;
+  }
+
+  private IEnumerator WaitAndQuit()
+  {
+    WWW result = Global.SaveUserDayStatistic(1);
+    if (!string.IsNullOrEmpty(result.error))
+      Global.Log(result.error);
+
+    yield return result;
+
+    if (result.text.Trim() != "" && result.text != null && SimpleJSON.JSON.Parse(result.text.Trim())["error"].AsInt != 0)
+      Global.Log("SaveUserDayStatistic error - " + result.text.Trim());
+
+    SimpleJSON.JSONStr jsonStr = new SimpleJSON.JSONStr();
+    jsonStr.Add("act", "save_total");
+    jsonStr.Add("id", Global.User.UserId.ToString());
+    jsonStr.Add("pwd", Global.User.PassWord);
+    string url = Global.Server + "userstatistic.php";
+
+    Global.Log("WaitAndQuit Save Total:" + url);
+
+    result = AppData.POST(url, jsonStr);
+
+    if (!string.IsNullOrEmpty(result.error))
+      Global.Log(result.error);
+
+    yield return result;
+
+    Global.Log("User Save Total return - " + result.text);
+    Global.User.HasLogin = false;
+    url = Global.Server + "userinfo.php";
+    jsonStr = new SimpleJSON.JSONStr();
+    jsonStr.Add("act", "logout");
+    jsonStr.Add("id", Global.User.UserId.ToString());
+    jsonStr.Add("pwd", Global.User.PassWord);
+    jsonStr.Add("book_id", Global.User.CurrentBookId.ToString());
+    jsonStr.Add("lexicon_id", Global.User.CurrentLexiconId.ToString());
+    jsonStr.Add("major_ver", Global.MajorVer.ToString());
+    jsonStr.Add("minor_ver", Global.MinorVer.ToString());
+    jsonStr.Add("revision_ver", Global.RevisionVer.ToString());
+    jsonStr.Add("client_type", Global.ClinetType.ToString());
+    jsonStr.Add("device", Global.Md5(SystemInfo.deviceUniqueIdentifier));
+
+
+    Global.Log("WaitAndQuit Logout:" + url);
+
+    result = AppData.POST(url, jsonStr);
+
+    if (!string.IsNullOrEmpty(result.error))
+      Global.Log(result.error);
+
+    yield return result;
+
+    Global.Log("User Logout return - " + result.text);
+
+    if (result.text.Trim() == "" || result.text == null)
+    {
+      Global.Log("Logout error return null ");
+    }
+    else if (SimpleJSON.JSON.Parse(result.text.Trim())["error"].AsInt != 0)
+        Global.Log("Logout error - " + result.text.Trim());
+
+    yield return new WaitForSeconds(WAIT_BEFORE_QUIT);
+
+    Global.Log("======================Application.Quit===================");
+    Application.Quit();
+  }
+
+  public void OnApplicationPause(bool paused)
+  {
+    if (paused)
+    {
+      Global.PauseTime = DateTime.Now;
+    }
+    else
+    {
+      this.StartCoroutine(Global.CheckOL());
+    }
+  }
+
+  public static class StreamUtil
+  {
+    private const int BufferSize = 8192;
+
+    public static void CopyTo(Stream input, Stream output)
+    {
+      byte[] buffer = new byte[BufferSize];
+      int count;
+      while ((count = input.Read(buffer, 0, buffer.Length)) > 0)
+        output.Write(buffer, 0, count);
+    }
+
+    public static byte[] ReadFully(Stream input)
+    {
+      using (MemoryStream memoryStream = new MemoryStream())
+      {
+        main.StreamUtil.CopyTo(input, (Stream) memoryStream);
+        return memoryStream.ToArray();
+      }
+    }
+  }
+}
