@@ -464,6 +464,19 @@ public class AppData
         public int WordId;
         public string Word = "";
         public string WordMp3 = "";
+        /// <summary>
+        /// The word's audio folder, ending in '/', e.g. "normal/paul/word/013/": the same relative
+        /// name under Global.Server + "voices/" and under persistentDataPath, where GetWordPath
+        /// creates it. Empty when the word has no id.
+        /// </summary>
+        public string Path
+        {
+            get
+            {
+                string wordPath = Sound.GetWordPath(Word);
+                return wordPath == "" ? "" : wordPath.Substring("mp3/".Length, wordPath.LastIndexOf('/') + 1 - "mp3/".Length);
+            }
+        }
         public string Explain = "";
         private string _Ipauk = "";
         private string _Ipaus = "";

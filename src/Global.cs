@@ -665,7 +665,7 @@ public class Global
 	
 	public static int GetStudyDays(AppData.LessonInfo lessonInfo)
 	{
-		TimeSpan da = AppData.BelvotoNow.Date - lessonInfo.StudyTime.Date;
+		TimeSpan da = AppData.MemoryerNow.Date - lessonInfo.StudyTime.Date;
 		if (lessonInfo.StudyLoop == 0)
 		{
 			switch (lessonInfo.BookType)
@@ -1017,7 +1017,7 @@ public class Global
 				}
 				else
 				{
-					if ((System.DateTime.Parse(jsonNode["last_time"].Value) - AppData.BelvotoNow).Seconds != 0)
+					if ((System.DateTime.Parse(jsonNode["last_time"].Value) - AppData.MemoryerNow).Seconds != 0)
 					{
 						IfNeedQuit = 2;
 					}
@@ -1058,7 +1058,7 @@ public class Global
 		AppData.LessonTestList.Clear();
 		
 		AppData.CurrentUserLoginTime = new DateTime();
-		AppData.BelvotoNow = new DateTime();
+		AppData.MemoryerNow = new DateTime();
 		
 		
 		AppData.CurrentWord = new AppData.WordInfo();

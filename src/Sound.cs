@@ -167,6 +167,7 @@ public class Sound
                     fileStream.Flush();
                     fileStream.Close();
                     fileStream.Dispose();
+                    info.WordAudio = www.GetAudioClip();
                     www.Dispose();
 
                     // Each file adds 0.05 to progress, so 20 files fill it. More than 20 push it

@@ -1,0 +1,7 @@
+/// <summary>
+/// Progress of the audio preloaded before a lesson: Sound.DownNetAudio adds 0.05 per file.
+/// </summary>
+public class PrepareProc
+{
+    public static float LoadPercent = 0f;
+}
