@@ -63,5 +63,8 @@ public class Init : MonoBehaviour
 
     if (File.Exists(Global.DebugFile) && File.ReadAllText("config.txt").IndexOf("DEBUGMODE=1") != -1)
       Global.DebugMode = 1;
+    // A line WEBSERVER=http://host:port/api/ points the client at another web server.
+    if (File.Exists(Global.DebugFile) && File.ReadAllText(Global.DebugFile).IndexOf("WEBSERVER=") != -1)
+      Global.WebServer = File.ReadAllText(Global.DebugFile).Split("WEBSERVER=")[1].Split('\n')[0].Trim();
   }
 }
