@@ -157,14 +157,19 @@ public static class Host
     /// <summary>Runs Init once, as the first scene's start-up, then loads "login".</summary>
     public static void Start(string logFile = "player.log")
     {
+        if (log == null)
+        {
+            Engine.Logged += (text, type) =>
+            {
+                log.WriteLine(type + ": " + text);
+                if (type == LogType.Error || type == LogType.Exception) errors.Add(text.Split('\n')[0]);
+            };
+            Application.Quitting += () => Quit = true;
+        }
         log?.Dispose();
         log = new StreamWriter(logFile, false, Encoding.UTF8) { AutoFlush = true };
-        Engine.Logged += (text, type) =>
-        {
-            log.WriteLine(type + ": " + text);
-            if (type == LogType.Error || type == LogType.Exception) errors.Add(text.Split('\n')[0]);
-        };
-        Application.Quitting += () => Quit = true;
+        Quit = false;
+        errors.Clear();
         Engine.SceneBuilder = Build;
         MakePrefabs();
         Engine.BeginLoad();

@@ -134,7 +134,7 @@ namespace UnityEngine
         public static event Action Quitting;
         public static void Quit() { Debug.Log("Application.Quit"); Quitting?.Invoke(); }
         public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
-        [Obsolete] public static void LoadLevel(string name) => UnityStandIn.Engine.RequestScene(name);
+        public static void LoadLevel(string name) => UnityStandIn.Engine.RequestScene(name);
     }
 
     public static class PlayerPrefs
