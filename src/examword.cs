@@ -392,6 +392,7 @@ public class examword : MonoBehaviour
 
             pi.originContent = wi.Word;
             pi.Explain = wi.Explain;
+            pi.fillContent = pi.Word;
             currentIndexOfSen = 0;
             goodSenId = -1;
         }

@@ -466,11 +466,11 @@ public class study : MonoBehaviour {
                 }
             }
         }
-        else if (bName.Length == 2)
+        else if (bName.Length == 2 && bName[0] == 'k')
         {
-            // Any two-character name that matched no earlier branch reaches this one, and its
-            // second character is taken as the key code. This covers "ka" to "kz" from the
-            // on-screen keyboard and "k" plus one typed character from Update.
+            // A two-character name starting with "k" is a key, and its second character is taken
+            // as the key code. This covers "ka" to "kz" from the on-screen keyboard and "k" plus
+            // one typed character from Update.
             int ki;
             ki = (int)bName[1];
             Global.Log("OnClick Studystate " + StudyState + " press board key is not null" + ki);
