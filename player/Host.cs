@@ -30,13 +30,14 @@ public static class Host
             l.Reporter.AddComponent<ReporterGUI>();
             Place<LogClick>("", Control<Button>("LogButton").gameObject);
         },
-        ["main"] = () => { Place<main>("pTip pContinue pDataIntro pQuit pWord sA"); Control<AudioSource>("EndAudio"); },
+        ["main"] = () => { Place<main>("pTip pHelp pContinue pDataIntro pQuit pWord sA").sA.AddComponent<Animator>(); Control<AudioSource>("EndAudio"); },
         ["quit"] = () => { Place<quit>("pQuit pInfo"); Control<AudioSource>("EndAudio"); },
         ["study"] = () =>
         {
             study s = Place<study>("pPoint pAnima pShow pExplain pPass pSpell pWord pEnd pInfo pBoard pMemShowN pMemShowU sA");
             s.pWord.AddComponent<Button>();
             s.tWord.gameObject.AddComponent<Button>();
+            s.sA.AddComponent<Animator>();
             Place<pAnima>("", s.pAnima);
             Place<pPoint>("", s.pPoint);
             Place<pAnimaUp>("", Control<RectTransform>("pAnimaUp").gameObject);
@@ -45,7 +46,12 @@ public static class Host
         ["examword"] = () => Place<examword>("pQuit"),
         ["book"] = () => Place<book>(),
         ["dict"] = () => Place<dict>("pWord"),
-        ["setting"] = () => Place<setting>("pAbout pWaitting"),
+        ["setting"] = () =>
+        {
+            setting s = Place<setting>("pAbout pWaitting");
+            s.toIpaUk.group = s.toIpaUs.group = Control<ToggleGroup>("tgIpa");
+            s.to0.group = s.to1.group = s.to2.group = s.to3.group = s.to4.group = Control<ToggleGroup>("tgVoice");
+        },
         ["assistant"] = () => Place<assistant>("pWaitting"),
         ["data"] = () => Place<data>(),
         ["user"] = () => Place<user>("pSign"),
@@ -146,13 +152,7 @@ public static class Host
 
     static readonly HashSet<string> panels = new HashSet<string>();
 
-    static bool Build(string name)
-    {
-        if (!scenes.TryGetValue(name, out Action build)) return false;
-        Dialogs();
-        build();
-        return true;
-    }
+    static Action Build(string name) => scenes.TryGetValue(name, out Action build) ? () => { Dialogs(); build(); } : null;
 
     /// <summary>Runs Init once, as the first scene's start-up, then loads "login".</summary>
     public static void Start(string logFile = "player.log")
@@ -209,13 +209,13 @@ public static class Host
                 var b = target.GetComponent<Button>();
                 if (b == null) return arg + " is not a button";
                 if (!b.IsInteractable()) return arg + " can't be clicked";
-                b.onClick.Invoke();
+                Safely(b.onClick.Invoke);
                 break;
             case "type":
                 var i = target.GetComponent<InputField>();
                 if (i == null) return arg + " is not an input field";
                 i.Select();
-                i.text = rest;
+                Safely(() => i.text = rest);
                 Input.Feed(new[] { KeyCode.None });
                 break;
             case "keys":
@@ -234,7 +234,7 @@ public static class Host
                 var t = target.GetComponent<Toggle>();
                 if (t == null) return arg + " is not a toggle";
                 if (!t.IsInteractable()) return arg + " can't be clicked";
-                if (!(t.isOn && t.group && !t.group.allowSwitchOff)) t.isOn = !t.isOn;
+                if (!(t.isOn && t.group && !t.group.allowSwitchOff)) Safely(() => t.isOn = !t.isOn);
                 break;
             case "wait":
                 Engine.Run(float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture));
@@ -249,6 +249,13 @@ public static class Host
         }
         Engine.Run(1);
         return said;
+    }
+
+    /// <summary>Runs a control's listeners; an exception is logged and play goes on, as Unity's event system does.</summary>
+    static void Safely(Action listeners)
+    {
+        try { listeners(); }
+        catch (Exception e) { Debug.LogError(e.ToString()); }
     }
 
     /// <summary>The screen: active texts, input fields, buttons, toggles and open panels, one a line, then new errors.</summary>

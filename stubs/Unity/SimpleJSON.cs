@@ -34,7 +34,12 @@ namespace SimpleJSON
         public bool AsBool => bool.TryParse(Value, out bool b) ? b : AsInt != 0;
         public IEnumerator GetEnumerator() => ((IEnumerable)items ?? fields?.Values ?? (IEnumerable)new JSONNode[0]).GetEnumerator();
         public static implicit operator string(JSONNode n) => n?.Value;
-        public override string ToString() => Value;
+        /// <summary>A value's text; an object or array as JSON, as the logs print a reply.</summary>
+        public override string ToString() =>
+            fields != null ? "{" + string.Join(",", fields.Select(f => Quote(f.Key) + ":" + f.Value.Json())) + "}"
+            : items != null ? "[" + string.Join(",", items.Select(i => i.Json())) + "]" : Value;
+        string Json() => value == null ? ToString() : Quote(value);
+        static string Quote(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
         internal static JSONNode Parse(string s)
         {
