@@ -38,6 +38,7 @@ public sealed class Game : IDisposable
         Global.User.HasLogin = false;
         Global.IfContinueRun = 0;
         Global.DebugMode = 0;
+        Global.User.EnableCet4 = 0;
         Directory.SetCurrentDirectory(Dir);
         Host.Start(Path.Combine(Dir, "player.log"));
     }
