@@ -152,7 +152,7 @@ public static class Host
 
     static readonly HashSet<string> panels = new HashSet<string>();
 
-    static Action Build(string name) => scenes.TryGetValue(name, out Action build) ? () => { Dialogs(); build(); } : null;
+    static Action Build(string name) => scenes.TryGetValue(name, out Action build) ? () => { panels.Clear(); Dialogs(); build(); } : null;
 
     /// <summary>Runs Init once, as the first scene's start-up, then loads "login".</summary>
     public static void Start(string logFile = "player.log")

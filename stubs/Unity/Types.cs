@@ -22,7 +22,6 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) : this(x, y, 0) { }
         public static Vector3 one => new Vector3(1, 1, 1);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public override string ToString() => $"({x:F1}, {y:F1}, {z:F1})";
@@ -73,7 +72,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime => UnityStandIn.Engine.FrameTime;
-        public static float fixedDeltaTime => UnityStandIn.Engine.FrameTime;
     }
 
     public enum KeyCode
@@ -206,7 +204,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
         public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
         public Color GetPixel(int x, int y) => pixels[y * width + x];
-        public void SetPixels32(Color32[] colors) => pixels = colors;
         public void Apply() { }
     }
 
@@ -220,7 +217,6 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         public float length;
-        public byte[] data;
     }
 
     /// <summary>Plays nothing: Play only marks the source as playing its clip.</summary>

@@ -41,7 +41,6 @@ namespace UnityEngine.UI
     public class VertexHelper
     {
         public readonly List<UIVertex> vertices = new List<UIVertex>();
-        public int currentVertCount => vertices.Count;
         public void Clear() => vertices.Clear();
         public void AddUIVertexQuad(UIVertex[] verts) => vertices.AddRange(verts);
     }

@@ -53,7 +53,7 @@ namespace UnityEngine
         }
 
         public Texture2D texture => new Texture2D(1, 1) { name = url };
-        public AudioClip GetAudioClip() => error == null ? new AudioClip { name = url, data = bytes } : null;
+        public AudioClip GetAudioClip() => error == null ? new AudioClip { name = url } : null;
         public static string EscapeURL(string s) => Uri.EscapeDataString(s ?? "");
         public void Dispose() { }
     }
