@@ -95,8 +95,7 @@ public static class Host
     {
         var g = new GameObject(name);
         Engine.AddRoot(g);
-        T c = Add<T>(g);
-        return c;
+        return Add<T>(g);
     }
 
     static T Add<T>(GameObject g) where T : Component => (T)Add(g, typeof(T));
