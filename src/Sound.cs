@@ -184,6 +184,16 @@ public class Sound
             }
             else
                 Global.Error("www notDone");
+
+            // The word's sentences are fetched and saved the same way, under GetSenPath's name.
+            foreach (AppData.SenInfo sen in info.SenList)
+            {
+                string senPath = GetSenPath(sen.SenId).Substring("mp3/".Length);
+                WWW senWww = new WWW(Global.Server + "voices/" + senPath + ".mp3");
+                yield return senWww;
+                File.WriteAllBytes(Application.persistentDataPath + "/" + senPath + ".mp3", senWww.bytes);
+                sen.SenAudio = senWww.GetAudioClip();
+            }
         }
 
         // Runs after all items, even failed ones, so complete means finished, not that every file

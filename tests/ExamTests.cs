@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
@@ -60,6 +61,13 @@ public class ExamTests
 
             game.Do("key Space");
             Assert.Equal("题目 - 1/6", game.Text("tCount"));
+            // Space on a sentence question plays that sentence's downloaded clip.
+            game.Do("key Space");
+            var page = game.Find("examword").GetComponent<examword>().PageList[1];
+            var audio = game.Find("pageAudio").GetComponent<AudioSource>();
+            Assert.True(page.audioSource > 0 && audio.isPlaying);
+            Assert.NotNull(audio.clip);
+            Assert.Same(page.WordInfo.SenList[page.audioSource - 1].SenAudio, audio.clip);
             string blank = game.Text("tWord");
             game.Do("keys qz", "key Backspace");
             Assert.Equal(blank.Substring(0, blank.IndexOf('_')) + "q" + blank.Substring(blank.IndexOf('_') + 1), game.Text("tWord"));

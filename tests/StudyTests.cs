@@ -101,9 +101,13 @@ public class StudyTests
             game.Do("click pWord", "key Space", "key UpArrow");
             Assert.Equal(words + 3, Plays(game, "WordSource"));
             Assert.NotNull(game.Find("WordSource").GetComponent<AudioSource>().clip);
-            // The sentence controls stop the word; the program downloads no sentence audio, so they play no clip.
+            // The sentence controls stop the word and play the sentence's downloaded clip.
             game.Do("click bYes", "click bSpeak1");
             Assert.False(game.Find("WordSource").GetComponent<AudioSource>().isPlaying);
+            var sen1 = game.Find("Sen1Source").GetComponent<AudioSource>();
+            Assert.True(sen1.isPlaying);
+            Assert.NotNull(sen1.clip);
+            Assert.Same(AppData.CurrentWord.SenList[0].SenAudio, sen1.clip);
 
             int id = AppData.CurrentWord.WordId;
             game.Do("click bFocus");
