@@ -5,7 +5,7 @@ set -e
 cd "$(dirname "$0")"
 PORT=${PORT:-8080}
 dotnet build WordClient.slnx -nologo -v q >/dev/null
-{ echo "WEBSERVER=http://127.0.0.1:$PORT/api/"; [ "${DEBUGMODE:-0}" = 1 ] && echo "DEBUGMODE=1"; } > config.txt
+{ echo "WEBSERVER=http://127.0.0.1:$PORT/api/"; echo "AUDIOSERVER=http://127.0.0.1:$PORT/"; [ "${DEBUGMODE:-0}" = 1 ] && echo "DEBUGMODE=1"; } > config.txt
 dotnet stubs/Server/bin/Debug/net10.0/Server.dll "$PORT" server-state.json &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT

@@ -66,5 +66,8 @@ public class Init : MonoBehaviour
     // A line WEBSERVER=http://host:port/api/ points the client at another web server.
     if (File.Exists(Global.DebugFile) && File.ReadAllText(Global.DebugFile).IndexOf("WEBSERVER=") != -1)
       Global.WebServer = File.ReadAllText(Global.DebugFile).Split("WEBSERVER=")[1].Split('\n')[0].Trim();
+    // A line AUDIOSERVER=http://host:port/ points the test scene's audio at another server.
+    if (File.Exists(Global.DebugFile) && File.ReadAllText(Global.DebugFile).IndexOf("AUDIOSERVER=") != -1)
+      test.AudioServer = File.ReadAllText(Global.DebugFile).Split("AUDIOSERVER=")[1].Split('\n')[0].Trim();
   }
 }

@@ -14,6 +14,9 @@ public class test : MonoBehaviour
 	public GameObject sA;
 	public Image iQcode;
 	
+	// The server of the test audio; a line AUDIOSERVER=http://host:port/ in config.txt replaces it (Init).
+	public static string AudioServer = "http://audio.example/";
+	
 	private Texture2D encoded;
 	private string Lastresult;
 	private int sec = 0;
@@ -57,7 +60,7 @@ public class test : MonoBehaviour
 	{
 		Debug.Log ("1");
 		Debug.Log ("2");
-		WWW www = new WWW("http://audio.example/test/1_800.ogg");
+		WWW www = new WWW(AudioServer + "test/1_800.ogg");
 		// Waits until the download completes; the clip is read only after this yield.
 		yield return www;
 		aWord.clip = www.GetAudioClip();

@@ -26,7 +26,7 @@ public sealed class Game : IDisposable
         probe.Stop();
         Server = new WordServer(Path.Combine(Dir, "state.json"));
         if (serverUp) Server.Start(Port);
-        File.WriteAllText(Path.Combine(Dir, "config.txt"), $"WEBSERVER=http://127.0.0.1:{Port}/api/\n{config}");
+        File.WriteAllText(Path.Combine(Dir, "config.txt"), $"WEBSERVER=http://127.0.0.1:{Port}/api/\nAUDIOSERVER=http://127.0.0.1:{Port}/\n{config}");
         Restart();
     }
 

@@ -114,13 +114,14 @@ public class SmallSceneTests
     }
 
     [Fact]
-    public void TestAsksForItsAudioAndLogsThatNoneCame()
+    public void TestAsksTheAudioServerOfConfigAndPlaysTheClip()
     {
-        using (var game = new Game("DEBUGMODE=1\n"))
+        using (var game = new Game())
         {
             game.Do("scene test", "click bTest");
-            Assert.Contains("play clip is null", game.Log);
-            Assert.Null(game.Find("aWord").GetComponent<AudioSource>().clip);
+            var audio = game.Find("aWord").GetComponent<AudioSource>();
+            Assert.Equal($"http://127.0.0.1:{game.Port}/test/1_800.ogg", audio.clip.name);
+            Assert.True(audio.isPlaying);
             Assert.Equal(0, Engine.ErrorCount);
         }
     }
