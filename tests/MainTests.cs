@@ -95,7 +95,10 @@ public class MainTests
             Assert.NotNull(UnityEngine.Object.FindObjectOfType<study>());
             Assert.Contains("LoadWordMem return - {\"error\":0", game.Log);
             Assert.Equal(2, AppData.GetWordById(101).MemList.Count);
-            Assert.Equal(6, Directory.GetFiles(Application.persistentDataPath, "*.mp3", SearchOption.AllDirectories).Length);
+            // The six words' audio and that of their twelve sentences.
+            string[] mp3 = Directory.GetFiles(Application.persistentDataPath, "*.mp3", SearchOption.AllDirectories);
+            Assert.Equal(6, mp3.Count(f => f.Contains("/word/")));
+            Assert.Equal(12, mp3.Count(f => f.Contains("/sen/")));
             Assert.Equal(301, Global.User.CurrentLesson.LessonId);
         }
     }
