@@ -1,7 +1,7 @@
 // The start: a short host that plays Unity's part for the scripts. It builds each scene from the
-// scene table (scripts, their fields filled with objects named after them, the few extra parts a
-// script looks up), loads prefabs from the prefab table, runs the frame loop and takes a user's
-// commands, printing the screen on `show`.
+// scene table (scripts, their fields filled with objects named after them, each panel's controls
+// under that panel, the few extra parts a script looks up), loads prefabs from the prefab table,
+// runs the frame loop and takes a user's commands, printing the screen on `show`.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,22 +19,33 @@ public static class Host
     static readonly List<string> errors = new List<string>();
     static StreamWriter log;
 
-    /// <summary>Every scene the scripts load, with what it holds ("exammem" is not in this program).</summary>
+    /// <summary>Every scene the scripts load, with what it holds ("exammem" is not in this program). Each script's
+    /// panels are listed as "panel:control,control": the controls the script uses only while that panel is open.</summary>
     static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action>
     {
         ["login"] = () =>
         {
             Place<BackTimer>();
-            login l = Place<login>("pActive pForget pReg pTerm pChange Reporter");
+            login l = Place<login>("pActive:tPhone,iCode,bActiveOk,bActiveNext,bActiveSend pForget:iForgetName,iForgetReg,iForgetPwd,iForgetPwd2,bForgetReg,bForgetOk,bForgetBack"
+                + " pReg:iRegName,iRegPhone,iRegVcode,iRegPwd,iRegPwd2,bRegVcode,bRegOk,bRegBack,toTerm,bTerm,pTerm pTerm:bTermOk"
+                + " pChange:tChangeName,iChangeVcode,iChangeNewPwd,iChangeNewPwd2,bChangeOk,bChangeCancel,bChangeVcode Reporter");
+            l.toTerm.isOn = true;
             l.Reporter.AddComponent<Reporter>();
             l.Reporter.AddComponent<ReporterGUI>();
             Place<LogClick>("", Control<Button>("LogButton").gameObject);
         },
-        ["main"] = () => { Place<main>("pTip pHelp pContinue pDataIntro pQuit pWord sA").sA.AddComponent<Animator>(); Control<AudioSource>("EndAudio"); },
-        ["quit"] = () => { Place<quit>("pQuit pInfo"); Control<AudioSource>("EndAudio"); },
+        ["main"] = () =>
+        {
+            Place<main>("pTip:bTipOk pHelp:bCloseHelp pContinue:bContinueYes,bContinueNo pDataIntro:bDataIntroClose sA"
+                + " pQuit:bQuitYes,bQuitNo,tQuitDay,tQuit1,tQuit2,tDataIntro,iQcode pWord:bWordOk,tWordWord,tWordIpa,tWordExplain,tWordSen1,tWordSen2").sA.AddComponent<Animator>();
+            Control<AudioSource>("EndAudio");
+        },
+        ["quit"] = () => { Place<quit>("pQuit pInfo:tTip,bOk"); Control<AudioSource>("EndAudio"); },
         ["study"] = () =>
         {
-            study s = Place<study>("pPoint pAnima pShow pExplain pPass pSpell pWord pEnd pInfo pBoard pMemShowN pMemShowU sA");
+            study s = Place<study>("pPoint pAnima pShow:bYes,bNo pExplain:bRight,bWrong pPass:bPass,tPass pSpell:bSpell,tSpell pWord"
+                + " pEnd:tEndTip,bEndBack,tEndBack,bContinue,tContinue pInfo:bInfoBack pMemShowN:bNClose,bNUse,vMem,tgMem pMemShowU:bUClose,bUPost,bUUse,toMemU,iMemU sA"
+                + " pBoard:bBackspace,bKeySound,bBoard,tBoard,aBoard," + string.Join(",", Enumerable.Range('A', 26).Select(c => "b" + (char)c)));
             s.pWord.AddComponent<Button>();
             s.tWord.gameObject.AddComponent<Button>();
             s.sA.AddComponent<Animator>();
@@ -42,17 +53,20 @@ public static class Host
             Place<pPoint>("", s.pPoint);
             Place<pAnimaUp>("", Control<RectTransform>("pAnimaUp").gameObject);
         },
-        ["exam"] = () => Place<exam>("pBook pLesson"),
+        ["exam"] = () => Place<exam>("pBook:bBookStart,bBookBack,tBook1,tBook2,vBook,tgBook,bFree,bPrimary,bJunior,bSenior,bCet4,bCet6,bToefl,bPost,bIelts"
+            + " pLesson:bLessonStart,bLessonBack,tLesson1,tLesson2,vLesson,tgLesson"),
         ["examword"] = () => Place<examword>("pQuit"),
         ["book"] = () => Place<book>(),
-        ["dict"] = () => Place<dict>("pWord"),
+        ["dict"] = () => Place<dict>("pWord:tWord,tIpa,tExplain,tSen1,tSen2"),
         ["setting"] = () =>
         {
-            setting s = Place<setting>("pAbout pWaitting");
+            setting s = Place<setting>("pAbout:tAboutSen1,bAboutOk pWaitting:tWaitting");
+            s.to3.gameObject.SetActive(false);
+            s.to4.gameObject.SetActive(false);
             s.toIpaUk.group = s.toIpaUs.group = Control<ToggleGroup>("tgIpa");
             s.to0.group = s.to1.group = s.to2.group = s.to3.group = s.to4.group = Control<ToggleGroup>("tgVoice");
         },
-        ["assistant"] = () => Place<assistant>("pWaitting"),
+        ["assistant"] = () => Place<assistant>("pWaitting:tWaitting"),
         ["data"] = () => Place<data>(),
         ["user"] = () => Place<user>("pSign"),
         ["intro"] = () => Place<intro>(),
@@ -113,7 +127,8 @@ public static class Host
     }
 
     /// <summary>Places a script on its own object (or a given one) and fills each empty public field of an engine
-    /// type with a new object named after the field; the named panels start inactive.</summary>
+    /// type with a new object named after the field; the named panels ("panel:control,control") take their
+    /// controls as children and start inactive.</summary>
     static T Place<T>(string inactivePanels = "", GameObject on = null) where T : MonoBehaviour
     {
         if (on == null) { on = new GameObject(typeof(T).Name); Engine.AddRoot(on); }
@@ -127,8 +142,15 @@ public static class Host
         }
         foreach (string p in inactivePanels.Split(' ', StringSplitOptions.RemoveEmptyEntries))
         {
-            ((GameObject)typeof(T).GetField(p).GetValue(script)).SetActive(false);
-            panels.Add(p);
+            string[] part = p.Split(':');
+            var panel = (GameObject)typeof(T).GetField(part[0]).GetValue(script);
+            foreach (string c in part.Length > 1 ? part[1].Split(',') : new string[0])
+            {
+                object control = typeof(T).GetField(c).GetValue(script);
+                (control is GameObject g ? g.transform : ((Component)control).transform).SetParent(panel.transform, false);
+            }
+            panel.SetActive(false);
+            panels.Add(part[0]);
         }
         return script;
     }

@@ -76,7 +76,7 @@ public class LoginTests
             Assert.Equal("密码最小8位，需同时包含大小写字母和数字，不能包含其他字符", Message(game));
             game.Do("click yesButton", "type iRegPwd Secret12", "click bRegOk");
             Assert.Equal("两次密码不一样", Message(game));
-            game.Do("click yesButton", "toggle toTerm", "toggle toTerm");
+            game.Do("click yesButton", "toggle toTerm");
             Assert.Equal("bRegOk can't be clicked", game.Do("click bRegOk"));
             game.Do("toggle toTerm", "type iRegPwd2 Secret12", "click bRegOk");
             Assert.Equal("注册成功！请登录", Message(game));

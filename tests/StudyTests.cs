@@ -173,6 +173,25 @@ public class StudyTests
         }
     }
 
+    [Fact]
+    public void AClosedPanelsControlsAreNeitherShownNorClickableAndSettingOffersThreeVoices()
+    {
+        using (var game = new Game())
+        {
+            Assert.DoesNotContain("bActiveNext", game.Show());
+            Assert.Equal("no active bActiveNext", game.Do("click bActiveNext"));
+            game.Login("learner01", "Study2024");
+            game.Do("click bCloseTip", "click bWhite", "toggle lesson0", "click bStart", "wait 3");
+            Assert.DoesNotContain("bEndBack", game.Show());
+            Assert.Equal("no active bEndBack", game.Do("click bEndBack"));
+
+            string screen = game.Do("scene setting", "show");
+            Assert.Contains("to2:", screen);
+            Assert.DoesNotContain("to3:", screen);
+            Assert.Equal("no active to4", game.Do("toggle to4"));
+        }
+    }
+
     static Game Study()
     {
         var game = new Game();
