@@ -1,5 +1,5 @@
 /// <summary>
-/// Progress of the audio loaded for a word scene: Sound.DownNetAudio adds 0.05 per file.
+/// Progress of the audio loaded for a word scene: Sound.DownNetAudio adds 0.05 per word audio file.
 /// </summary>
 public class LwordScene
 {

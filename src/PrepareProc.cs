@@ -1,5 +1,5 @@
 /// <summary>
-/// Progress of the audio preloaded before a lesson: Sound.DownNetAudio adds 0.05 per file.
+/// Progress of the audio preloaded before a lesson: Sound.DownNetAudio adds 0.05 per word audio file.
 /// </summary>
 public class PrepareProc
 {
