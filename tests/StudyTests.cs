@@ -180,8 +180,7 @@ public class StudyTests
         {
             Assert.DoesNotContain("bActiveNext", game.Show());
             Assert.Equal("no active bActiveNext", game.Do("click bActiveNext"));
-            game.Login("learner01", "Study2024");
-            game.Do("click bCloseTip", "click bWhite", "toggle lesson0", "click bStart", "wait 3");
+            StartLesson(game);
             Assert.DoesNotContain("bEndBack", game.Show());
             Assert.Equal("no active bEndBack", game.Do("click bEndBack"));
 
@@ -192,9 +191,10 @@ public class StudyTests
         }
     }
 
-    static Game Study()
+    static Game Study() => StartLesson(new Game());
+
+    static Game StartLesson(Game game)
     {
-        var game = new Game();
         game.Login("learner01", "Study2024");
         game.Do("click bCloseTip", "click bWhite", "toggle lesson0", "click bStart", "wait 3");
         return game;
