@@ -239,16 +239,6 @@ public class login : MonoBehaviour
         }
     }
 
-    static int NewVcode()
-    {
-        byte[] buf = new byte[4];
-        using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
-        {
-            rng.GetBytes(buf);
-        }
-        return 100000 + (int)(BitConverter.ToUInt32(buf, 0) % 900000);
-    }
-
     IEnumerator CheckVersion()
     {
         WWW downloadWWW;
@@ -790,11 +780,9 @@ public class login : MonoBehaviour
     IEnumerator ChangeVcode()
     {
         string url = Global.WebServer + "userreg.php";
-        int vcodeInt = NewVcode();
         JSONStr usernamePar = new JSONStr();
         usernamePar.Add("act", "forget");
         usernamePar.Add("username", TmpUserName);
-        usernamePar.Add("vcode", vcodeInt.ToString());
         usernamePar.Add("from", Global.Platform + "_change");
         Global.Log("SendVcode vcode:" + url);
 
@@ -888,13 +876,11 @@ public class login : MonoBehaviour
             modalPanel.ChoiceOne("用户名已存在，换个用户名吧！", "确定", ModalClose);
             yield break;
         }
-        int vcodeInt = NewVcode();
         string phone = iRegPhone.text.Trim();
         url = Global.WebServer + "userreg.php";
         usernamePar = new JSONStr();
         usernamePar.Add("act", "send");
         usernamePar.Add("username", username);
-        usernamePar.Add("vcode", vcodeInt.ToString());
         usernamePar.Add("phone", phone);
         usernamePar.Add("from", Global.Platform + "_reg");
         Global.Log("RegVcode send:" + url);
@@ -1166,11 +1152,9 @@ public class login : MonoBehaviour
     {
         string url = Global.WebServer + "userreg.php";
         string username = UnityWebRequest.EscapeURL(iForgetName.text.Trim());
-        int vcodeInt = NewVcode();
         JSONStr usernamePar = new JSONStr();
         usernamePar.Add("act", "forget");
         usernamePar.Add("username", username);
-        usernamePar.Add("vcode", vcodeInt.ToString());
         usernamePar.Add("from", Global.Platform + "_forget");
         Global.Log("SendVcode vcode:" + url);
 
@@ -1312,13 +1296,11 @@ public class login : MonoBehaviour
 
     IEnumerator ActiveSendVcode()
     {
-        int vcodeInt = NewVcode();
         JSONStr vcodePar = new JSONStr();
 
         string url = Global.WebServer + "userreg.php";
         vcodePar = new JSONStr();
         vcodePar.Add("act", "getvcode");
-        vcodePar.Add("vcode", vcodeInt.ToString());
         vcodePar.Add("phone", Global.User.Phone);
         vcodePar.Add("from", Global.Platform + "_active");
         Global.Log("RegVcode send:" + url);
