@@ -21,8 +21,8 @@ public class Global
 	public static int DebugDayNum = 0;
 	public static Texture2D Welcome = null;
 
-	public static string WebServer = "http://www.vocabsite.example/api/";
-   public static string Server = "http://api.vocabsite.example/word/";
+	public static string WebServer = "https://www.vocabsite.example/api/";
+   public static string Server = "https://api.vocabsite.example/word/";
 
 	public static string DataServer = "http://www.vocabsite.example/api/word/";
 
