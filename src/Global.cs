@@ -511,7 +511,7 @@ public class Global
 			
 			foreach (JSONNode tmpLessonInfo in handleLessonList)
 			{
-				AppData.LessonInfo doneLesson = AppData.GetLessonById (tmpLessonInfo["lesson_id"].AsInt, 0);
+				AppData.LessonInfo doneLesson = AppData.GetLessonById (tmpLessonInfo["lesson_id"].AsInt, tmpLessonInfo["book_id"].AsInt);
 				doneLesson.BoxId = tmpLessonInfo["box_id"].AsInt;
 				doneLesson.StudyTime = DateTime.Parse(tmpLessonInfo["study_time"].Value);
 				doneLesson.StudyLoop = tmpLessonInfo["study_loop"].AsInt;
@@ -654,7 +654,7 @@ public class Global
 					if (tmpLessonInfo["complete_word"].Value != "all" && tmpLessonInfo["complete_word"].Value != "")
 					{
 						Log ("RecordLesson - book_id:" + doneLesson.BookId + " lesson_id:" + doneLesson.LessonId + " box_id:" + doneLesson.BoxId + "study_loop:" + doneLesson.StudyLoop);
-						User.RecordLesson = AppData.GetLessonById(doneLesson.LessonId, 0);
+						User.RecordLesson = AppData.GetLessonById(doneLesson.LessonId, doneLesson.BookId);
 					}
 				}
 			}

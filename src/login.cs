@@ -1756,7 +1756,7 @@ public class login : MonoBehaviour
 
             foreach (JSONNode one in tmpLessonList)
             {
-                AppData.LessonInfo tmpCurrentLesson = AppData.GetLessonById(one["lesson_id"].AsInt, 0);
+                AppData.LessonInfo tmpCurrentLesson = AppData.GetLessonById(one["lesson_id"].AsInt, one["book_id"].AsInt);
 
                 tmpCurrentLesson.BoxId = one["box_id"].AsInt;
                 tmpCurrentLesson.StudyTime = DateTime.Parse(one["study_time"].Value);
@@ -1887,7 +1887,7 @@ public class login : MonoBehaviour
                 if (one["complete_word"].Value != "all" && one["complete_word"].Value != "")
                 {
                     Global.Log("RecordLesson - book_id:" + tmpCurrentLesson.BookId + " lesson_id:" + tmpCurrentLesson.LessonId + " box_id:" + tmpCurrentLesson.BoxId + "study_loop:" + tmpCurrentLesson.StudyLoop);
-                    Global.User.RecordLesson = AppData.GetLessonById(tmpCurrentLesson.LessonId, 0);
+                    Global.User.RecordLesson = AppData.GetLessonById(tmpCurrentLesson.LessonId, tmpCurrentLesson.BookId);
                 }
             }
         }
