@@ -110,12 +110,12 @@ public class BackTimer : MonoBehaviour
         {
             Global.Log("====It's second day!"+ AppData.CurrentUserLoginTime.Date.ToString()+" goto " + AppData.MemoryerNow.Date.ToString());
             www = Global.SaveUserDayStatistic(0);
+            yield return www;
             if (!string.IsNullOrEmpty(www.error))
             {
                 Global.Log(www.error);
                 yield break;
             }
-            yield return www;
 
             if (JSON.Parse(www.text.Trim())["error"].AsInt != 0)
             {
@@ -133,13 +133,13 @@ public class BackTimer : MonoBehaviour
     IEnumerator SaveUserStatus()
     {
         WWW www = Global.SaveUserDayStatistic(1);
+        yield return www;
+        // Errors are logged and the lesson save still goes ahead.
         if (!string.IsNullOrEmpty(www.error))
         {
             Global.Log(www.error);
         }
-        yield return www;
-        // Errors are logged and the lesson save still goes ahead.
-        if (JSON.Parse(www.text.Trim())["error"].AsInt != 0)
+        else if (JSON.Parse(www.text.Trim())["error"].AsInt != 0)
         {
             Global.Log("SaveUserDayStatistic error - " + www.text.Trim());
         }
@@ -151,11 +151,11 @@ public class BackTimer : MonoBehaviour
             Global.Log("CurrentLesson is null");
             yield break;
         }
+        yield return www;
         if (!string.IsNullOrEmpty(www.error))
         {
             Global.Log(www.error);
         }
-        yield return www;
         Global.Log("SaveUserStatus return: " + www.text);
     }
 }

@@ -73,6 +73,7 @@ public class assistant : MonoBehaviour
         string url = Global.Server + "userconfig.php";
         Global.Log("SaveConfig:" + url);
         WWW www = AppData.POST(url, jsonStr);
+        yield return www;
         // On a request error, the message stays for two seconds and the screen stays open for a
         // retry.
         if (!string.IsNullOrEmpty(www.error))
@@ -83,7 +84,6 @@ public class assistant : MonoBehaviour
             this.pWaitting.SetActive(false);
             yield break;
         }
-        yield return www;
 
         // A nonzero error code is only logged; the app still returns to the main scene.
         if ((www.text.Trim() != "") && (www.text != null)) //WWW取回数据成功

@@ -403,12 +403,11 @@ public class book : MonoBehaviour
 
         Global.Log("LoadAndQuit:" + uri + "  book:" + Global.User.CurrentBookId);
         WWW www = AppData.POST(uri, jstr);
+        yield return www;
         if (!String.IsNullOrEmpty(www.error))
         {
             yield break;
         }
-
-        yield return www;
 
         Global.Log("LoadAndQuit Return:" + www.text);
 

@@ -345,14 +345,12 @@ public class exam : MonoBehaviour
 			 postData.Add("pwd",Global.User.PassWord);
 			 Global.Log("LoadBook:"+serverurl);
 			 WWW www = AppData.POST(serverurl,postData);
-			 // The error check runs before the yield, so it only catches a request that has
-			 // already failed; failures after the wait show up as an empty body below.
+			 yield return www;
 			 if(!string.IsNullOrEmpty(www.error)) {
 				 modalPanel.ChoiceOne("网络连接失败(id:2020A)，请检查网络再重新尝试", "确定", ClosePanel);
 				 modalWaitting.ClosePanel();
 				 yield break;
 			 }             
-			 yield return www;
 			 Global.Log("LoadBook return - " + www.text);
 			 // Trim runs before the null test, so a null text would throw first.
 			 if (www.text.Trim() == "" || www.text == null) {
@@ -444,13 +442,13 @@ public class exam : MonoBehaviour
 			 postData.Add("book",Global.User.CurrentBookId.ToString());
 			 Global.Log("LoadLesson:"+serverurl);
 			 WWW www = AppData.POST(serverurl,postData);
+			 yield return www;
 			 if(!string.IsNullOrEmpty(www.error)) {
                 modalPanel.ChoiceOne("网络连接失败(id:2010A)，请检查网络再重新尝试", "确定", ClosePanel);
                 
 				 modalWaitting.ClosePanel();
 				 yield break;
 			 }             
-			 yield return www;
 			 Global.Log("LoadLessonTest return - " + www.text);
 			 if (www.text.Trim() == "" || www.text == null) {
                 modalPanel.ChoiceOne("网络连接失败(id:2010B)，请检查网络再重新尝试", "确定", ClosePanel);

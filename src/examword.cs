@@ -852,15 +852,13 @@ public class examword : MonoBehaviour
 
             WWW www;
             www = AppData.POST(url, postData);
+            yield return www;
             if (!string.IsNullOrEmpty(www.error))
             {
                 Global.Log(www.error);
                 Application.LoadLevel("main");
                 yield break;
             }
-            // The error check above runs before the request is awaited, so it only catches
-            // failures already present when POST returns.
-            yield return www;
 
             Global.Log("SaveExamLesson return - " + www.text);
             // An empty reply returns to the main scene without parsing.
@@ -930,13 +928,13 @@ public class examword : MonoBehaviour
 
             WWW www;
             www = AppData.POST(url, postData);
+            yield return www;
             if (!string.IsNullOrEmpty(www.error))
             {
                 Global.Log(www.error);
                 Application.LoadLevel("main");
                 yield break;
             }
-            yield return www;
 
             Global.Log("SaveExamBook return - " + www.text);
             if (www.text.Trim() == "" || www.text == null)

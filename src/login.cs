@@ -256,15 +256,14 @@ public class login : MonoBehaviour
         Global.Log("CheckVersion:" + url + "?" + checkVersionPar.ToUrlPar());
 
         WWW www = AppData.POST(url, checkVersionPar);
+        // 等待，Unity会先执行下面的语句再回来
+        yield return www;
         if (!String.IsNullOrEmpty(www.error))// 错误
         {
             Global.Log(www.error);
             modalPanel.ChoiceOne("网络连接失败(id:1010A)，请检查网络再重新尝试", "确定", ModalQuitFunction);
             yield break;
         }
-
-        // 等待，Unity会先执行下面的语句再回来
-        yield return www;
 
         // 下载成功
         Global.Log("version check return - " + www.text);
@@ -739,15 +738,14 @@ public class login : MonoBehaviour
         Global.Log("RestPwd reset:" + url);
 
         WWW www = AppData.POST(url, changePar);
+        // 等待，Unity会先执行下面的语句再回来
+        yield return www;
         if (!String.IsNullOrEmpty(www.error))// 错误
         {
             Global.Log(www.error);
             modalPanel.ChoiceOne("网络连接失败(id:1070A)，请检查网络再重新尝试", "确定", ModalClose);
             yield break;
         }
-
-        // 等待，Unity会先执行下面的语句再回来
-        yield return www;
 
         // 下载成功
         Global.Log("RestPwd reset return - " + www.text);
@@ -787,15 +785,14 @@ public class login : MonoBehaviour
         Global.Log("SendVcode vcode:" + url);
 
         WWW www = AppData.POST(url, usernamePar);
+        // 等待，Unity会先执行下面的语句再回来
+        yield return www;
         if (!String.IsNullOrEmpty(www.error))// 错误
         {
             Global.Log(www.error);
             modalPanel.ChoiceOne("网络连接失败(id:1080A)，请检查网络再重新尝试", "确定", ModalClose);
             yield break;
         }
-
-        // 等待，Unity会先执行下面的语句再回来
-        yield return www;
 
         // 下载成功
         Global.Log("SendVcode vcode return - " + www.text);
@@ -846,15 +843,14 @@ public class login : MonoBehaviour
         Global.Log("RegVcode check:" + url + "?" + usernamePar.ToUrlPar());
 
         WWW www = AppData.POST(url, usernamePar);
+        // 等待，Unity会先执行下面的语句再回来
+        yield return www;
         if (!String.IsNullOrEmpty(www.error))// 错误
         {
             Global.Log(www.error);
             modalPanel.ChoiceOne("网络连接失败(id:1040A)，请检查网络再重新尝试", "确定", ModalClose);
             yield break;
         }
-
-        // 等待，Unity会先执行下面的语句再回来
-        yield return www;
 
         // 下载成功
         Global.Log("RegVcode check return - " + www.text);
@@ -886,15 +882,14 @@ public class login : MonoBehaviour
         Global.Log("RegVcode send:" + url);
 
         www = AppData.POST(url, usernamePar);
+        // 等待，Unity会先执行下面的语句再回来
+        yield return www;
         if (!String.IsNullOrEmpty(www.error))// 错误
         {
             Global.Log(www.error);
             modalPanel.ChoiceOne("网络连接失败(id:1050A)，请检查网络再重新尝试", "确定", ModalClose);
             yield break;
         }
-
-        // 等待，Unity会先执行下面的语句再回来
-        yield return www;
 
         // 下载成功
         Global.Log("RegVcode send return - " + www.text);
@@ -1007,15 +1002,14 @@ public class login : MonoBehaviour
         Global.Log("UserRegister reg:" + url);
 
         WWW www = AppData.POST(url, registerPar);
+        // 等待，Unity会先执行下面的语句再回来
+        yield return www;
         if (!String.IsNullOrEmpty(www.error))// 错误
         {
             Global.Log(www.error);
             modalPanel.ChoiceOne("网络连接失败(id:1060A)，请检查网络再重新尝试", "确定", ModalClose);
             yield break;
         }
-
-        // 等待，Unity会先执行下面的语句再回来
-        yield return www;
 
         // 下载成功
         Global.Log("UserRegister reg return - " + www.text);
@@ -1104,15 +1098,14 @@ public class login : MonoBehaviour
         Global.Log("RestPwd reset:" + url);
 
         WWW www = AppData.POST(url, resetPar);
+        // 等待，Unity会先执行下面的语句再回来
+        yield return www;
         if (!String.IsNullOrEmpty(www.error))// 错误
         {
             Global.Log(www.error);
             modalPanel.ChoiceOne("网络连接失败(id:1070A)，请检查网络再重新尝试", "确定", ModalClose);
             yield break;
         }
-
-        // 等待，Unity会先执行下面的语句再回来
-        yield return www;
 
         // 下载成功
         Global.Log("RestPwd reset return - " + www.text);
@@ -1159,15 +1152,14 @@ public class login : MonoBehaviour
         Global.Log("SendVcode vcode:" + url);
 
         WWW www = AppData.POST(url, usernamePar);
+        // 等待，Unity会先执行下面的语句再回来
+        yield return www;
         if (!String.IsNullOrEmpty(www.error))// 错误
         {
             Global.Log(www.error);
             modalPanel.ChoiceOne("网络连接失败(id:1080A)，请检查网络再重新尝试", "确定", ModalClose);
             yield break;
         }
-
-        // 等待，Unity会先执行下面的语句再回来
-        yield return www;
 
         // 下载成功
         Global.Log("SendVcode vcode return - " + www.text);
@@ -1243,15 +1235,14 @@ public class login : MonoBehaviour
         Global.Log("UserActive:" + url);
 
         WWW www = AppData.POST(url, registerPar);
+        // 等待，Unity会先执行下面的语句再回来
+        yield return www;
         if (!String.IsNullOrEmpty(www.error))// 错误
         {
             Global.Log(www.error);
             modalPanel.ChoiceOne("网络连接失败(id:1090A)，请检查网络再重新尝试", "确定", ModalClose);
             yield break;
         }
-
-        // 等待，Unity会先执行下面的语句再回来
-        yield return www;
 
         // 下载成功
         Global.Log("UserActive return - " + www.text);
@@ -1306,15 +1297,14 @@ public class login : MonoBehaviour
         Global.Log("RegVcode send:" + url);
 
         WWW www = AppData.POST(url, vcodePar);
+        // 等待，Unity会先执行下面的语句再回来
+        yield return www;
         if (!String.IsNullOrEmpty(www.error))// 错误
         {
             Global.Log(www.error);
             modalPanel.ChoiceOne("网络连接失败(id:1100A)，请检查网络再重新尝试", "确定", ModalClose);
             yield break;
         }
-
-        // 等待，Unity会先执行下面的语句再回来
-        yield return www;
 
         // 下载成功
         Global.Log("RegVcode send return - " + www.text);
@@ -1384,6 +1374,7 @@ public class login : MonoBehaviour
         Global.Log("User Login:" + url);
 
         WWW www = AppData.POST(url, loginPar);
+        yield return www;
         if (!String.IsNullOrEmpty(www.error))
         {
             Global.Log(www.error);
@@ -1391,7 +1382,6 @@ public class login : MonoBehaviour
             yield break;
         }
 
-        yield return www;
         Global.Log("User Login return - " + www.text);
         if (www.text.Trim() == "" || www.text == null)
         {
@@ -1939,15 +1929,14 @@ public class login : MonoBehaviour
 
 
         WWW www = AppData.POST(url, loginPar);
+        // 等待，Unity会先执行下面的语句再回来
+        yield return www;
         if (!String.IsNullOrEmpty(www.error))// 错误
         {
             Global.Log(www.error);
             modalPanel.ChoiceOne("网络连接失败(id:1020A)，请检查网络再重新尝试", "确定", ModalCloseFunction);
             yield break;
         }
-
-        // 等待，Unity会先执行下面的语句再回来
-        yield return www;
 
         Global.Log("ConnectCheck return - " + www.text);
         if (www.text.Trim() == "" || www.text == null)

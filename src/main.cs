@@ -455,13 +455,13 @@ public class main : MonoBehaviour
       jsonStr.Add("word_list", wordList);
       Global.Log("LoadWordMem:" + url);
       WWW result = AppData.POST(url, jsonStr);
+      yield return result;
       if (!string.IsNullOrEmpty(result.error))
       {
         Global.Log(result.error);
         this.modalWaitting.ClosePanel();
         yield break;
       }
-      yield return result;
       Global.Log("LoadWordMem return - " + result.text);
       if (result.text.Trim() == "" || result.text == null)
       {
@@ -1024,12 +1024,10 @@ public class main : MonoBehaviour
   private IEnumerator WaitAndQuit()
   {
     WWW result = Global.SaveUserDayStatistic(1);
+    yield return result;
     if (!string.IsNullOrEmpty(result.error))
       Global.Log(result.error);
-
-    yield return result;
-
-    if (result.text.Trim() != "" && result.text != null && SimpleJSON.JSON.Parse(result.text.Trim())["error"].AsInt != 0)
+    else if (result.text.Trim() != "" && result.text != null && SimpleJSON.JSON.Parse(result.text.Trim())["error"].AsInt != 0)
       Global.Log("SaveUserDayStatistic error - " + result.text.Trim());
 
     SimpleJSON.JSONStr jsonStr = new SimpleJSON.JSONStr();
@@ -1042,10 +1040,9 @@ public class main : MonoBehaviour
 
     result = AppData.POST(url, jsonStr);
 
+    yield return result;
     if (!string.IsNullOrEmpty(result.error))
       Global.Log(result.error);
-
-    yield return result;
 
     Global.Log("User Save Total return - " + result.text);
     Global.User.HasLogin = false;
@@ -1067,10 +1064,9 @@ public class main : MonoBehaviour
 
     result = AppData.POST(url, jsonStr);
 
+    yield return result;
     if (!string.IsNullOrEmpty(result.error))
       Global.Log(result.error);
-
-    yield return result;
 
     Global.Log("User Logout return - " + result.text);
 
@@ -1078,7 +1074,7 @@ public class main : MonoBehaviour
     {
       Global.Log("Logout error return null ");
     }
-    else if (SimpleJSON.JSON.Parse(result.text.Trim())["error"].AsInt != 0)
+    else if (string.IsNullOrEmpty(result.error) && SimpleJSON.JSON.Parse(result.text.Trim())["error"].AsInt != 0)
         Global.Log("Logout error - " + result.text.Trim());
 
     yield return new WaitForSeconds(WAIT_BEFORE_QUIT);

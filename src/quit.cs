@@ -72,13 +72,11 @@ public class quit : MonoBehaviour {
 
         Global.Log("WaitAndQuit Logout:" + text);
         WWW www = AppData.POST(text, json);
+        yield return www;
         if (!string.IsNullOrEmpty(www.error))
         {
             Global.Log(www.error);
         }
-        // Checking error before yielding reads the request before it finishes, so most failures
-        // are only seen after this yield.
-        yield return www;
         Global.Log("User Logout return - " + www.text);
 
         // A server error code is logged and ignored, so this step never stops the exit.

@@ -352,7 +352,7 @@ public class setting : MonoBehaviour {
         Global.Log("SaveConfig:" + text);
 
         WWW www = AppData.POST(text, json);
-        // Checked before yielding, so this usually sees only errors that occur immediately.
+        yield return www;
         if (!string.IsNullOrEmpty(www.error))
         {
             Global.Log(www.error);
@@ -361,8 +361,7 @@ public class setting : MonoBehaviour {
             pWaitting.SetActive(false);
             yield break;
         }
-        yield return www;
-        // After the yield, a server error is only logged and the scene still returns to main.
+        // A server error is only logged and the scene still returns to main.
         if (!(www.text.Trim() == "" || www.text == null))
         {
             JSONNode N = JSON.Parse(www.text.Trim());

@@ -868,15 +868,15 @@ public class study : MonoBehaviour {
         Global.Log("SaveLesson: " + isComplete);
         //Save User Day Statistic
         WWW www = Global.SaveUserDayStatistic(1);
+        yield return www;
         if (!string.IsNullOrEmpty(www.error))
         {
             Global.Log(www.error);
         }
 
-        yield return www;
         Global.Log("SaveUserDayStatistic return - " + www.text);
-        JSONNode res = JSON.Parse(www.text.Trim());
-        if (res["error"].AsInt != 0)
+        JSONNode res = string.IsNullOrEmpty(www.error) ? JSON.Parse(www.text.Trim()) : null;
+        if (res != null && res["error"].AsInt != 0)
         {
             Global.Log("SaveUserDayStatistic error - " + www.text.Trim());
         }
@@ -894,14 +894,14 @@ public class study : MonoBehaviour {
         {
             www = Global.SaveLessonRecord(0, 0);
         }
+        yield return www;
         if (!string.IsNullOrEmpty(www.error))
         {
             Global.Log(www.error);
         }
-        yield return www;
         Global.Log("SaveLessonRecord return - " + www.text);
 
-        JSONNode res1 = JSON.Parse(www.text.Trim());
+        JSONNode res1 = string.IsNullOrEmpty(www.error) ? JSON.Parse(www.text.Trim()) : null;
         AppData.LessonInBox.Clear();
 
         //获取Book Record
@@ -3015,13 +3015,13 @@ public class study : MonoBehaviour {
             js.Add("is_shared", share.ToString());
             Global.Log("PostMem :" + purl);
             WWW w = AppData.POST(purl, js);
+            yield return w;
             if (!string.IsNullOrEmpty(w.error))
             {
                 ShowMemWin = 0;
                 pMemShowU.SetActive(false);
                 yield break;
             }
-            yield return w;
             Global.Log("PostMem return: " + w.text.Trim());
             if (w.text.Trim() == "" || w.text == null)
             {

@@ -108,12 +108,11 @@ public class user : MonoBehaviour
 		
 		WWW www = AppData.POST(posturl, poststr);
 		
+		yield return www;
 		if ( !string.IsNullOrEmpty(www.error)) {
 			modalWaitting.ClosePanel();
 			yield break;
 		}
-		
-		yield return www;
 		
 		Global.Log("Load Today UserData return : " + www.text.Trim());
 		

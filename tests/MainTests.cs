@@ -15,6 +15,7 @@ public class MainTests
         JsonNode.Parse(File.ReadAllText(Path.Combine(game.Dir, "state.json")))["Users"].AsArray().First(u => (string)u["Name"] == "learner01");
 
     static JsonNode Day(Game game, DateTime day) => Saved(game)["Stats"][day.ToString("yyyy-MM-dd")];
+    static int LessonSaves(Game game) => game.Log.Split("SaveLessonRecord :").Length - 1;
 
     [Fact]
     public void TipShowsStreakAndPointsAndCloseTipShowsTheBoxesAndTheRemark()
@@ -212,6 +213,13 @@ public class MainTests
             JsonNode lesson = Saved(game)["Lessons"].AsArray().Single();
             Assert.Equal("301", (string)lesson["lesson_id"]);
             Assert.Equal("2", (string)lesson["box_id"]);
+
+            // With the network down, the day's save fails and the lesson save is still tried.
+            game.Server.Stop();
+            int errors = UnityStandIn.Engine.ErrorCount, saves = LessonSaves(game);
+            game.Do("wait 300");
+            Assert.Equal(errors, UnityStandIn.Engine.ErrorCount);
+            Assert.Equal(saves + 1, LessonSaves(game));
         }
     }
 

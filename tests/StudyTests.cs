@@ -171,6 +171,15 @@ public class StudyTests
             Assert.Equal("您中断了本课的学习，点击开始继续学习", game.Text("tLesson"));
             Assert.Equal("2", (string)Lesson(game)["box_id"]);
         }
+
+        // With the network down, Back still returns to main.
+        using (var game = Study())
+        {
+            game.Server.Stop();
+            game.Do("click bYes", "click bBack", "wait 2");
+            Assert.NotNull(UnityEngine.Object.FindObjectOfType<main>());
+            Assert.DoesNotContain("ERROR", game.Show());
+        }
     }
 
     [Fact]
