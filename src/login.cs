@@ -322,7 +322,6 @@ public class login : MonoBehaviour
         else if (update == 1)
         {
             modalPanel.ChoiceOne("已有新版本，建议退出之后下载新版本", "确定", ModalCloseFunction);
-            yield break;
         }
 
         Global.Log("url welcome - " + tWelcome);
@@ -377,6 +376,11 @@ public class login : MonoBehaviour
             Downloading = true;
             downloadOperation = new WWW(Global.DataServer + "w_ipa.dat");
             yield return downloadOperation;
+            if (!String.IsNullOrEmpty(downloadOperation.error))// 错误
+            {
+                modalPanel.ChoiceOne("网络连接失败(id:1010C)，请检查网络再重新尝试", "确定", ModalQuitFunction);
+                yield break;
+            }
             Global.Log("DownLoad :" + Global.DataServer + "w_ipa.dat");
             File.WriteAllText(Application.persistentDataPath + "/w_ipa.dat", downloadOperation.text);
             strIpa = Encoding.UTF8.GetString(ZlibStream.UncompressBuffer(Convert.FromBase64String(downloadOperation.text)));
@@ -438,6 +442,11 @@ public class login : MonoBehaviour
             Downloading = true;
             downloadOperation = new WWW(Global.DataServer + "w_sen.dat");
             yield return downloadOperation;
+            if (!String.IsNullOrEmpty(downloadOperation.error))// 错误
+            {
+                modalPanel.ChoiceOne("网络连接失败(id:1010C)，请检查网络再重新尝试", "确定", ModalQuitFunction);
+                yield break;
+            }
             File.WriteAllText(Application.persistentDataPath + "/w_sen.dat", downloadOperation.text);
             strIpa = Encoding.UTF8.GetString(ZlibStream.UncompressBuffer(Convert.FromBase64String(downloadOperation.text)));
         }
@@ -477,6 +486,11 @@ public class login : MonoBehaviour
             Downloading = true;
             downloadOperation = new WWW(Global.DataServer + "w_word.dat");
             yield return downloadOperation;
+            if (!String.IsNullOrEmpty(downloadOperation.error))// 错误
+            {
+                modalPanel.ChoiceOne("网络连接失败(id:1010C)，请检查网络再重新尝试", "确定", ModalQuitFunction);
+                yield break;
+            }
             File.WriteAllText(Application.persistentDataPath + "/w_word.dat", downloadOperation.text);
             strIpa = Encoding.UTF8.GetString(ZlibStream.UncompressBuffer(Convert.FromBase64String(downloadOperation.text)));
         }
@@ -1576,6 +1590,11 @@ public class login : MonoBehaviour
             Downloading = true;
             downloadOperation = new WWW(Global.DataServer + "w_book.dat");
             yield return downloadOperation;
+            if (!String.IsNullOrEmpty(downloadOperation.error))// 错误
+            {
+                modalPanel.ChoiceOne("网络连接失败(id:1030C)，请检查网络再重新尝试", "确定", ModalQuitFunction);
+                yield break;
+            }
             File.WriteAllText(Application.persistentDataPath + "/w_book.dat", downloadOperation.text);
             str = Encoding.UTF8.GetString(ZlibStream.UncompressBuffer(Convert.FromBase64String(downloadOperation.text)));
         }
@@ -1632,6 +1651,11 @@ public class login : MonoBehaviour
             Downloading = true;
             downloadOperation = new WWW(Global.DataServer + "w_lesson.dat");
             yield return downloadOperation;
+            if (!String.IsNullOrEmpty(downloadOperation.error))// 错误
+            {
+                modalPanel.ChoiceOne("网络连接失败(id:1030C)，请检查网络再重新尝试", "确定", ModalQuitFunction);
+                yield break;
+            }
             File.WriteAllText(Application.persistentDataPath + "/w_lesson.dat", downloadOperation.text);
             str = Encoding.UTF8.GetString(ZlibStream.UncompressBuffer(Convert.FromBase64String(downloadOperation.text)));
         }

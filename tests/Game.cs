@@ -57,6 +57,19 @@ public sealed class Game : IDisposable
     public GameObject Find(string name) => Host.Find(name);
     public string Text(string name) => Find(name).GetComponent<Text>().text;
 
+    /// <summary>Stops the server stand-in once the client logs a line holding that text, as a network that drops there.</summary>
+    public void StopServerAt(string logged)
+    {
+        Action<string, LogType> stop = null;
+        stop = (text, type) =>
+        {
+            if (!text.Contains(logged)) return;
+            Engine.Logged -= stop;
+            Server.Stop();
+        };
+        Engine.Logged += stop;
+    }
+
     public void Login(string name, string password) =>
         Do($"type iUserName {name}", $"type iPassword {password}", "click bLogin", "wait 3");
 

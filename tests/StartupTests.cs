@@ -40,9 +40,37 @@ public class StartupTests
     }
 
     [Fact]
+    public void AnAdvisedUpdateIsShownAndTheWordDataStillLoads()
+    {
+        using (var game = new Game(serverUp: false))
+        {
+            game.Server.VersionUpdate = 1;
+            game.Server.Start(game.Port);
+            game.Restart();
+            Assert.Equal("已有新版本，建议退出之后下载新版本", game.Text("Message"));
+            game.Do("click yesButton");
+            game.Login("learner01", "Study2024");
+            string screen = game.Do("click bCloseTip", "click bWhite", "show");
+            Assert.Contains("word0: apple", screen);
+            Assert.DoesNotContain("ERROR", screen);
+        }
+    }
+
+    [Fact]
     public void NoServerShowsTheNetworkFailure()
     {
         using (var game = new Game(serverUp: false))
+        {
             Assert.Contains("id:1010A", game.Show());
+
+            // The network drops before the word data comes: the failure shows and no empty file is cached.
+            game.Server.Start(game.Port);
+            game.StopServerAt("md5_ipa : ");
+            game.Restart();
+            string screen = game.Show();
+            Assert.Contains("id:1010C", screen);
+            Assert.DoesNotContain("ERROR", screen);
+            Assert.False(File.Exists(Path.Combine(Application.persistentDataPath, "w_ipa.dat")));
+        }
     }
 }
