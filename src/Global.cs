@@ -1017,7 +1017,8 @@ public class Global
 				}
 				else
 				{
-					if ((System.DateTime.Parse(jsonNode["last_time"].Value) - AppData.MemoryerNow).Seconds != 0)
+					// The last refresh is this client's own when it is within two seconds of the time that refresh returned.
+					if (Math.Abs((System.DateTime.Parse(jsonNode["last_time"].Value) - AppData.MemoryerNow).TotalSeconds) > 2)
 					{
 						IfNeedQuit = 2;
 					}

@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
 using SimpleJSON;
 using UnityEngine;
 using UnityEngine.UI;
@@ -39,6 +42,9 @@ public class SmallSceneTests
             game.Login("learner01", "Study2024");
             Assert.Contains("bUser:", game.Do("pause", "resume", "show"));
             Assert.Contains("CheckOnlineStatus return", game.Log);
+            // The server's last refresh a second off the time this client holds is drift.
+            AppData.MemoryerNow = LastTime(game).AddSeconds(-1);
+            Assert.Contains("bUser:", game.Do("pause", "resume", "show"));
 
             game.Do("pause");
             Global.PauseTime = DateTime.Now.AddSeconds(-301);
@@ -69,7 +75,19 @@ public class SmallSceneTests
             Assert.Contains("tUserName: learner01", game.Do("click bOk", "wait 2", "show"));
             Assert.Equal(0, Engine.ErrorCount);
         }
+
+        // A refresh a whole minute after this client's last one was made by another run of the client.
+        using (var game = new Game())
+        {
+            game.Login("learner01", "Study2024");
+            AppData.MemoryerNow = LastTime(game).AddMinutes(-1);
+            Assert.Contains("tTip: 您的账户在其他手机或电脑上登录了，程序将重启", game.Do("pause", "resume", "show"));
+        }
     }
+
+    /// <summary>The server stand-in's last online time of learner01.</summary>
+    static DateTime LastTime(Game game) => DateTime.Parse((string)JsonNode.Parse(File.ReadAllText(Path.Combine(game.Dir, "state.json")))
+        ["Users"].AsArray().First(u => (string)u["Name"] == "learner01")["LastTime"]);
 
     [Fact]
     public void UserShowsTheProfileAndAsksDataPhp()
