@@ -92,6 +92,14 @@ public class book : MonoBehaviour
         {
             AddItem(i, "item" + i, tmpBookList[i].BookName, tmpBookList[i].BookId);
         }
+        // A lexicon with no permitted book lists no rows, and the choice goes back to the current
+        // book.
+        if (tmpBookList.Count == 0)
+        {
+            tmpLexiconId = Global.User.CurrentLexiconId;
+            tmpBookId = Global.User.CurrentBookId;
+            return;
+        }
         // The first row is the default choice and matches the toggle AddItem turns on for index 0.
         AppData.BookInfo bookDefault = tmpBookList[0];
         tmpBookId = bookDefault.BookId;
@@ -406,6 +414,7 @@ public class book : MonoBehaviour
         yield return www;
         if (!String.IsNullOrEmpty(www.error))
         {
+            modalPanel.ChoiceOne("加载数据失败，请重新尝试", "确定", ModalFailCloseFunction);
             yield break;
         }
 
@@ -416,6 +425,7 @@ public class book : MonoBehaviour
         // A result of -1 ends the coroutine without leaving this scene.
         if (Global.LoadBookRecord(www.text) == -1)
         {
+            modalPanel.ChoiceOne("加载数据失败，请重新尝试", "确定", ModalFailCloseFunction);
             yield break;
         }
 

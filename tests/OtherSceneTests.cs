@@ -51,6 +51,32 @@ public class OtherSceneTests
     }
 
     [Fact]
+    public void ALexiconWithNoPermittedBookKeepsTheCurrentOneAndAFailedLoadClosesTheWait()
+    {
+        using (var game = new Game())
+        {
+            // learner01's paid book leaves its lexicon open for the next user on this computer, who has no book in it.
+            game.Server.GrantBook("learner01", 40001);
+            game.Login("learner01", "Study2024");
+            game.Do("scene login", "wait 2", "click bRight");
+            game.Login("newcomer1", "Welcome123");
+            string screen = game.Do("click bActiveNext", "wait 1", "click bBook", "click bCet4", "show");
+            Assert.DoesNotContain("item0", screen);
+            Assert.DoesNotContain("ERROR", screen);
+            game.Do("click bOk", "wait 1");
+            Assert.Equal(30001, Global.User.CurrentBookId);
+            Assert.Equal(3, Global.User.CurrentLexiconId);
+
+            game.Do("click bBook");
+            game.Server.Stop();
+            game.Do("click bOk");
+            Assert.Equal("加载数据失败，请重新尝试", game.Text("Message"));
+            Assert.DoesNotContain("正在加载数据", game.Do("click yesButton", "show"));
+            Assert.NotNull(game.Find("bCancel"));
+        }
+    }
+
+    [Fact]
     public void DictShowsAWordIgnoringCaseAndSaysWhenNoneIsFound()
     {
         using (var game = new Game())
