@@ -512,8 +512,8 @@ public class study : MonoBehaviour {
                     {
                         PlaySound(0);
                     }
-                    tPass.text = "<color=\'red\'>错三次，请看上面的正确答案</color>";
                     OnSpellClick();
+                    tPass.text = "<color=\'red\'>错三次，请看上面的正确答案</color>";
                 }
             }
             else if (StudyState == STATE_FILL)
@@ -527,8 +527,8 @@ public class study : MonoBehaviour {
                 }
                 else
                 {
-                    tPass.text = "<color=\'red\'>错三次，请看左侧的正确例句</color>";
                     OnSpellClick();
+                    tPass.text = "<color=\'red\'>错三次，请看左侧的正确例句</color>";
                 }
             }
         }
@@ -568,8 +568,8 @@ public class study : MonoBehaviour {
                     {
                         PlaySound(0);
                     }
-                    tPass.text = "<color=\'red\'>不会？请看上面的正确答案</color>";
                     OnSpellClick();
+                    tPass.text = "<color=\'red\'>不会？请看上面的正确答案</color>";
                 }
             }
             else if (StudyState == STATE_FILL)
@@ -584,8 +584,8 @@ public class study : MonoBehaviour {
                 }
                 else
                 {
-                    tPass.text = "<color=\'red\'>错三次，请看左侧的正确例句</color>";
                     OnSpellClick();
+                    tPass.text = "<color=\'red\'>错三次，请看左侧的正确例句</color>";
                 }
             }
         }
@@ -1470,6 +1470,7 @@ public class study : MonoBehaviour {
                 // answer.
                 OnClick("o");
                 WordSort.SetResult(AppData.CurrentWord.WordId, false);
+                tPass.text = "超时!";
                 StatePass();
             }
             else if (StudyState == STATE_SHOW)
@@ -2957,8 +2958,9 @@ public class study : MonoBehaviour {
         // Reported at the next word as type 5, the same as a shared aid.
         UserClickMemType = 5;
 
+        // An aid not yet posted has no id to report.
         AppData.Mnemonic mem = AppData.FindMemPostByCurrentUser();
-        SelectMemId = mem.Id;
+        SelectMemId = mem == null ? 0 : mem.Id;
     }
 
     IEnumerator PostMem()

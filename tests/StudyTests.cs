@@ -135,7 +135,10 @@ public class StudyTests
             game.Do("click bMemN");
             Assert.True(On(game, "pMemShowN"));
             Assert.False(game.Find("bNUse").GetComponent<Button>().interactable);
-            game.Do("click bNClose", "click bMemU", "type iMemU 苹果：爱剖开吃", "click bUPost", "click bUUse");
+            // An aid used before it is posted has no id to report yet.
+            game.Do("click bNClose", "click bMemU", "type iMemU 苹果：爱剖开吃", "click bUUse");
+            Assert.DoesNotContain("ERROR", game.Show());
+            game.Do("click bMemU", "type iMemU 苹果：爱剖开吃", "click bUPost", "click bUUse");
             Assert.Equal("我的记忆法:", game.Text("tMemTitle"));
             JsonNode mine = State(game)["Mems"].AsArray().Single(m => (int)m["Type"] == 5);
             Assert.Equal("苹果：爱剖开吃", (string)mine["Context"]);
