@@ -151,9 +151,8 @@ public class Sound
             WWW www = new WWW(soundUrl);
             yield return www;
 
-            // Any finished request is saved, including a failed one, which writes whatever bytes
-            // came back.
-            if (www.isDone)
+            // Only a request that succeeded is saved and counted; a failed one is logged.
+            if (string.IsNullOrEmpty(www.error))
             {
                 try
                 {
@@ -183,7 +182,7 @@ public class Sound
                 }
             }
             else
-                Global.Error("www notDone");
+                Global.Error("DownNetAudio " + soundUrl + ": " + www.error);
 
             // The word's sentences are fetched and saved the same way, under GetSenPath's name.
             foreach (AppData.SenInfo sen in info.SenList)
@@ -191,6 +190,8 @@ public class Sound
                 string senPath = GetSenPath(sen.SenId).Substring("mp3/".Length);
                 WWW senWww = new WWW(Global.Server + "voices/" + senPath + ".mp3");
                 yield return senWww;
+                if (!string.IsNullOrEmpty(senWww.error))
+                    continue;
                 File.WriteAllBytes(Application.persistentDataPath + "/" + senPath + ".mp3", senWww.bytes);
                 sen.SenAudio = senWww.GetAudioClip();
             }

@@ -102,6 +102,16 @@ public class MainTests
             Assert.Equal(12, mp3.Count(f => f.Contains("/sen/")));
             Assert.Equal(301, Global.User.CurrentLesson.LessonId);
         }
+
+        // The network drops after the mnemonics: no failed download is kept as audio, and the study scene still opens.
+        using (var game = new Game())
+        {
+            game.Login("learner01", "Study2024");
+            game.StopServerAt("LoadWordMem return");
+            game.Do("click bCloseTip", "click bWhite", "click bStart", "wait 2");
+            Assert.NotNull(UnityEngine.Object.FindObjectOfType<study>());
+            Assert.Empty(Directory.GetFiles(Application.persistentDataPath, "*.mp3", SearchOption.AllDirectories));
+        }
     }
 
     [Fact]
