@@ -266,11 +266,11 @@ public class examword : MonoBehaviour
             for (int i = 0; i < wi.SenList.Count; i++)
             {
                 // A sentence with bracketed parts wins: each '[' and ']' position is recorded, and
-                // the letters between each pair become blanks (mode 2).
+                // the letters between each pair become blanks (mode 2). Only this sentence's ']'
+                // positions are kept.
+                senEndIndex.Clear();
                 GetIndexOfSen(senStartIndex, wi.SenList[i].Eng, '[');
                 GetIndexOfSen(senEndIndex, wi.SenList[i].Eng, ']');
-                // senStartIndex keeps positions from earlier sentences that had only ']'. After
-                // that, ']' positions pile up in senEndIndex while senStartIndex stays empty.
                 if (senStartIndex.Count > 0)
                 {
                     defExplain = wi.SenList[i].Chn;
@@ -789,7 +789,8 @@ public class examword : MonoBehaviour
         }
         else if (PageList[PageId].PageMode == 3)
         {
-            if (Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Space))
+            // SaveExam stops the exam clock, so a key pressed while it saves starts no second save.
+            if (StartCountExamSec != 0 && (Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Space)))
             {
                 StartCoroutine("SaveExam");
             }
@@ -870,18 +871,17 @@ public class examword : MonoBehaviour
             JSONNode node;
             node = SimpleJSON.JSON.Parse(www.text.Trim());
             int error = node["error"].AsInt;
-            // Error -1 and any other non-zero code end the coroutine without loading the main
-            // scene, so the saving message stays on screen.
+            // Error -1 and any other non-zero code are logged, and the scene returns to main.
             if (error == -1)//异地登录
             {
-                yield break;
+                Global.Log("SaveExamLesson error - " + www.text.Trim());
             }
             else if (error == 0)//成功
             {
             }
             else
             {
-                yield break;
+                Global.Log("SaveExamLesson error - " + www.text.Trim());
             }
         }
         else if (AppData.TestKind == 0)
@@ -947,14 +947,14 @@ public class examword : MonoBehaviour
             int error = node["error"].AsInt;
             if (error == -1)//异地登录
             {
-                yield break;
+                Global.Log("SaveExamBook error - " + www.text.Trim());
             }
             else if (error == 0)//成功
             {
             }
             else
             {
-                yield break;
+                Global.Log("SaveExamBook error - " + www.text.Trim());
             }
         }
         Application.LoadLevel("main");
