@@ -275,6 +275,7 @@ public class main : MonoBehaviour
   {
     Global.Log("fillleeson - " + this.tmpCurrentBoxId + " bookId:" + (object) Global.User.CurrentBookId);
     this.tmpLessonList.Clear();
+    this.forceLearn = false;
     GameObject[] gameObjectsWithTag = GameObject.FindGameObjectsWithTag("lesson");
     Global.Log("FillLesson destroy : " + (object) gameObjectsWithTag.Length);
     foreach (GameObject gameObject in gameObjectsWithTag)
