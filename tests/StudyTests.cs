@@ -148,8 +148,9 @@ public class StudyTests
             game.Do("key LeftArrow", "wait 2");
             Assert.Equal(2, (int)State(game)["Mems"].AsArray().Single(m => (int)m["Type"] == 5)["Used"]);
 
-            game.Do("click bYes", "click bBack", "wait 2");
-            Box(game, "bWhite");
+            // When apple was the lesson's last word, the lesson has ended and waits in the yellow box.
+            game.Do(On(game, "pEnd") ? "scene main" : "click bYes", "click bBack", "wait 2");
+            Box(game, (string)Lesson(game)["box_id"] == "3" ? "bYellow" : "bWhite");
             Assert.Contains("\"context\":\"苹果：爱剖开吃\"", game.Log.Split("LoadWordMem return").Last());
         }
     }
