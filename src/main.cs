@@ -155,7 +155,7 @@ public class main : MonoBehaviour
         else
           this.tRemainDay.text = "当前课本" + bookPer.ExpireDate.ToLongDateString() + "到期，剩余" + bookPer.RemainDay.ToString() + "天";
       }
-      else if (Global.User.UserGroup == (byte) 1)
+      else if (Global.User.UserGroup == 1)
       {
         this.tRemainDay.text = "您是超级用户，当前课本使用期限无限";
         this.tRemainDay.color = Color.blue;
@@ -175,7 +175,7 @@ public class main : MonoBehaviour
         this.tScore.text = Global.User.LoginPoint.ToString();
       }
     }
-    if ((UnityEngine.Object) Global.Welcome != (UnityEngine.Object) null)
+    if (Global.Welcome != null)
       this.iBanner.overrideSprite = Sprite.Create(Global.Welcome, this.iBanner.sprite.textureRect, new Vector2(0.5f, 0.5f));
     foreach (AppData.LessonInfo lesson in AppData.LessonList)
     {
@@ -226,7 +226,7 @@ public class main : MonoBehaviour
     this.bStart.gameObject.SetActive(true);
     this.bHelp.gameObject.SetActive(false);
     this.tmpCurrentBoxId = boxId;
-    Global.Log("Show box ： " + (object) boxId);
+    Global.Log("Show box ： " + boxId);
     this.pMain.gameObject.SetActive(true);
     this.bWhite.interactable = true;
     if (this.YellowLesson != 0)
@@ -258,7 +258,7 @@ public class main : MonoBehaviour
     this.FillLesson();
     if (this.tmpLessonList.Count == 0)
     {
-      this.FillWord((AppData.LessonInfo) null);
+      this.FillWord(null);
       this.tLesson.gameObject.SetActive(false);
       this.bStart.gameObject.SetActive(false);
       this.bHelp.gameObject.SetActive(false);
@@ -273,13 +273,13 @@ public class main : MonoBehaviour
 
   private void FillLesson()
   {
-    Global.Log("fillleeson - " + this.tmpCurrentBoxId + " bookId:" + (object) Global.User.CurrentBookId);
+    Global.Log("fillleeson - " + this.tmpCurrentBoxId + " bookId:" + Global.User.CurrentBookId);
     this.tmpLessonList.Clear();
     this.forceLearn = false;
     GameObject[] gameObjectsWithTag = GameObject.FindGameObjectsWithTag("lesson");
-    Global.Log("FillLesson destroy : " + (object) gameObjectsWithTag.Length);
+    Global.Log("FillLesson destroy : " + gameObjectsWithTag.Length);
     foreach (GameObject gameObject in gameObjectsWithTag)
-      UnityEngine.Object.Destroy((UnityEngine.Object) gameObject);
+      UnityEngine.Object.Destroy(gameObject);
     List<AppData.LessonInfo> lessonInfoList = new List<AppData.LessonInfo>();
     foreach (AppData.LessonInfo lesson in AppData.LessonList)
     {
@@ -317,12 +317,12 @@ public class main : MonoBehaviour
       this.tmpLessonList.Insert(0, lessonInfo);
     if (Global.User.RecordLesson != null)
       this.tmpLessonList.Insert(0, Global.User.RecordLesson);
-    Global.Log("tmpLessonList : " + (object) this.tmpLessonList.Count);
-    this.vLesson.GetComponent<RectTransform>().sizeDelta = new Vector2(295f, (float) (this.tmpLessonList.Count * 62));
+    Global.Log("tmpLessonList : " + this.tmpLessonList.Count);
+    this.vLesson.GetComponent<RectTransform>().sizeDelta = new Vector2(295f, this.tmpLessonList.Count * 62);
     for (int index = 0; index < this.tmpLessonList.Count; ++index)
     {
       AppData.GetBookById(this.tmpLessonList[index].BookId);
-      this.AddItemToLesson(index, "lesson" + (object) index, this.tmpLessonList[index], this.tmpLessonList[index].BoxId);
+      this.AddItemToLesson(index, "lesson" + index, this.tmpLessonList[index], this.tmpLessonList[index].BoxId);
     }
   }
 
@@ -403,7 +403,7 @@ public class main : MonoBehaviour
       ++Global.User.CurrentLesson.StudyLoop;
       Global.User.CurrentBoxId = 2;
     }
-    Global.Log("OnStartClick bookId" + (object) Global.User.CurrentBookId + "LessonId - " + (object) Global.User.CurrentLesson.LessonId + " boxid - " + (object) Global.User.CurrentBoxId);
+    Global.Log("OnStartClick bookId" + Global.User.CurrentBookId + "LessonId - " + Global.User.CurrentLesson.LessonId + " boxid - " + Global.User.CurrentBoxId);
     this.modalWaitting.Show("正在加载数据...");
     Global.Log("====Generating word queue and load audio from net....");
     AppData.StudyWordList.Clear();
@@ -441,7 +441,7 @@ public class main : MonoBehaviour
     string wordList = "";
     string url = "";
 
-    if (Global.User.EnableMem == (byte) 1)
+    if (Global.User.EnableMem == 1)
     {
       wordList = "[";
       foreach (AppData.LessonInfo.TinyWordInfo tinyWordInfo in Global.User.CurrentLesson.WordList)
@@ -557,13 +557,13 @@ public class main : MonoBehaviour
     this.PanelLogin.gameObject.SetActive(false);
     this.pBox.gameObject.SetActive(true);
     if (Global.User.Assistant == "AssistantBobo")
-      this.sA.GetComponent<Animator>().runtimeAnimatorController = (RuntimeAnimatorController) Resources.Load<RuntimeAnimatorController>("assistant/BoboAnima/bobo");
+      this.sA.GetComponent<Animator>().runtimeAnimatorController = Resources.Load<RuntimeAnimatorController>("assistant/BoboAnima/bobo");
     else if (Global.User.Assistant == "AssistantWanzi")
-      this.sA.GetComponent<Animator>().runtimeAnimatorController = (RuntimeAnimatorController) Resources.Load<RuntimeAnimatorController>("assistant/WanziAnima/wanzi");
+      this.sA.GetComponent<Animator>().runtimeAnimatorController = Resources.Load<RuntimeAnimatorController>("assistant/WanziAnima/wanzi");
     else if (Global.User.Assistant == "AssistantLily")
-      this.sA.GetComponent<Animator>().runtimeAnimatorController = (RuntimeAnimatorController) Resources.Load<RuntimeAnimatorController>("assistant/LilyAnima/lily");
+      this.sA.GetComponent<Animator>().runtimeAnimatorController = Resources.Load<RuntimeAnimatorController>("assistant/LilyAnima/lily");
     else if (Global.User.Assistant == "AssistantFuzi")
-      this.sA.GetComponent<Animator>().runtimeAnimatorController = (RuntimeAnimatorController) Resources.Load<RuntimeAnimatorController>("assistant/FuziAnima/fuzi");
+      this.sA.GetComponent<Animator>().runtimeAnimatorController = Resources.Load<RuntimeAnimatorController>("assistant/FuziAnima/fuzi");
     if (Global.User.Remark == "")
       this.sA.SetActive(false);
     else
@@ -636,40 +636,40 @@ public class main : MonoBehaviour
       else
         this.tQuitDay.text = "当前课本" + bookPer.ExpireDate.ToLongDateString() + "到期，剩余" + bookPer.RemainDay.ToString() + "天";
     }
-    else if (Global.User.UserGroup == (byte) 1)
+    else if (Global.User.UserGroup == 1)
     {
       this.tQuitDay.text = "您是超级用户，当前课本使用期限无限";
       this.tQuitDay.color = Color.blue;
     }
     else
       this.tQuitDay.text = "";
-    float num1 = (float) ((double) Global.User.TodayStudySec / 60.0);
-    float num2 = (float) ((double) Global.User.TodayValidSec / 60.0);
-    float num3 = (float) ((double) Global.User.TodayExamSec / 60.0);
-    float num4 = (float) ((double) (Global.User.TotalStudySec + Global.User.TodayStudySec) / 60.0);
-    float num5 = (float) ((double) (Global.User.TotalValidSec + Global.User.TodayValidSec) / 60.0);
-    float num6 = (float) ((double) (Global.User.TotalExamSec + Global.User.TodayExamSec) / 60.0);
+    float num1 = (float) (Global.User.TodayStudySec / 60.0);
+    float num2 = (float) (Global.User.TodayValidSec / 60.0);
+    float num3 = (float) (Global.User.TodayExamSec / 60.0);
+    float num4 = (float) ((Global.User.TotalStudySec + Global.User.TodayStudySec) / 60.0);
+    float num5 = (float) ((Global.User.TotalValidSec + Global.User.TodayValidSec) / 60.0);
+    float num6 = (float) ((Global.User.TotalExamSec + Global.User.TodayExamSec) / 60.0);
     int num7 = Global.User.TodayCompleteWord;
     int num8 = Global.User.TotalCompleteWord + Global.User.TodayCompleteWord;
     float num9 = 0.0f;
-    if ((double) Global.User.TodayStudySec != 0.0)
-      num9 = (float) (100.0 * (double) (Global.User.TodayValidSec + Global.User.TodayExamSec) / (double) Global.User.TodayStudySec);
+    if (Global.User.TodayStudySec != 0)
+      num9 = (float) (100.0 * (Global.User.TodayValidSec + Global.User.TodayExamSec) / Global.User.TodayStudySec);
     float num10 = 0.0f;
     if (Global.User.TotalStudySec + Global.User.TodayStudySec != 0)
-      num10 = (float) (100.0 * (double) (Global.User.TotalValidSec + Global.User.TotalExamSec + Global.User.TodayValidSec + Global.User.TodayExamSec) / (double) (Global.User.TotalStudySec + Global.User.TodayStudySec));
-    this.tQuit1.text = "您今日使用时间为<Color=#20a1e1ff>" + Math.Round((double) num1, 1).ToString() + "</Color>分\n\n您今日有效学习时间为<Color=#20a1e1ff>" + Math.Round((double) num2, 1).ToString() + "</Color>分\n\n您今日测试时间为<Color=#20a1e1ff>" + Math.Round((double) num3, 1).ToString() + "</Color>分\n\n您今日掌握单词为<Color=#20a1e1ff>" + num7.ToString() + "</Color>个\n\n您今日专注度为<Color=#20a1e1ff>" + Math.Round((double) num9, 1).ToString() + "%</Color>\n\n";
-    this.tQuit2.text = "您总计使用时间为<Color=#20a1e1ff>" + Math.Round((double) num4, 1).ToString() + "</Color>分\n\n您总计有效学习时间为<Color=#20a1e1ff>" + Math.Round((double) num5, 1).ToString() + "</Color>分\n\n您总计测试时间为<Color=#20a1e1ff>" + Math.Round((double) num6, 1).ToString() + "</Color>分\n\n您总计掌握单词为<Color=#20a1e1ff>" + num8.ToString() + "</Color>个\n\n您总计专注度为<Color=#20a1e1ff>" + Math.Round((double) num10, 1).ToString() + "%</Color>\n\n";
-    if ((double) num2 == 0.0)
+      num10 = (float) (100.0 * (Global.User.TotalValidSec + Global.User.TotalExamSec + Global.User.TodayValidSec + Global.User.TodayExamSec) / (Global.User.TotalStudySec + Global.User.TodayStudySec));
+    this.tQuit1.text = "您今日使用时间为<Color=#20a1e1ff>" + Math.Round(num1, 1).ToString() + "</Color>分\n\n您今日有效学习时间为<Color=#20a1e1ff>" + Math.Round(num2, 1).ToString() + "</Color>分\n\n您今日测试时间为<Color=#20a1e1ff>" + Math.Round(num3, 1).ToString() + "</Color>分\n\n您今日掌握单词为<Color=#20a1e1ff>" + num7.ToString() + "</Color>个\n\n您今日专注度为<Color=#20a1e1ff>" + Math.Round(num9, 1).ToString() + "%</Color>\n\n";
+    this.tQuit2.text = "您总计使用时间为<Color=#20a1e1ff>" + Math.Round(num4, 1).ToString() + "</Color>分\n\n您总计有效学习时间为<Color=#20a1e1ff>" + Math.Round(num5, 1).ToString() + "</Color>分\n\n您总计测试时间为<Color=#20a1e1ff>" + Math.Round(num6, 1).ToString() + "</Color>分\n\n您总计掌握单词为<Color=#20a1e1ff>" + num8.ToString() + "</Color>个\n\n您总计专注度为<Color=#20a1e1ff>" + Math.Round(num10, 1).ToString() + "%</Color>\n\n";
+    if (num2 == 0)
       this.tDataIntro.text = "<Color=#ff6600ff>有效时间为0</Color>，请点击左侧图标查看各项数据说明";
     else
       this.tDataIntro.text = "请点击左侧图标查看各项数据说明";
     Texture2D texture2D = new Texture2D(150, 150, TextureFormat.RGBA32, false);
     string contents = "http://info.wordbox.example/word.php?stamp=" + Global.User.Stamp;
     Dictionary<EncodeHintType, object> hints = new Dictionary<EncodeHintType, object>();
-    hints.Add(EncodeHintType.CHARACTER_SET, (object) "UTF-8");
+    hints.Add(EncodeHintType.CHARACTER_SET, "UTF-8");
     hints.Add(EncodeHintType.MARGIN, (object) 0);
-    hints.Add(EncodeHintType.ERROR_CORRECTION, (object) ErrorCorrectionLevel.H);
-    BitMatrix matrix = new MultiFormatWriter().encode(contents, BarcodeFormat.QR_CODE, 150, 150, (IDictionary<EncodeHintType, object>) hints);
+    hints.Add(EncodeHintType.ERROR_CORRECTION, ErrorCorrectionLevel.H);
+    BitMatrix matrix = new MultiFormatWriter().encode(contents, BarcodeFormat.QR_CODE, 150, 150, hints);
     int width1 = matrix.Width;
     int width2 = matrix.Width;
     for (int y = 0; y < width2; ++y)
@@ -826,7 +826,7 @@ public class main : MonoBehaviour
         }
         else if (tmpLesson.BoxId == 4)
         {
-          if (tmpLesson.StudyLoop == 0 && tmpLesson.BookType == (byte) 0)
+          if (tmpLesson.StudyLoop == 0 && tmpLesson.BookType == 0)
             this.tLesson.text = "第" + num.ToString() + "遍绿盒子，点击开始练习拼写";
           else
             this.tLesson.text = "第" + num.ToString() + "遍绿盒子，点击开始练习难词拼写";
@@ -835,7 +835,7 @@ public class main : MonoBehaviour
         }
         else if (tmpLesson.BoxId == 5)
         {
-          if (tmpLesson.StudyLoop == 0 && tmpLesson.BookType == (byte) 0)
+          if (tmpLesson.StudyLoop == 0 && tmpLesson.BookType == 0)
             this.tLesson.text = "第" + num.ToString() + "遍蓝盒子，点击开始句子填空";
           else
             this.tLesson.text = "第" + num.ToString() + "遍蓝盒子，点击开始练习难词填空";
@@ -905,9 +905,9 @@ public class main : MonoBehaviour
   {
     this.tmpWordList.Clear();
     GameObject[] gameObjectsWithTag = GameObject.FindGameObjectsWithTag("word");
-    Global.Log("word items before destroy:" + (object) gameObjectsWithTag.Length);
+    Global.Log("word items before destroy:" + gameObjectsWithTag.Length);
     foreach (GameObject gameObject in gameObjectsWithTag)
-      UnityEngine.Object.Destroy((UnityEngine.Object) gameObject);
+      UnityEngine.Object.Destroy(gameObject);
     if (tmpLesson == null)
       return;
     this.CheckLesson(tmpLesson);
@@ -921,12 +921,12 @@ public class main : MonoBehaviour
       if (!tmpLesson.IsWordDv(word.WordId) && !tmpLesson.IsWordFocus(word.WordId))
         this.tmpWordList.Add(word.WordId);
     }
-    Global.Log("tmpWordList : " + (object) this.tmpWordList.Count + " isForceLearn " + this.forceLearn.ToString());
-    this.vWord.GetComponent<RectTransform>().sizeDelta = new Vector2(210f, (float) (this.tmpWordList.Count * 45));
+    Global.Log("tmpWordList : " + this.tmpWordList.Count + " isForceLearn " + this.forceLearn.ToString());
+    this.vWord.GetComponent<RectTransform>().sizeDelta = new Vector2(210f, this.tmpWordList.Count * 45);
     for (int index = 0; index < this.tmpWordList.Count; ++index)
     {
       AppData.WordInfo wordById = AppData.GetWordById(this.tmpWordList[index]);
-      this.AddItemToWord(index, "word" + (object) index, wordById.Word);
+      this.AddItemToWord(index, "word" + index, wordById.Word);
     }
   }
 
@@ -936,13 +936,13 @@ public class main : MonoBehaviour
     int index = int.Parse(name.Substring(6));
     AppData.LessonInfo tmpLesson = this.tmpLessonList[index];
     this.tmpCurrentLessonId = tmpLesson.LessonId;
-    Global.Log("OnLessonClick bookid - " + (object) tmpLesson.BookId + " lessonid - " + (object) this.tmpCurrentLessonId + " lessonname:" + tmpLesson.BookPosition);
+    Global.Log("OnLessonClick bookid - " + tmpLesson.BookId + " lessonid - " + this.tmpCurrentLessonId + " lessonname:" + tmpLesson.BookPosition);
     this.FillWord(tmpLesson);
   }
 
   private void OnWordClick(int wordIndex)
   {
-    Global.Log("OnWordClick: " + (object) wordIndex);
+    Global.Log("OnWordClick: " + wordIndex);
     if (wordIndex < 0 || wordIndex >= this.tmpWordList.Count)
       return;
     AppData.WordInfo wordById = AppData.GetWordById(this.tmpWordList[wordIndex]);
@@ -976,12 +976,12 @@ public class main : MonoBehaviour
       toggle.GetComponentsInChildren<Text>()[0].text = tmpLesson.BookPosition;
     else
       toggle.GetComponentsInChildren<Text>()[0].text = tmpLesson.LessonName;
-    toggle.GetComponentsInChildren<Text>()[1].text = "本课单词数： " + (object) tmpLesson.WordList.Count + "      本课当前盒子颜色";
+    toggle.GetComponentsInChildren<Text>()[1].text = "本课单词数： " + tmpLesson.WordList.Count + "      本课当前盒子颜色";
     int num = tmpLesson.StudyLoop + 1;
     toggle.GetComponentsInChildren<Text>()[2].text = "第 " + num.ToString() + " 轮";
-    toggle.GetComponent<RectTransform>().position = new Vector3(0.0f, (float) (index * -62), 0.0f);
+    toggle.GetComponent<RectTransform>().position = new Vector3(0.0f, index * -62, 0.0f);
     toggle.GetComponent<RectTransform>().localScale = new Vector3(1f, 1f, 1f);
-    toggle.GetComponent<RectTransform>().SetParent((Transform) this.vLesson.transform.GetComponent<RectTransform>(), false);
+    toggle.GetComponent<RectTransform>().SetParent(this.vLesson.transform.GetComponent<RectTransform>(), false);
     Image[] componentsInChildren = toggle.GetComponentsInChildren<Image>();
     if (boxId == 3)
       componentsInChildren[3].color = Color.yellow;
@@ -997,12 +997,12 @@ public class main : MonoBehaviour
       toggle.isOn = true;
     else
       toggle.isOn = false;
-    toggle.onValueChanged.AddListener((UnityAction<bool>) (a =>
+    toggle.onValueChanged.AddListener(a =>
     {
       if (!toggle.isOn)
         return;
       this.OnLessonClick(toggle.name);
-    }));
+    });
     toggle.group = this.tgLesson;
   }
 
@@ -1011,10 +1011,10 @@ public class main : MonoBehaviour
     Toggle toggle = UnityEngine.Object.Instantiate<Toggle>(Resources.Load<Toggle>("WordItem"));
     toggle.name = name;
     toggle.GetComponentInChildren<Text>().text = text;
-    toggle.GetComponent<RectTransform>().position = new Vector3(0.0f, (float) (index * -45), 0.0f);
+    toggle.GetComponent<RectTransform>().position = new Vector3(0.0f, index * -45, 0.0f);
     toggle.GetComponent<RectTransform>().localScale = new Vector3(1f, 1f, 1f);
-    toggle.GetComponent<RectTransform>().SetParent((Transform) this.vWord.transform.GetComponent<RectTransform>(), false);
-    toggle.GetComponentInChildren<Button>().onClick.AddListener((UnityAction) (() => this.OnWordClick(index)));
+    toggle.GetComponent<RectTransform>().SetParent(this.vWord.transform.GetComponent<RectTransform>(), false);
+    toggle.GetComponentInChildren<Button>().onClick.AddListener(() => this.OnWordClick(index));
     if (index == 0)
       toggle.isOn = true;
     else
@@ -1112,7 +1112,7 @@ public class main : MonoBehaviour
     {
       using (MemoryStream memoryStream = new MemoryStream())
       {
-        main.StreamUtil.CopyTo(input, (Stream) memoryStream);
+        main.StreamUtil.CopyTo(input, memoryStream);
         return memoryStream.ToArray();
       }
     }
