@@ -216,7 +216,6 @@ public class main : MonoBehaviour
       this.bPurple.spriteState = spriteState;
       this.bPurple.interactable = false;
     }
-    bool flag = UnityEngine.Microphone.devices.Length != 0;
     this.pMain.gameObject.SetActive(false);
   }
 
@@ -278,37 +277,37 @@ public class main : MonoBehaviour
     this.forceLearn = false;
     GameObject[] gameObjectsWithTag = GameObject.FindGameObjectsWithTag("lesson");
     Global.Log("FillLesson destroy : " + gameObjectsWithTag.Length);
-    foreach (GameObject gameObject in gameObjectsWithTag)
-      UnityEngine.Object.Destroy(gameObject);
+    foreach (GameObject item in gameObjectsWithTag)
+      UnityEngine.Object.Destroy(item);
     List<AppData.LessonInfo> lessonInfoList = new List<AppData.LessonInfo>();
     foreach (AppData.LessonInfo lesson in AppData.LessonList)
     {
-      int num = 0;
+      int addLesson = 0;
       if (lesson.BookId == Global.User.CurrentBookId && (Global.User.RecordLesson == null || lesson.LessonId != Global.User.RecordLesson.LessonId))
       {
         if (this.tmpCurrentBoxId == 2)
         {
-          num = 1;
+          addLesson = 1;
           if (lesson.BoxId != 2 && lesson.BoxId != 0 && (Global.GetStudyDays(lesson) <= 0 && lesson.BoxId != 6))
           {
             this.forceLearn = true;
             lessonInfoList.Add(lesson);
-            num = 0;
+            addLesson = 0;
           }
         }
         else
         {
           if (lesson.BoxId != this.tmpCurrentBoxId)
             continue;
-          num = 1;
+          addLesson = 1;
           if (Global.GetStudyDays(lesson) <= 0 && lesson.BoxId != 6)
           {
             this.forceLearn = true;
             lessonInfoList.Add(lesson);
-            num = 0;
+            addLesson = 0;
           }
         }
-        if (num == 1)
+        if (addLesson == 1)
           this.tmpLessonList.Add(lesson);
       }
     }
@@ -321,7 +320,6 @@ public class main : MonoBehaviour
     this.vLesson.GetComponent<RectTransform>().sizeDelta = new Vector2(295f, this.tmpLessonList.Count * 62);
     for (int index = 0; index < this.tmpLessonList.Count; ++index)
     {
-      AppData.GetBookById(this.tmpLessonList[index].BookId);
       this.AddItemToLesson(index, "lesson" + index, this.tmpLessonList[index], this.tmpLessonList[index].BoxId);
     }
   }
@@ -470,13 +468,13 @@ public class main : MonoBehaviour
         yield break;
       }
 
-      SimpleJSON.JSONNode jsonNode1 = SimpleJSON.JSON.Parse(result.text.Trim());
-      if (jsonNode1["error"].AsInt != 0)
+      SimpleJSON.JSONNode node = SimpleJSON.JSON.Parse(result.text.Trim());
+      if (node["error"].AsInt != 0)
       {
         this.modalWaitting.ClosePanel();
         yield break;
       }
-      if (jsonNode1["word_list"].Count == 0)
+      if (node["word_list"].Count == 0)
       {
         Global.Warn("LoadWordMem AND Empty reply from server!");
       }
@@ -486,22 +484,22 @@ public class main : MonoBehaviour
         {
           AppData.WordInfo wordById = AppData.GetWordById(tinyWordInfo.WordId);
           wordById.MemList.Clear();
-          for (int index = 0; index < jsonNode1["word_list"].Count; ++index)
+          for (int index = 0; index < node["word_list"].Count; ++index)
           {
-            if (jsonNode1["word_list"][index]["word"].Value == wordById.Word)
+            if (node["word_list"][index]["word"].Value == wordById.Word)
             {
-              SimpleJSON.JSONNode jsonNode2 = jsonNode1["word_list"][index];
+              SimpleJSON.JSONNode memNode = node["word_list"][index];
               AppData.Mnemonic mnemonic = new AppData.Mnemonic();
-              mnemonic.Id = jsonNode2["id"].AsInt;
+              mnemonic.Id = memNode["id"].AsInt;
               mnemonic.Word = wordById.Word;
-              mnemonic.Context = jsonNode2["context"].Value;
-              mnemonic.MemType = jsonNode2["mnemonic_type"].AsInt;
-              mnemonic.UserId = jsonNode2["user_id"].AsInt;
-              mnemonic.DateCreate = DateTime.Parse(jsonNode2["datecreated"].Value);
-              mnemonic.UserName = jsonNode2["user_name"].Value;
-              mnemonic.NickName = jsonNode2["nick_name"].Value;
-              mnemonic.IsShared = jsonNode2["is_shared"].AsInt == 1;
-              mnemonic.Used = mnemonic.OldUsed = jsonNode2["used"].AsInt;
+              mnemonic.Context = memNode["context"].Value;
+              mnemonic.MemType = memNode["mnemonic_type"].AsInt;
+              mnemonic.UserId = memNode["user_id"].AsInt;
+              mnemonic.DateCreate = DateTime.Parse(memNode["datecreated"].Value);
+              mnemonic.UserName = memNode["user_name"].Value;
+              mnemonic.NickName = memNode["nick_name"].Value;
+              mnemonic.IsShared = memNode["is_shared"].AsInt == 1;
+              mnemonic.Used = mnemonic.OldUsed = memNode["used"].AsInt;
               wordById.MemList.Add(mnemonic);
             }
           }
@@ -513,20 +511,20 @@ public class main : MonoBehaviour
     Sound.WordIdQueue = new List<int>();
 
     // remove duplicate word
-    foreach (int num in queue)
+    foreach (int queuedId in queue)
     {
       bool containeWord = false;
       foreach (int wordId in Sound.WordIdQueue)
       {
-        if (wordId == num)
+        if (wordId == queuedId)
         {
           containeWord = true;
           break;
         }
       }
-      // not contain, append this num to the queue
+      // not contain, append this word to the queue
       if (!containeWord)
-        Sound.WordIdQueue.Add(num);
+        Sound.WordIdQueue.Add(queuedId);
     }
 
 
@@ -534,16 +532,16 @@ public class main : MonoBehaviour
     {
       foreach (AppData.LessonInfo.TinyWordInfo tinyWordInfo in Global.User.CurrentLesson.WordList)
       {
-        bool flag = false;
+        bool queued = false;
         foreach (int wordId in Sound.WordIdQueue)
         {
           if (wordId == tinyWordInfo.WordId)
           {
-            flag = true;
+            queued = true;
             break;
           }
         }
-        if (!flag)
+        if (!queued)
           Sound.WordIdQueue.Add(tinyWordInfo.WordId);
       }
     }
@@ -643,23 +641,21 @@ public class main : MonoBehaviour
     }
     else
       this.tQuitDay.text = "";
-    float num1 = (float) (Global.User.TodayStudySec / 60.0);
-    float num2 = (float) (Global.User.TodayValidSec / 60.0);
-    float num3 = (float) (Global.User.TodayExamSec / 60.0);
-    float num4 = (float) ((Global.User.TotalStudySec + Global.User.TodayStudySec) / 60.0);
-    float num5 = (float) ((Global.User.TotalValidSec + Global.User.TodayValidSec) / 60.0);
-    float num6 = (float) ((Global.User.TotalExamSec + Global.User.TodayExamSec) / 60.0);
-    int num7 = Global.User.TodayCompleteWord;
-    int num8 = Global.User.TotalCompleteWord + Global.User.TodayCompleteWord;
-    float num9 = 0.0f;
+    float todayMinutes = (float) (Global.User.TodayStudySec / 60.0);
+    float todayValidMinutes = (float) (Global.User.TodayValidSec / 60.0);
+    float todayExamMinutes = (float) (Global.User.TodayExamSec / 60.0);
+    float totalMinutes = (float) ((Global.User.TotalStudySec + Global.User.TodayStudySec) / 60.0);
+    float totalValidMinutes = (float) ((Global.User.TotalValidSec + Global.User.TodayValidSec) / 60.0);
+    float totalExamMinutes = (float) ((Global.User.TotalExamSec + Global.User.TodayExamSec) / 60.0);
+    float todayFocus = 0.0f;
     if (Global.User.TodayStudySec != 0)
-      num9 = (float) (100.0 * (Global.User.TodayValidSec + Global.User.TodayExamSec) / Global.User.TodayStudySec);
-    float num10 = 0.0f;
+      todayFocus = (float) (100.0 * (Global.User.TodayValidSec + Global.User.TodayExamSec) / Global.User.TodayStudySec);
+    float totalFocus = 0.0f;
     if (Global.User.TotalStudySec + Global.User.TodayStudySec != 0)
-      num10 = (float) (100.0 * (Global.User.TotalValidSec + Global.User.TotalExamSec + Global.User.TodayValidSec + Global.User.TodayExamSec) / (Global.User.TotalStudySec + Global.User.TodayStudySec));
-    this.tQuit1.text = "您今日使用时间为<Color=#20a1e1ff>" + Math.Round(num1, 1).ToString() + "</Color>分\n\n您今日有效学习时间为<Color=#20a1e1ff>" + Math.Round(num2, 1).ToString() + "</Color>分\n\n您今日测试时间为<Color=#20a1e1ff>" + Math.Round(num3, 1).ToString() + "</Color>分\n\n您今日掌握单词为<Color=#20a1e1ff>" + num7.ToString() + "</Color>个\n\n您今日专注度为<Color=#20a1e1ff>" + Math.Round(num9, 1).ToString() + "%</Color>\n\n";
-    this.tQuit2.text = "您总计使用时间为<Color=#20a1e1ff>" + Math.Round(num4, 1).ToString() + "</Color>分\n\n您总计有效学习时间为<Color=#20a1e1ff>" + Math.Round(num5, 1).ToString() + "</Color>分\n\n您总计测试时间为<Color=#20a1e1ff>" + Math.Round(num6, 1).ToString() + "</Color>分\n\n您总计掌握单词为<Color=#20a1e1ff>" + num8.ToString() + "</Color>个\n\n您总计专注度为<Color=#20a1e1ff>" + Math.Round(num10, 1).ToString() + "%</Color>\n\n";
-    if (num2 == 0)
+      totalFocus = (float) (100.0 * (Global.User.TotalValidSec + Global.User.TotalExamSec + Global.User.TodayValidSec + Global.User.TodayExamSec) / (Global.User.TotalStudySec + Global.User.TodayStudySec));
+    this.tQuit1.text = "您今日使用时间为<Color=#20a1e1ff>" + Math.Round(todayMinutes, 1).ToString() + "</Color>分\n\n您今日有效学习时间为<Color=#20a1e1ff>" + Math.Round(todayValidMinutes, 1).ToString() + "</Color>分\n\n您今日测试时间为<Color=#20a1e1ff>" + Math.Round(todayExamMinutes, 1).ToString() + "</Color>分\n\n您今日掌握单词为<Color=#20a1e1ff>" + Global.User.TodayCompleteWord.ToString() + "</Color>个\n\n您今日专注度为<Color=#20a1e1ff>" + Math.Round(todayFocus, 1).ToString() + "%</Color>\n\n";
+    this.tQuit2.text = "您总计使用时间为<Color=#20a1e1ff>" + Math.Round(totalMinutes, 1).ToString() + "</Color>分\n\n您总计有效学习时间为<Color=#20a1e1ff>" + Math.Round(totalValidMinutes, 1).ToString() + "</Color>分\n\n您总计测试时间为<Color=#20a1e1ff>" + Math.Round(totalExamMinutes, 1).ToString() + "</Color>分\n\n您总计掌握单词为<Color=#20a1e1ff>" + (Global.User.TotalCompleteWord + Global.User.TodayCompleteWord).ToString() + "</Color>个\n\n您总计专注度为<Color=#20a1e1ff>" + Math.Round(totalFocus, 1).ToString() + "%</Color>\n\n";
+    if (todayValidMinutes == 0)
       this.tDataIntro.text = "<Color=#ff6600ff>有效时间为0</Color>，请点击左侧图标查看各项数据说明";
     else
       this.tDataIntro.text = "请点击左侧图标查看各项数据说明";
@@ -670,11 +666,9 @@ public class main : MonoBehaviour
     hints.Add(EncodeHintType.MARGIN, (object) 0);
     hints.Add(EncodeHintType.ERROR_CORRECTION, ErrorCorrectionLevel.H);
     BitMatrix matrix = new MultiFormatWriter().encode(contents, BarcodeFormat.QR_CODE, 150, 150, hints);
-    int width1 = matrix.Width;
-    int width2 = matrix.Width;
-    for (int y = 0; y < width2; ++y)
+    for (int y = 0; y < matrix.Width; ++y)
     {
-      for (int x = 0; x < width1; ++x)
+      for (int x = 0; x < matrix.Width; ++x)
       {
         if (matrix[y, x])
           texture2D.SetPixel(x, y, Color.black);
@@ -799,15 +793,15 @@ public class main : MonoBehaviour
     }
     else if (Global.User.CurrentLexiconId == 3)
     {
-      int num = tmpLesson.StudyLoop + 1;
+      int loop = tmpLesson.StudyLoop + 1;
       if (tmpLesson.BoxId == 3)
-        this.tLesson.text = "第" + num.ToString() + "遍黄盒子，点击开始随机拼写\n当前为免费课本，为方便用户体验，学完一课当天即可复习，正式课本需按照课程安排进行学习";
+        this.tLesson.text = "第" + loop.ToString() + "遍黄盒子，点击开始随机拼写\n当前为免费课本，为方便用户体验，学完一课当天即可复习，正式课本需按照课程安排进行学习";
       else if (tmpLesson.BoxId == 4)
-        this.tLesson.text = "第" + num.ToString() + "遍绿盒子，点击开始练习拼写\n当前为免费课本，为方便用户体验，学完一课当天即可复习，正式课本需按照课程安排进行学习";
+        this.tLesson.text = "第" + loop.ToString() + "遍绿盒子，点击开始练习拼写\n当前为免费课本，为方便用户体验，学完一课当天即可复习，正式课本需按照课程安排进行学习";
       else if (tmpLesson.BoxId == 5)
-        this.tLesson.text = "第" + num.ToString() + "遍蓝盒子，点击开始句子填空\n当前为免费课本，为方便用户体验，学完一课当天即可复习，正式课本需按照课程安排进行学习";
+        this.tLesson.text = "第" + loop.ToString() + "遍蓝盒子，点击开始句子填空\n当前为免费课本，为方便用户体验，学完一课当天即可复习，正式课本需按照课程安排进行学习";
       else if (tmpLesson.BoxId == 6)
-        this.tLesson.text = "该课已进入紫盒子，点击开始学习第" + (num + 1).ToString() + "遍\n当前为免费课本，为方便用户体验，学完一课当天即可复习，正式课本需按照课程安排进行学习";
+        this.tLesson.text = "该课已进入紫盒子，点击开始学习第" + (loop + 1).ToString() + "遍\n当前为免费课本，为方便用户体验，学完一课当天即可复习，正式课本需按照课程安排进行学习";
       else
         this.tLesson.text = "点击开始学习";
       this.bStart.gameObject.SetActive(true);
@@ -817,28 +811,28 @@ public class main : MonoBehaviour
     {
       if (studyDays <= 0)
       {
-        int num = tmpLesson.StudyLoop + 1;
+        int loop = tmpLesson.StudyLoop + 1;
         if (tmpLesson.BoxId == 3)
         {
-          this.tLesson.text = "第" + num.ToString() + "遍黄盒子，点击开始随机拼写";
+          this.tLesson.text = "第" + loop.ToString() + "遍黄盒子，点击开始随机拼写";
           this.bStart.gameObject.SetActive(true);
           this.bHelp.gameObject.SetActive(false);
         }
         else if (tmpLesson.BoxId == 4)
         {
           if (tmpLesson.StudyLoop == 0 && tmpLesson.BookType == 0)
-            this.tLesson.text = "第" + num.ToString() + "遍绿盒子，点击开始练习拼写";
+            this.tLesson.text = "第" + loop.ToString() + "遍绿盒子，点击开始练习拼写";
           else
-            this.tLesson.text = "第" + num.ToString() + "遍绿盒子，点击开始练习难词拼写";
+            this.tLesson.text = "第" + loop.ToString() + "遍绿盒子，点击开始练习难词拼写";
           this.bStart.gameObject.SetActive(true);
           this.bHelp.gameObject.SetActive(false);
         }
         else if (tmpLesson.BoxId == 5)
         {
           if (tmpLesson.StudyLoop == 0 && tmpLesson.BookType == 0)
-            this.tLesson.text = "第" + num.ToString() + "遍蓝盒子，点击开始句子填空";
+            this.tLesson.text = "第" + loop.ToString() + "遍蓝盒子，点击开始句子填空";
           else
-            this.tLesson.text = "第" + num.ToString() + "遍蓝盒子，点击开始练习难词填空";
+            this.tLesson.text = "第" + loop.ToString() + "遍蓝盒子，点击开始练习难词填空";
           this.bStart.gameObject.SetActive(true);
           this.bHelp.gameObject.SetActive(false);
         }
@@ -846,30 +840,30 @@ public class main : MonoBehaviour
         {
           if (tmpLesson.BoxId != 6)
             return;
-          ++num;
-          this.tLesson.text = "该课已进入紫盒子，点击开始学习第" + num.ToString() + "遍";
+          ++loop;
+          this.tLesson.text = "该课已进入紫盒子，点击开始学习第" + loop.ToString() + "遍";
           this.bStart.gameObject.SetActive(true);
           this.bHelp.gameObject.SetActive(false);
         }
       }
       else if (studyDays <= 10)
       {
-        int num = tmpLesson.StudyLoop + 1;
+        int loop = tmpLesson.StudyLoop + 1;
         if (tmpLesson.BoxId == 3)
         {
-          this.tLesson.text = "该课在第" + num.ToString() + "遍黄盒子，还有" + studyDays.ToString() + "天才可以学习";
+          this.tLesson.text = "该课在第" + loop.ToString() + "遍黄盒子，还有" + studyDays.ToString() + "天才可以学习";
           this.bStart.gameObject.SetActive(false);
           this.bHelp.gameObject.SetActive(true);
         }
         else if (tmpLesson.BoxId == 4)
         {
-          this.tLesson.text = "该课在第" + num.ToString() + "遍绿盒子，还有" + studyDays.ToString() + "天才可以学习";
+          this.tLesson.text = "该课在第" + loop.ToString() + "遍绿盒子，还有" + studyDays.ToString() + "天才可以学习";
           this.bStart.gameObject.SetActive(false);
           this.bHelp.gameObject.SetActive(true);
         }
         else if (tmpLesson.BoxId == 5)
         {
-          this.tLesson.text = "该课在第" + num.ToString() + "遍蓝盒子，还有" + studyDays.ToString() + "天才可以学习";
+          this.tLesson.text = "该课在第" + loop.ToString() + "遍蓝盒子，还有" + studyDays.ToString() + "天才可以学习";
           this.bStart.gameObject.SetActive(false);
           this.bHelp.gameObject.SetActive(true);
         }
@@ -877,8 +871,8 @@ public class main : MonoBehaviour
         {
           if (tmpLesson.BoxId != 6)
             return;
-          ++num;
-          this.tLesson.text = "该课已进入紫盒子，还有" + studyDays.ToString() + "天才可以学习第" + num.ToString() + "轮";
+          ++loop;
+          this.tLesson.text = "该课已进入紫盒子，还有" + studyDays.ToString() + "天才可以学习第" + loop.ToString() + "轮";
           this.bStart.gameObject.SetActive(false);
           this.bHelp.gameObject.SetActive(true);
         }
@@ -906,8 +900,8 @@ public class main : MonoBehaviour
     this.tmpWordList.Clear();
     GameObject[] gameObjectsWithTag = GameObject.FindGameObjectsWithTag("word");
     Global.Log("word items before destroy:" + gameObjectsWithTag.Length);
-    foreach (GameObject gameObject in gameObjectsWithTag)
-      UnityEngine.Object.Destroy(gameObject);
+    foreach (GameObject item in gameObjectsWithTag)
+      UnityEngine.Object.Destroy(item);
     if (tmpLesson == null)
       return;
     this.CheckLesson(tmpLesson);
@@ -977,8 +971,7 @@ public class main : MonoBehaviour
     else
       toggle.GetComponentsInChildren<Text>()[0].text = tmpLesson.LessonName;
     toggle.GetComponentsInChildren<Text>()[1].text = "本课单词数： " + tmpLesson.WordList.Count + "      本课当前盒子颜色";
-    int num = tmpLesson.StudyLoop + 1;
-    toggle.GetComponentsInChildren<Text>()[2].text = "第 " + num.ToString() + " 轮";
+    toggle.GetComponentsInChildren<Text>()[2].text = "第 " + (tmpLesson.StudyLoop + 1).ToString() + " 轮";
     toggle.GetComponent<RectTransform>().position = new Vector3(0.0f, index * -62, 0.0f);
     toggle.GetComponent<RectTransform>().localScale = new Vector3(1f, 1f, 1f);
     toggle.GetComponent<RectTransform>().SetParent(this.vLesson.transform.GetComponent<RectTransform>(), false);

@@ -164,11 +164,6 @@ namespace UnityEngine
         public static string deviceUniqueIdentifier => Environment.MachineName;
     }
 
-    public static class Microphone
-    {
-        public static string[] devices => new string[0];
-    }
-
     /// <summary>Loads prefabs from the host's table; any other path gives a blank placeholder asset.</summary>
     public static class Resources
     {
