@@ -181,13 +181,13 @@ public class main : MonoBehaviour
     {
       if (lesson.BookId == Global.User.CurrentBookId)
       {
-        if (lesson.BoxId == 3)
+        if (lesson.BoxId == Global.YELLOWBOX)
           ++this.YellowLesson;
-        else if (lesson.BoxId == 4)
+        else if (lesson.BoxId == Global.GREENBOX)
           ++this.GreenLesson;
-        else if (lesson.BoxId == 5)
+        else if (lesson.BoxId == Global.BLUEBOX)
           ++this.BlueLesson;
-        else if (lesson.BoxId == 6)
+        else if (lesson.BoxId == Global.PURPLEBOX)
           ++this.PurpleLesson;
       }
     }
@@ -238,19 +238,19 @@ public class main : MonoBehaviour
       this.bPurple.interactable = true;
     switch (boxId)
     {
-      case 2:
+      case Global.WHITEBOX:
         this.bWhite.interactable = false;
         break;
-      case 3:
+      case Global.YELLOWBOX:
         this.bYellow.interactable = false;
         break;
-      case 4:
+      case Global.GREENBOX:
         this.bGreen.interactable = false;
         break;
-      case 5:
+      case Global.BLUEBOX:
         this.bBlue.interactable = false;
         break;
-      case 6:
+      case Global.PURPLEBOX:
         this.bPurple.interactable = false;
         break;
     }
@@ -285,10 +285,10 @@ public class main : MonoBehaviour
       int addLesson = 0;
       if (lesson.BookId == Global.User.CurrentBookId && (Global.User.RecordLesson == null || lesson.LessonId != Global.User.RecordLesson.LessonId))
       {
-        if (this.tmpCurrentBoxId == 2)
+        if (this.tmpCurrentBoxId == Global.WHITEBOX)
         {
           addLesson = 1;
-          if (lesson.BoxId != 2 && lesson.BoxId != 0 && (Global.GetStudyDays(lesson) <= 0 && lesson.BoxId != 6))
+          if (lesson.BoxId != Global.WHITEBOX && lesson.BoxId != Global.INITBOX && (Global.GetStudyDays(lesson) <= 0 && lesson.BoxId != Global.PURPLEBOX))
           {
             this.forceLearn = true;
             lessonInfoList.Add(lesson);
@@ -300,7 +300,7 @@ public class main : MonoBehaviour
           if (lesson.BoxId != this.tmpCurrentBoxId)
             continue;
           addLesson = 1;
-          if (Global.GetStudyDays(lesson) <= 0 && lesson.BoxId != 6)
+          if (Global.GetStudyDays(lesson) <= 0 && lesson.BoxId != Global.PURPLEBOX)
           {
             this.forceLearn = true;
             lessonInfoList.Add(lesson);
@@ -342,27 +342,27 @@ public class main : MonoBehaviour
 
   private void OnWhiteClick()
   {
-    this.ShowBox(2);
+    this.ShowBox(Global.WHITEBOX);
   }
 
   private void OnYellowClick()
   {
-    this.ShowBox(3);
+    this.ShowBox(Global.YELLOWBOX);
   }
 
   private void OnGreenClick()
   {
-    this.ShowBox(4);
+    this.ShowBox(Global.GREENBOX);
   }
 
   private void OnBlueClick()
   {
-    this.ShowBox(5);
+    this.ShowBox(Global.BLUEBOX);
   }
 
   private void OnPurpleClick()
   {
-    this.ShowBox(6);
+    this.ShowBox(Global.PURPLEBOX);
   }
 
   private void OnContinueYesClick()
@@ -381,7 +381,7 @@ public class main : MonoBehaviour
     AppData.LessonInfo lessonById = AppData.GetLessonById(this.tmpCurrentLessonId, 0);
     if (lessonById == null)
       return;
-    if (lessonById.BoxId == 6)
+    if (lessonById.BoxId == Global.PURPLEBOX)
     {
       this.pContinue.SetActive(true);
     }
@@ -395,11 +395,11 @@ public class main : MonoBehaviour
   {
     Global.User.CurrentLesson = AppData.GetLessonById(this.tmpCurrentLessonId, 0);
     Global.User.CurrentBoxId = Global.User.CurrentLesson.BoxId;
-    if (Global.User.CurrentBoxId == 6)
+    if (Global.User.CurrentBoxId == Global.PURPLEBOX)
     {
-      Global.User.CurrentLesson.BoxId = 2;
+      Global.User.CurrentLesson.BoxId = Global.WHITEBOX;
       ++Global.User.CurrentLesson.StudyLoop;
-      Global.User.CurrentBoxId = 2;
+      Global.User.CurrentBoxId = Global.WHITEBOX;
     }
     Global.Log("OnStartClick bookId" + Global.User.CurrentBookId + "LessonId - " + Global.User.CurrentLesson.LessonId + " boxid - " + Global.User.CurrentBoxId);
     this.modalWaitting.Show("正在加载数据...");
@@ -407,19 +407,19 @@ public class main : MonoBehaviour
     AppData.StudyWordList.Clear();
     if (Global.User.CurrentLesson == null)
       return;
-    if (Global.User.CurrentLesson.BoxId == 0 || Global.User.CurrentLesson.BoxId == 1 || Global.User.CurrentLesson.BoxId == 6)
+    if (Global.User.CurrentLesson.BoxId == Global.INITBOX || Global.User.CurrentLesson.BoxId == Global.ALLBOX || Global.User.CurrentLesson.BoxId == Global.PURPLEBOX)
     {
-      if (Global.User.CurrentLesson.BoxId == 6)
+      if (Global.User.CurrentLesson.BoxId == Global.PURPLEBOX)
         ++Global.User.CurrentLesson.StudyLoop;
-      Global.User.CurrentLesson.BoxId = 2;
+      Global.User.CurrentLesson.BoxId = Global.WHITEBOX;
     }
     foreach (AppData.LessonInfo.TinyWordInfo word in Global.User.CurrentLesson.WordList)
     {
       if (!Global.User.CurrentLesson.IsWordComplete(word.WordId))
         AppData.StudyWordList.Add(word.WordId);
     }
-    if (Global.User.CurrentLesson.StudyLoop > 0 && Global.User.CurrentBoxId == 2)
-      Global.User.CurrentLesson.BoxId = 2;
+    if (Global.User.CurrentLesson.StudyLoop > 0 && Global.User.CurrentBoxId == Global.WHITEBOX)
+      Global.User.CurrentLesson.BoxId = Global.WHITEBOX;
     WordSort.InitWord(Global.User.CurrentLesson, Global.User.TrueMemoryEngine);
     if (Global.User.CurrentLesson == null)
       return;
@@ -528,7 +528,7 @@ public class main : MonoBehaviour
     }
 
 
-    if (Global.User.CurrentBoxId == 2)
+    if (Global.User.CurrentBoxId == Global.WHITEBOX)
     {
       foreach (AppData.LessonInfo.TinyWordInfo tinyWordInfo in Global.User.CurrentLesson.WordList)
       {
@@ -554,13 +554,13 @@ public class main : MonoBehaviour
   {
     this.PanelLogin.gameObject.SetActive(false);
     this.pBox.gameObject.SetActive(true);
-    if (Global.User.Assistant == "AssistantBobo")
+    if (Global.User.Assistant == Global.ASSISTANT_BOBO)
       this.sA.GetComponent<Animator>().runtimeAnimatorController = Resources.Load<RuntimeAnimatorController>("assistant/BoboAnima/bobo");
-    else if (Global.User.Assistant == "AssistantWanzi")
+    else if (Global.User.Assistant == Global.ASSISTANT_WANZI)
       this.sA.GetComponent<Animator>().runtimeAnimatorController = Resources.Load<RuntimeAnimatorController>("assistant/WanziAnima/wanzi");
-    else if (Global.User.Assistant == "AssistantLily")
+    else if (Global.User.Assistant == Global.ASSISTANT_LILY)
       this.sA.GetComponent<Animator>().runtimeAnimatorController = Resources.Load<RuntimeAnimatorController>("assistant/LilyAnima/lily");
-    else if (Global.User.Assistant == "AssistantFuzi")
+    else if (Global.User.Assistant == Global.ASSISTANT_FUZI)
       this.sA.GetComponent<Animator>().runtimeAnimatorController = Resources.Load<RuntimeAnimatorController>("assistant/FuziAnima/fuzi");
     if (Global.User.Remark == "")
       this.sA.SetActive(false);
@@ -791,45 +791,45 @@ public class main : MonoBehaviour
         this.bHelp.gameObject.SetActive(true);
       }
     }
-    else if (Global.User.CurrentLexiconId == 3)
+    else if (Global.User.CurrentLexiconId == Global.LEXICON_FREE)
     {
       int loop = tmpLesson.StudyLoop + 1;
-      if (tmpLesson.BoxId == 3)
+      if (tmpLesson.BoxId == Global.YELLOWBOX)
         this.tLesson.text = "第" + loop.ToString() + "遍黄盒子，点击开始随机拼写\n当前为免费课本，为方便用户体验，学完一课当天即可复习，正式课本需按照课程安排进行学习";
-      else if (tmpLesson.BoxId == 4)
+      else if (tmpLesson.BoxId == Global.GREENBOX)
         this.tLesson.text = "第" + loop.ToString() + "遍绿盒子，点击开始练习拼写\n当前为免费课本，为方便用户体验，学完一课当天即可复习，正式课本需按照课程安排进行学习";
-      else if (tmpLesson.BoxId == 5)
+      else if (tmpLesson.BoxId == Global.BLUEBOX)
         this.tLesson.text = "第" + loop.ToString() + "遍蓝盒子，点击开始句子填空\n当前为免费课本，为方便用户体验，学完一课当天即可复习，正式课本需按照课程安排进行学习";
-      else if (tmpLesson.BoxId == 6)
+      else if (tmpLesson.BoxId == Global.PURPLEBOX)
         this.tLesson.text = "该课已进入紫盒子，点击开始学习第" + (loop + 1).ToString() + "遍\n当前为免费课本，为方便用户体验，学完一课当天即可复习，正式课本需按照课程安排进行学习";
       else
         this.tLesson.text = "点击开始学习";
       this.bStart.gameObject.SetActive(true);
       this.bHelp.gameObject.SetActive(false);
     }
-    else if (tmpLesson.BoxId == 3 || tmpLesson.BoxId == 4 || (tmpLesson.BoxId == 5 || tmpLesson.BoxId == 6))
+    else if (tmpLesson.BoxId == Global.YELLOWBOX || tmpLesson.BoxId == Global.GREENBOX || (tmpLesson.BoxId == Global.BLUEBOX || tmpLesson.BoxId == Global.PURPLEBOX))
     {
       if (studyDays <= 0)
       {
         int loop = tmpLesson.StudyLoop + 1;
-        if (tmpLesson.BoxId == 3)
+        if (tmpLesson.BoxId == Global.YELLOWBOX)
         {
           this.tLesson.text = "第" + loop.ToString() + "遍黄盒子，点击开始随机拼写";
           this.bStart.gameObject.SetActive(true);
           this.bHelp.gameObject.SetActive(false);
         }
-        else if (tmpLesson.BoxId == 4)
+        else if (tmpLesson.BoxId == Global.GREENBOX)
         {
-          if (tmpLesson.StudyLoop == 0 && tmpLesson.BookType == 0)
+          if (tmpLesson.StudyLoop == 0 && tmpLesson.BookType == Global.BOOKTYPE_FOLLOW)
             this.tLesson.text = "第" + loop.ToString() + "遍绿盒子，点击开始练习拼写";
           else
             this.tLesson.text = "第" + loop.ToString() + "遍绿盒子，点击开始练习难词拼写";
           this.bStart.gameObject.SetActive(true);
           this.bHelp.gameObject.SetActive(false);
         }
-        else if (tmpLesson.BoxId == 5)
+        else if (tmpLesson.BoxId == Global.BLUEBOX)
         {
-          if (tmpLesson.StudyLoop == 0 && tmpLesson.BookType == 0)
+          if (tmpLesson.StudyLoop == 0 && tmpLesson.BookType == Global.BOOKTYPE_FOLLOW)
             this.tLesson.text = "第" + loop.ToString() + "遍蓝盒子，点击开始句子填空";
           else
             this.tLesson.text = "第" + loop.ToString() + "遍蓝盒子，点击开始练习难词填空";
@@ -838,7 +838,7 @@ public class main : MonoBehaviour
         }
         else
         {
-          if (tmpLesson.BoxId != 6)
+          if (tmpLesson.BoxId != Global.PURPLEBOX)
             return;
           ++loop;
           this.tLesson.text = "该课已进入紫盒子，点击开始学习第" + loop.ToString() + "遍";
@@ -849,19 +849,19 @@ public class main : MonoBehaviour
       else if (studyDays <= 10)
       {
         int loop = tmpLesson.StudyLoop + 1;
-        if (tmpLesson.BoxId == 3)
+        if (tmpLesson.BoxId == Global.YELLOWBOX)
         {
           this.tLesson.text = "该课在第" + loop.ToString() + "遍黄盒子，还有" + studyDays.ToString() + "天才可以学习";
           this.bStart.gameObject.SetActive(false);
           this.bHelp.gameObject.SetActive(true);
         }
-        else if (tmpLesson.BoxId == 4)
+        else if (tmpLesson.BoxId == Global.GREENBOX)
         {
           this.tLesson.text = "该课在第" + loop.ToString() + "遍绿盒子，还有" + studyDays.ToString() + "天才可以学习";
           this.bStart.gameObject.SetActive(false);
           this.bHelp.gameObject.SetActive(true);
         }
-        else if (tmpLesson.BoxId == 5)
+        else if (tmpLesson.BoxId == Global.BLUEBOX)
         {
           this.tLesson.text = "该课在第" + loop.ToString() + "遍蓝盒子，还有" + studyDays.ToString() + "天才可以学习";
           this.bStart.gameObject.SetActive(false);
@@ -869,7 +869,7 @@ public class main : MonoBehaviour
         }
         else
         {
-          if (tmpLesson.BoxId != 6)
+          if (tmpLesson.BoxId != Global.PURPLEBOX)
             return;
           ++loop;
           this.tLesson.text = "该课已进入紫盒子，还有" + studyDays.ToString() + "天才可以学习第" + loop.ToString() + "轮";
@@ -976,13 +976,13 @@ public class main : MonoBehaviour
     toggle.GetComponent<RectTransform>().localScale = new Vector3(1f, 1f, 1f);
     toggle.GetComponent<RectTransform>().SetParent(this.vLesson.transform.GetComponent<RectTransform>(), false);
     Image[] componentsInChildren = toggle.GetComponentsInChildren<Image>();
-    if (boxId == 3)
+    if (boxId == Global.YELLOWBOX)
       componentsInChildren[3].color = Color.yellow;
-    else if (boxId == 4)
+    else if (boxId == Global.GREENBOX)
       componentsInChildren[3].color = Color.green;
-    else if (boxId == 5)
+    else if (boxId == Global.BLUEBOX)
       componentsInChildren[3].color = Color.blue;
-    else if (boxId == 6)
+    else if (boxId == Global.PURPLEBOX)
       componentsInChildren[3].color = new Color(0.6f, 0.27f, 0.6f, 1f);
     else
       componentsInChildren[3].color = Color.white;
