@@ -189,19 +189,19 @@ public class study : MonoBehaviour {
         // event is still queued.
         if (Global.User.EnableAssistant == 1)
         {
-            if (Global.User.Assistant == "AssistantBobo")
+            if (Global.User.Assistant == Global.ASSISTANT_BOBO)
             {
                 sA.GetComponent<Animator>().runtimeAnimatorController = Resources.Load("assistant/BoboAnima/bobo") as RuntimeAnimatorController;
             }
-            else if (Global.User.Assistant == "AssistantWanzi")
+            else if (Global.User.Assistant == Global.ASSISTANT_WANZI)
             {
                 sA.GetComponent<Animator>().runtimeAnimatorController = Resources.Load("assistant/WanziAnima/wanzi") as RuntimeAnimatorController;
             }
-            else if (Global.User.Assistant == "AssistantLily")
+            else if (Global.User.Assistant == Global.ASSISTANT_LILY)
             {
                 sA.GetComponent<Animator>().runtimeAnimatorController = Resources.Load("assistant/LilyAnima/lily") as RuntimeAnimatorController;
             }
-            else if (Global.User.Assistant == "AssistantFuzi")
+            else if (Global.User.Assistant == Global.ASSISTANT_FUZI)
             {
                 sA.GetComponent<Animator>().runtimeAnimatorController = Resources.Load("assistant/FuziAnima/fuzi") as RuntimeAnimatorController;
             }
@@ -252,7 +252,7 @@ public class study : MonoBehaviour {
         // The study box follows the lesson, and AddWordAnima and SetWord branch on CurrentBoxId.
         Global.User.CurrentBoxId = Global.User.CurrentLesson.BoxId;
         // Starts the study clock that FixedUpdate counts.
-        Global.UserStatus.BackTimerStatus = 1;
+        Global.UserStatus.BackTimerStatus = Global.UserStatus.BACK_TIMER_VALID;
         Global.Log("=================before Sound.LoadNetAudio() ");
         Sound.IsDownComplete = false;
         StartCoroutine(Sound.DownNetAudio(false));
@@ -269,26 +269,26 @@ public class study : MonoBehaviour {
         Global.User.TodayValidSec += ValidCountSec;
         // Boxes 2 to 5 also add to their own daily total; other box ids add only to the overall
         // and lesson totals.
-        if (Global.User.CurrentLesson.BoxId == 2)
+        if (Global.User.CurrentLesson.BoxId == Global.WHITEBOX)
         {
             Global.User.TodayWhiteValidSec += ValidCountSec;
         }
-        else if (Global.User.CurrentLesson.BoxId == 3)
+        else if (Global.User.CurrentLesson.BoxId == Global.YELLOWBOX)
         {
             Global.User.TodayYellowValidSec += ValidCountSec;
         }
-        else if (Global.User.CurrentLesson.BoxId == 4)
+        else if (Global.User.CurrentLesson.BoxId == Global.GREENBOX)
         {
             Global.User.TodayGreenValidSec += ValidCountSec;
         }
-        else if (Global.User.CurrentLesson.BoxId == 5)
+        else if (Global.User.CurrentLesson.BoxId == Global.BLUEBOX)
         {
             Global.User.TodayBlueValidSec += ValidCountSec;
         }
         Global.User.CurrentLesson.LessonTimer += ValidCountSec;
         ValidCountSec = 0;
 
-        if (bName == "w")
+        if (bName == Global.BUTTON_WRONG)
         {
             PlaySound(-1);
             Global.User.TodayClickTimes++;
@@ -298,7 +298,7 @@ public class study : MonoBehaviour {
             Global.UserStatus.AssistantYesNoTimesInLoop++;
             Global.UserStatus.AssistantTotalErrorTimes++;
         }
-        else if (bName == "r")
+        else if (bName == Global.BUTTON_RIGHT)
         {
             PlaySound(-1);
             Global.User.TodayClickTimes++;
@@ -307,7 +307,7 @@ public class study : MonoBehaviour {
 
             Global.UserStatus.AssistantYesNoTimesInLoop++;
         }
-        else if (bName == "y")
+        else if (bName == Global.BUTTON_YES)
         {
             PlaySound(-1);
             Global.User.TodayClickTimes++;
@@ -316,7 +316,7 @@ public class study : MonoBehaviour {
             Global.UserStatus.AssistantYesNoTimesInLoop++;
 
         }
-        else if (bName == "n")
+        else if (bName == Global.BUTTON_NO)
         {
             PlaySound(-1);
             Global.User.TodayClickTimes++;
@@ -326,7 +326,7 @@ public class study : MonoBehaviour {
             Global.UserStatus.AssistantYesNoTimesInLoop++;
             Global.UserStatus.AssistantTotalErrorTimes++;
         }
-        else if (bName == "p")
+        else if (bName == Global.BUTTON_PASS)
         {
             PlaySound(-1);
             Global.User.TodayClickTimes++;
@@ -334,7 +334,7 @@ public class study : MonoBehaviour {
             Global.User.TodayShowWord++;
             Global.User.TodayWrongWord++;
         }
-        else if (bName == "c")
+        else if (bName == Global.BUTTON_CANT)
         {
             // Guess mode plays the word on giving up, because its pronunciation is held back until
             // then. Other modes just stop any playing audio.
@@ -356,7 +356,7 @@ public class study : MonoBehaviour {
             Global.UserStatus.AssistantYesNoTimesInLoop++;
             Global.UserStatus.AssistantTotalErrorTimes++;
         }
-        else if (bName == "s" || bName == "e")
+        else if (bName == Global.BUTTON_SPELLRIGHT || bName == Global.BUTTON_SPELLWRONG)
         {
             // Counts as activity for the clock, but a spelling result adds nothing to the click
             // statistics.
@@ -545,7 +545,7 @@ public class study : MonoBehaviour {
                 if (Global.DebugMode == 1)
                 {
                     Global.Log("Debug Press Enter!");
-                    OnClick("y");
+                    OnClick(Global.BUTTON_YES);
                     StateExplain();
                 }
             }
@@ -665,7 +665,7 @@ public class study : MonoBehaviour {
 
     private void OnRightClick()
     {
-        OnClick("r");
+        OnClick(Global.BUTTON_RIGHT);
         WordSort.SetResult(AppData.CurrentWord.WordId, true);
 
         // The word is added to the completed list only once WordSort reports it remembered.
@@ -679,7 +679,7 @@ public class study : MonoBehaviour {
 
     private void OnWrongClick()
     {
-        OnClick("w");
+        OnClick(Global.BUTTON_WRONG);
         tPass.text = "请仔细记忆这个单词";
         WordSort.SetResult(AppData.CurrentWord.WordId, false);
         StatePass();
@@ -687,13 +687,13 @@ public class study : MonoBehaviour {
 
     private void OnPassClick()
     {
-        OnClick("p");
+        OnClick(Global.BUTTON_PASS);
         StatePoint();
     }
 
     private void OnSpellClick()
     {
-        OnClick("c");
+        OnClick(Global.BUTTON_CANT);
         WordSort.SetResult(AppData.CurrentWord.WordId, false);
         StatePass();
     }
@@ -724,14 +724,14 @@ public class study : MonoBehaviour {
 
     private void SpellRight()
     {
-        OnClick("s");
+        OnClick(Global.BUTTON_SPELLRIGHT);
         WordSort.SetResult(AppData.CurrentWord.WordId, true);
         if (WordSort.IsWordRemember(AppData.CurrentWord.WordId))
         {
             Global.User.CurrentLesson.CompleteWordList.Add(AppData.CurrentWord.WordId);
             Global.AddConverWord(AppData.CurrentWord.WordId);
             // Only box 5 adds to today's mastered word count.
-            if (Global.User.CurrentBoxId == 5)
+            if (Global.User.CurrentBoxId == Global.BLUEBOX)
             {
                 Global.User.TodayCompleteWord++;
             }
@@ -740,7 +740,7 @@ public class study : MonoBehaviour {
     }
     private void SpellWrong()
     {
-        OnClick("e");
+        OnClick(Global.BUTTON_SPELLWRONG);
         WordSort.SetResult(AppData.CurrentWord.WordId, false);
         StatePass();
     }
@@ -778,7 +778,7 @@ public class study : MonoBehaviour {
 
         // The first loop through box 2 saves and continues into box 3 through SaveLesson. Every
         // other case only shows today's and overall figures with a back button.
-        if (Global.User.CurrentBoxId == 2 &&  Global.User.CurrentLesson.StudyLoop == 0)
+        if (Global.User.CurrentBoxId == Global.WHITEBOX &&  Global.User.CurrentLesson.StudyLoop == 0)
         {
             modalWaitting.Show("正在保存数据，请稍候...");
             // Stops the word animation and any pending memory aid upload, so nothing changes state
@@ -931,7 +931,7 @@ public class study : MonoBehaviour {
                 // A completed lesson stops being current when going back, so main starts with no
                 // lesson or box chosen.
                 Global.User.CurrentLesson = null;
-                Global.User.CurrentBoxId = 0;
+                Global.User.CurrentBoxId = Global.INITBOX;
             }
             foreach (AppData.LessonInfo li in AppData.LessonList)
             {
@@ -946,7 +946,7 @@ public class study : MonoBehaviour {
         }
             // Continuing moves both the user and the lesson to box 3 and queues only the words not
             // yet complete.
-            Global.User.CurrentBoxId = 3; //赋予下一个学习的宝箱为yellow
+            Global.User.CurrentBoxId = Global.YELLOWBOX; //赋予下一个学习的宝箱为yellow
             AppData.StudyWordList.Clear();
             if (Global.User.CurrentLesson == null)
             {
@@ -961,7 +961,7 @@ public class study : MonoBehaviour {
                     AppData.StudyWordList.Add(twi.WordId);
                 }
             }
-            Global.User.CurrentLesson.BoxId = 3;
+            Global.User.CurrentLesson.BoxId = Global.YELLOWBOX;
             // WordSort is reset for the new box before Continue calls StatePoint.
             WordSort.InitWord(Global.User.CurrentLesson, Global.User.TrueMemoryEngine);
             Global.Log("CurrentBoxId " + Global.User.CurrentBoxId + " -> Global.User.CurrentLesson.BoxId:" + Global.User.CurrentLesson.BoxId);
@@ -1026,31 +1026,31 @@ public class study : MonoBehaviour {
             {
                 switch (lessonInfo.BoxId)
                 {
-                    case 0:
-                    case 1:
-                    case 2:
+                    case Global.INITBOX:
+                    case Global.ALLBOX:
+                    case Global.WHITEBOX:
                         {
-                            lessonInfo.BoxId = 3;
+                            lessonInfo.BoxId = Global.YELLOWBOX;
                             break;
                         }
-                    case 3:
+                    case Global.YELLOWBOX:
                         {
-                            lessonInfo.BoxId = 4;
+                            lessonInfo.BoxId = Global.GREENBOX;
                             break;
                         }
-                    case 4:
+                    case Global.GREENBOX:
                         {
-                            lessonInfo.BoxId = 5;
+                            lessonInfo.BoxId = Global.BLUEBOX;
                             break;
                         }
-                    case 5:
+                    case Global.BLUEBOX:
                         {
-                            lessonInfo.BoxId = 6;
+                            lessonInfo.BoxId = Global.PURPLEBOX;
                             break;
                         }
-                    case 6:
+                    case Global.PURPLEBOX:
                         {
-                            lessonInfo.BoxId = 3;
+                            lessonInfo.BoxId = Global.YELLOWBOX;
                             break;
                         }
                     default:
@@ -1061,40 +1061,40 @@ public class study : MonoBehaviour {
             {
                 switch (lessonInfo.BoxId)
                 {
-                    case 0:
-                    case 1:
-                    case 2:
+                    case Global.INITBOX:
+                    case Global.ALLBOX:
+                    case Global.WHITEBOX:
                         {
                             // Book type 1 always goes from boxes 0 to 3 to box 4. From box 4 it
                             // goes straight to 6 when there are no difficult or focus words.
-                            lessonInfo.BoxId = 4;
+                            lessonInfo.BoxId = Global.GREENBOX;
                             break;
                         }
-                    case 3:
+                    case Global.YELLOWBOX:
                         {
-                            lessonInfo.BoxId = 4;
+                            lessonInfo.BoxId = Global.GREENBOX;
                             break;
                         }
-                    case 4:
+                    case Global.GREENBOX:
                         {
                             if (lessonInfo.DifficultVocabulary.Count == 0 && lessonInfo.FocusList.Count == 0)
                             {
-                                lessonInfo.BoxId = 6;
+                                lessonInfo.BoxId = Global.PURPLEBOX;
                             }
                             else
                             {
-                                lessonInfo.BoxId = 5;
+                                lessonInfo.BoxId = Global.BLUEBOX;
                             }
                             break;
                         }
-                    case 5:
+                    case Global.BLUEBOX:
                         {
-                            lessonInfo.BoxId = 6;
+                            lessonInfo.BoxId = Global.PURPLEBOX;
                             break;
                         }
-                    case 6:
+                    case Global.PURPLEBOX:
                         {
-                            lessonInfo.BoxId = 3;
+                            lessonInfo.BoxId = Global.YELLOWBOX;
                             break;
                         }
                     default:
@@ -1108,47 +1108,47 @@ public class study : MonoBehaviour {
             {
                 switch (lessonInfo.BoxId)
                 {
-                    case 0:
-                    case 1:
-                    case 2:
+                    case Global.INITBOX:
+                    case Global.ALLBOX:
+                    case Global.WHITEBOX:
                         {
                             // On later loops, a book type 0 lesson with no difficult or focus
                             // words skips box 3 and goes to 4.
                             if (lessonInfo.DifficultVocabulary.Count == 0 && lessonInfo.FocusList.Count == 0)
                             {
-                                lessonInfo.BoxId = 4;
+                                lessonInfo.BoxId = Global.GREENBOX;
                             }
                             else
                             {
-                                lessonInfo.BoxId = 3;
+                                lessonInfo.BoxId = Global.YELLOWBOX;
                             }
                             break;
                         }
-                    case 3:
+                    case Global.YELLOWBOX:
                         {
-                            lessonInfo.BoxId = 4;
+                            lessonInfo.BoxId = Global.GREENBOX;
                             break;
                         }
-                    case 4:
+                    case Global.GREENBOX:
                         {
                             if (lessonInfo.DifficultVocabulary.Count == 0 && lessonInfo.FocusList.Count == 0)
                             {
-                                lessonInfo.BoxId = 6;
+                                lessonInfo.BoxId = Global.PURPLEBOX;
                             }
                             else
                             {
-                                lessonInfo.BoxId = 5;
+                                lessonInfo.BoxId = Global.BLUEBOX;
                             }
                             break;
                         }
-                    case 5:
+                    case Global.BLUEBOX:
                         {
-                            lessonInfo.BoxId = 6;
+                            lessonInfo.BoxId = Global.PURPLEBOX;
                             break;
                         }
-                    case 6:
+                    case Global.PURPLEBOX:
                         {
-                            lessonInfo.BoxId = 3;
+                            lessonInfo.BoxId = Global.YELLOWBOX;
                             break;
                         }
                     default:
@@ -1159,38 +1159,38 @@ public class study : MonoBehaviour {
             {
                 switch (lessonInfo.BoxId)
                 {
-                    case 0:
-                    case 1:
-                    case 2:
+                    case Global.INITBOX:
+                    case Global.ALLBOX:
+                    case Global.WHITEBOX:
                         {
-                            lessonInfo.BoxId = 4;
+                            lessonInfo.BoxId = Global.GREENBOX;
                             break;
                         }
-                    case 3:
+                    case Global.YELLOWBOX:
                         {
-                            lessonInfo.BoxId = 4;
+                            lessonInfo.BoxId = Global.GREENBOX;
                             break;
                         }
-                    case 4:
+                    case Global.GREENBOX:
                         {
                             if (lessonInfo.DifficultVocabulary.Count == 0 && lessonInfo.FocusList.Count == 0)
                             {
-                                lessonInfo.BoxId = 6;
+                                lessonInfo.BoxId = Global.PURPLEBOX;
                             }
                             else
                             {
-                                lessonInfo.BoxId = 5;
+                                lessonInfo.BoxId = Global.BLUEBOX;
                             }
                             break;
                         }
-                    case 5:
+                    case Global.BLUEBOX:
                         {
-                            lessonInfo.BoxId = 6;
+                            lessonInfo.BoxId = Global.PURPLEBOX;
                             break;
                         }
-                    case 6:
+                    case Global.PURPLEBOX:
                         {
-                            lessonInfo.BoxId = 3;
+                            lessonInfo.BoxId = Global.YELLOWBOX;
                             break;
                         }
                     default:
@@ -1265,7 +1265,7 @@ public class study : MonoBehaviour {
         pWord.SetActive(true);
         pShow.SetActive(true); //最下面那块长方形的提示框
         // A five-second countdown to decide; when it runs out, CheckRemain shows the pass screen.
-        RemainMS = 5;//倒计时
+        RemainMS = Global.TIME_TO_SHOW;//倒计时
         tSec.text = RemainMS.ToString();
         tSec.gameObject.SetActive(true);
     }
@@ -1303,9 +1303,9 @@ public class study : MonoBehaviour {
         // After 60 seconds without any OnClick, the clock is paused and a dialog is shown.
         // GoOnStudy resets ValidCountSec without adding it, so that idle minute never counts as
         // study time.
-        if (ValidCountSec >= 60)//超时了一分钟不操作
+        if (ValidCountSec >= Global.UserStatus.ASSISTANT_BREAK_TIME)//超时了一分钟不操作
         {
-            Global.UserStatus.BackTimerStatus = 0;
+            Global.UserStatus.BackTimerStatus = Global.UserStatus.BACK_TIMER_PAUSE;
             Global.UserStatus.AssistantTotalTimesInLoop = 0;
             Global.UserStatus.AssistantErrorTimesInLoop = 0;
             Global.UserStatus.AssistantYesNoTimesInLoop = 0;
@@ -1334,10 +1334,10 @@ public class study : MonoBehaviour {
         // Every 300 counted seconds the assistant reacts. When AssistantTotalTimesInLoop is below
         // 15, a tired message is shown. Otherwise the error ratio is checked, and the 15 minimum
         // also keeps that division away from zero. 10 errors out of 15 is about 0.67, above 0.6.
-        if (Global.UserStatus.BackTimerValidSec >= 300)//超过五分钟。
+        if (Global.UserStatus.BackTimerValidSec >= Global.UserStatus.ASSISTANT_VALID_LOOP)//超过五分钟。
         {
             Global.UserStatus.BackTimerValidSec = 0;
-            if (Global.UserStatus.AssistantTotalTimesInLoop < 15)
+            if (Global.UserStatus.AssistantTotalTimesInLoop < Global.UserStatus.ASSISTANT_LOOP_CLICK)
             {
                 if (Global.UserStatus.AssistantTiredTimes == 0)
                 {
@@ -1362,7 +1362,7 @@ public class study : MonoBehaviour {
             }
             else
             {
-                if (((double)Global.UserStatus.AssistantErrorTimesInLoop / (double)Global.UserStatus.AssistantTotalTimesInLoop) > 0.6)
+                if (((double)Global.UserStatus.AssistantErrorTimesInLoop / Global.UserStatus.AssistantTotalTimesInLoop) > Global.UserStatus.ASSISTANT_LOOP_ERROR_PERCENT)
                 {
                     if (Global.UserStatus.AssistantTiredShortTimes == 0)
                     {
@@ -1388,7 +1388,7 @@ public class study : MonoBehaviour {
 
         // BackTimerSec is not reset here, so the assistant appears every 20 seconds of counted
         // time.
-        if (Global.UserStatus.BackTimerSec % 20 == 0)
+        if (Global.UserStatus.BackTimerSec % Global.UserStatus.ASSISTANT_ACTION_TIME == 0)
         {
             ShowAssistant();
         }
@@ -1397,7 +1397,7 @@ public class study : MonoBehaviour {
         // order. A milestone second returns early and skips the error check until the next second.
         if (Global.UserStatus.AssistantStudyHardMode == 0)
         {
-            if (Global.User.TodayValidSec >= 1800)
+            if (Global.User.TodayValidSec >= Global.UserStatus.ASSISTANT_FIRST_REST)
             {
                 SpriteAct.AddEvent("StudyHard30", 1);
                 Global.UserStatus.AssistantStudyHardMode++;
@@ -1406,7 +1406,7 @@ public class study : MonoBehaviour {
         }
         else if (Global.UserStatus.AssistantStudyHardMode == 1)
         {
-            if (Global.User.TodayValidSec >= 3600)
+            if (Global.User.TodayValidSec >= Global.UserStatus.ASSISTANT_SECOND_REST)
             {
                 SpriteAct.AddEvent("StudyHard60", 1);
                 Global.UserStatus.AssistantStudyHardMode++;
@@ -1415,7 +1415,7 @@ public class study : MonoBehaviour {
         }
         else if (Global.UserStatus.AssistantStudyHardMode == 2)
         {
-            if (Global.User.TodayValidSec >= 7200)
+            if (Global.User.TodayValidSec >= Global.UserStatus.ASSISTANT_THIRD_REST)
             {
                 SpriteAct.AddEvent("StudyHard120", 1);
                 Global.UserStatus.AssistantStudyHardMode++;
@@ -1426,7 +1426,7 @@ public class study : MonoBehaviour {
         {
             // Fires once when total errors reach 500, since AssistantErrorToMany is set and not
             // cleared here.
-            if (Global.UserStatus.AssistantTotalErrorTimes >= 500)
+            if (Global.UserStatus.AssistantTotalErrorTimes >= Global.UserStatus.ASSISTANT_TOTAL_ERROR)
             {
                 SpriteAct.AddEvent("StudyHard500", 1);
                 Global.UserStatus.AssistantErrorToMany = 1;
@@ -1437,7 +1437,7 @@ public class study : MonoBehaviour {
     private void FixedUpdate()
     {
         // While BackTimerStatus is 0, both the study clock and the on-screen countdown stop.
-        if (Global.UserStatus.BackTimerStatus == 0)
+        if (Global.UserStatus.BackTimerStatus == Global.UserStatus.BACK_TIMER_PAUSE)
             return;
 
         // Counts 20 ms per call, matching Unity's default fixed timestep of 0.02 s, so 50 calls
@@ -1468,7 +1468,7 @@ public class study : MonoBehaviour {
             {
                 // "o" only flushes the activity clock; the timeout itself is recorded as a wrong
                 // answer.
-                OnClick("o");
+                OnClick(Global.BUTTON_OUTTIME);
                 WordSort.SetResult(AppData.CurrentWord.WordId, false);
                 tPass.text = "超时!";
                 StatePass();
@@ -1486,14 +1486,14 @@ public class study : MonoBehaviour {
     void GoOnStudy()
     {
         modalPanel.ClosePanel();
-        Global.UserStatus.BackTimerStatus = 1;
+        Global.UserStatus.BackTimerStatus = Global.UserStatus.BACK_TIMER_VALID;
         ValidCountSec = 0;
     }
 
     void ShowWord()
     {
         // In box 2 the word is drawn as character items in pWord, so tWord is left as it is.
-        if (Global.User.CurrentBoxId != 2)
+        if (Global.User.CurrentBoxId != Global.WHITEBOX)
         {
             tWord.text = AppData.CurrentWord.Word;
             tWord.gameObject.SetActive(true);
@@ -1546,7 +1546,7 @@ public class study : MonoBehaviour {
         float w = 0;
         // In box 2 the width is the sum of WList, the character row's width; otherwise it is the
         // rendered width of tWord.
-        if (Global.User.CurrentBoxId == 2)
+        if (Global.User.CurrentBoxId == Global.WHITEBOX)
         {
             foreach (float width in WList)
             {
@@ -1631,7 +1631,7 @@ public class study : MonoBehaviour {
 
         pSpell.SetActive(true);
         // Words longer than 7 characters get 50 seconds instead of 30.
-        RemainMS = 30;
+        RemainMS = Global.TIME_TO_SPELL;
         if (AppData.CurrentWord.Word.Length > 7)
             RemainMS = 50;
         tSec.text = RemainMS.ToString();
@@ -1652,7 +1652,7 @@ public class study : MonoBehaviour {
         SetWord();
 
         pSpell.SetActive(true);
-        RemainMS = 30;
+        RemainMS = Global.TIME_TO_GUESS;
         if (AppData.CurrentWord.Word.Length > 7)
             RemainMS = 50;
         tSec.text = RemainMS.ToString();
@@ -1674,7 +1674,7 @@ public class study : MonoBehaviour {
         OnClick("soundword");
 
         pSpell.SetActive(true);
-        RemainMS = 30;
+        RemainMS = Global.TIME_TO_FILL;
         if (AppData.CurrentWord.Word.Length > 7)
             RemainMS = 50;
         tSec.text = RemainMS.ToString();
@@ -1718,7 +1718,7 @@ public class study : MonoBehaviour {
             {
                 tWord.text = "_";
             }
-            else if (Global.User.CurrentBoxId == 3) // yellow
+            else if (Global.User.CurrentBoxId == Global.YELLOWBOX) // yellow
             {
                 // Yellow box: hides a run of fillNum consecutive letters starting at a random
                 // index. range is chosen so that fillIndex + fillNum never passes the word length.
@@ -2226,13 +2226,13 @@ public class study : MonoBehaviour {
 
     void OnYesClick()
     {
-        OnClick("y");
+        OnClick(Global.BUTTON_YES);
         StateExplain();
     }
 
     void OnNoClick()
     {
-        OnClick("n");
+        OnClick(Global.BUTTON_NO);
         // Recorded as wrong at once, then the full word is shown.
         WordSort.SetResult(AppData.CurrentWord.WordId, false);
         tPass.text = "请仔细记忆这个单词";
@@ -2410,7 +2410,7 @@ public class study : MonoBehaviour {
         // Only box 2 builds the on-screen character row. Phrases with a space, words whose split
         // equals the lowercased word, and splits that fail to parse are laid out one character per
         // item.
-        if (Global.User.CurrentBoxId == 2)
+        if (Global.User.CurrentBoxId == Global.WHITEBOX)
         {
             if (Global.User.EnableDivide == 0)
             {
@@ -2463,8 +2463,8 @@ public class study : MonoBehaviour {
         }
         else if (AppData.CurrentWord.UseMemId == -1) //使用个人记忆法
         {
-            SetMemByType(6);
-            ClickMemButton(6);
+            SetMemByType(Global.MEM_USER);
+            ClickMemButton(Global.MEM_USER);
         }
         else//查找已有的记忆法
         {
@@ -2487,7 +2487,7 @@ public class study : MonoBehaviour {
     void SetMemByType(int memType)
     {
         Global.Log("Mem nums :" + AppData.CurrentWord.MemList.Count);
-        AppData.Mnemonic mm = GetMemByType(1);
+        AppData.Mnemonic mm = GetMemByType(Global.MEM_HOMOPHONIC);
         if (mm != null && mm.Context != "")
         {
             tMemH.text = mm.Context;
@@ -2499,7 +2499,7 @@ public class study : MonoBehaviour {
             bMemH.gameObject.SetActive(false);
         }
 
-        mm = GetMemByType(3);
+        mm = GetMemByType(Global.MEM_MORPHEME);
         if (mm != null && mm.Context != "")
         {
             tMemM.text = mm.Context;
@@ -2512,7 +2512,7 @@ public class study : MonoBehaviour {
             bMemM.gameObject.SetActive(false);
         }
 
-        mm = GetMemByType(4);
+        mm = GetMemByType(Global.MEM_ANALOGY);
         if (mm != null && mm.Context != "")
         {
             tMemA.text = mm.Context;
@@ -2524,7 +2524,7 @@ public class study : MonoBehaviour {
             bMemA.gameObject.SetActive(false);
         }
 
-        mm = GetMemByType(2);
+        mm = GetMemByType(Global.MEM_CODING);
         if (mm != null && mm.Context != "")
         {
             tMemC.text = mm.Context;
@@ -2536,9 +2536,9 @@ public class study : MonoBehaviour {
             bMemC.gameObject.SetActive(false);
         }
 
-        if (memType == 3)
+        if (memType == Global.MEM_MORPHEME)
         {
-            AppData.Mnemonic mem = GetMemByType(3);
+            AppData.Mnemonic mem = GetMemByType(Global.MEM_MORPHEME);
             if (mem != null)
             {
                 tMemTitle.text = "词素法:";
@@ -2546,9 +2546,9 @@ public class study : MonoBehaviour {
                 return;
             }
         }
-        else if (memType == 1)
+        else if (memType == Global.MEM_HOMOPHONIC)
         {
-            AppData.Mnemonic mem = GetMemByType(1);
+            AppData.Mnemonic mem = GetMemByType(Global.MEM_HOMOPHONIC);
             if (mem != null)
             {
                 tMemTitle.text = "谐音法:";
@@ -2556,9 +2556,9 @@ public class study : MonoBehaviour {
                 return;
             }
         }
-        else if (memType == 2)
+        else if (memType == Global.MEM_CODING)
         {
-            AppData.Mnemonic mem = GetMemByType(2);
+            AppData.Mnemonic mem = GetMemByType(Global.MEM_CODING);
             if (mem != null)
             {
                 tMemTitle.text = "联想法:";
@@ -2566,9 +2566,9 @@ public class study : MonoBehaviour {
                 return;
             }
         }
-        else if (memType == 4)
+        else if (memType == Global.MEM_ANALOGY)
         {
-            AppData.Mnemonic mem = GetMemByType(4);
+            AppData.Mnemonic mem = GetMemByType(Global.MEM_ANALOGY);
             if (mem != null)
             {
                 tMemTitle.text = "类比法:";
@@ -2576,7 +2576,7 @@ public class study : MonoBehaviour {
                 return;
             }
         }
-        else if (memType == 5)
+        else if (memType == Global.MEM_NET)
         {
             if (AppData.CurrentWord.UseMemId != 0)
             {
@@ -2591,7 +2591,7 @@ public class study : MonoBehaviour {
                 }
             }
         }
-        else if (memType == 6)
+        else if (memType == Global.MEM_USER)
         {
             foreach (AppData.Mnemonic mem in AppData.CurrentWord.MemList)
             {
@@ -2606,39 +2606,39 @@ public class study : MonoBehaviour {
         else if (memType == 0)
         {
             // With nothing chosen, types are tried in the order 1, 3, 4, then 2.
-            mm = GetMemByType(1);
+            mm = GetMemByType(Global.MEM_HOMOPHONIC);
             if (mm != null)
             {
                 tMemTitle.text = "谐音法:";
                 tMemTip.text = mm.Context;
-                ClickMemButton(1);
+                ClickMemButton(Global.MEM_HOMOPHONIC);
                 return;
             }
 
-            mm = GetMemByType(3);
+            mm = GetMemByType(Global.MEM_MORPHEME);
             if (mm != null)
             {
                 tMemTitle.text = "词素法:";
                 tMemTip.text = mm.Context;
-                ClickMemButton(3);
+                ClickMemButton(Global.MEM_MORPHEME);
                 return;
             }
 
-            mm = GetMemByType(4);
+            mm = GetMemByType(Global.MEM_ANALOGY);
             if (mm != null)
             {
                 tMemTitle.text = "类比法:";
                 tMemTip.text = mm.Context;
-                ClickMemButton(4);
+                ClickMemButton(Global.MEM_ANALOGY);
                 return;
             }
 
-            mm = GetMemByType(2);
+            mm = GetMemByType(Global.MEM_CODING);
             if (mm != null)
             {
                 tMemTitle.text = "联想法:";
                 tMemTip.text = mm.Context;
-                ClickMemButton(2);
+                ClickMemButton(Global.MEM_CODING);
 
                 return;
             }
@@ -2673,13 +2673,13 @@ public class study : MonoBehaviour {
     {
         NoClickMemButton(CurrentMemButtonId);
         CurrentMemButtonId = memType;
-        if (memType == 4)
+        if (memType == Global.MEM_ANALOGY)
             bMemA.interactable = false;
-        else if (memType == 2)
+        else if (memType == Global.MEM_CODING)
             bMemC.interactable = false;
-        else if (memType == 1)
+        else if (memType == Global.MEM_HOMOPHONIC)
             bMemH.interactable = false;
-        else if (memType == 3)
+        else if (memType == Global.MEM_MORPHEME)
             bMemM.interactable = false;
     }
 
@@ -2692,19 +2692,19 @@ public class study : MonoBehaviour {
             Global.FirstMem = 1;
 
         }
-        AppData.Mnemonic mem = GetMemByType(4);
+        AppData.Mnemonic mem = GetMemByType(Global.MEM_ANALOGY);
         if (mem != null)
         {
             SetMemToWord(mem.Id);
 
             mem.Used++;
 
-            ClickMemButton(4);
-            SetMemByType(4);
+            ClickMemButton(Global.MEM_ANALOGY);
+            SetMemByType(Global.MEM_ANALOGY);
 
             // AddMem sends this at the next StatePoint. Each pick overwrites the last, so only the
             // final pick for a word is sent.
-            UserClickMemType = 4;
+            UserClickMemType = Global.MEM_ANALOGY;
             SelectMemId = mem.Id;
         }
     }
@@ -2718,17 +2718,17 @@ public class study : MonoBehaviour {
             Global.FirstMem = 1;
 
         }
-        AppData.Mnemonic mem = GetMemByType(2);
+        AppData.Mnemonic mem = GetMemByType(Global.MEM_CODING);
         if (mem != null)
         {
             SetMemToWord(mem.Id);
 
             mem.Used++;
 
-            ClickMemButton(2);
-            SetMemByType(2);
+            ClickMemButton(Global.MEM_CODING);
+            SetMemByType(Global.MEM_CODING);
 
-            UserClickMemType = 2;
+            UserClickMemType = Global.MEM_CODING;
             SelectMemId = mem.Id;
 
         }
@@ -2743,17 +2743,17 @@ public class study : MonoBehaviour {
             Global.FirstMem = 1;
 
         }
-        AppData.Mnemonic mem = GetMemByType(1);
+        AppData.Mnemonic mem = GetMemByType(Global.MEM_HOMOPHONIC);
         if (mem != null)
         {
             SetMemToWord(mem.Id);
 
             mem.Used++;
 
-            ClickMemButton(1);
-            SetMemByType(1);
+            ClickMemButton(Global.MEM_HOMOPHONIC);
+            SetMemByType(Global.MEM_HOMOPHONIC);
 
-            UserClickMemType = 1;
+            UserClickMemType = Global.MEM_HOMOPHONIC;
             SelectMemId = mem.Id;
         }
     }
@@ -2767,16 +2767,16 @@ public class study : MonoBehaviour {
             Global.FirstMem = 1;
 
         }
-        AppData.Mnemonic mem = GetMemByType(3);
+        AppData.Mnemonic mem = GetMemByType(Global.MEM_MORPHEME);
         if (mem != null)
         {
             SetMemToWord(mem.Id);
 
             mem.Used++;
-            ClickMemButton(3);
-            SetMemByType(3);
+            ClickMemButton(Global.MEM_MORPHEME);
+            SetMemByType(Global.MEM_MORPHEME);
 
-            UserClickMemType = 3;
+            UserClickMemType = Global.MEM_MORPHEME;
             SelectMemId = mem.Id;
         }
     }
@@ -2808,7 +2808,7 @@ public class study : MonoBehaviour {
             if (AppData.CurrentWord.MemList[i].IsShared == true ||
                 AppData.CurrentWord.MemList[i].UserId == Global.User.UserId)
             {
-                if (AppData.CurrentWord.MemList[i].MemType == 5)
+                if (AppData.CurrentWord.MemList[i].MemType == Global.MEM_NET)
                 {
                     MemNList.Add(AppData.CurrentWord.MemList[i]);
                     AddItemToMemN(j, AppData.CurrentWord.MemList[i]);
@@ -2878,16 +2878,16 @@ public class study : MonoBehaviour {
         // SelectMemIndexInList is set when the list opens or an item is picked, and the Use button
         // is enabled only for a non-empty list.
         MemNList[SelectMemIndexInList].Used++;
-        ClickMemButton(5);
+        ClickMemButton(Global.MEM_NET);
         if (Global.FirstNetMem == 0)
         {
             Global.FirstNetMem = 1;
 
         }
-        SetMemByType(5);
+        SetMemByType(Global.MEM_NET);
         ShowMemWin = 0;
         pMemShowN.SetActive(false);
-        UserClickMemType = 5;
+        UserClickMemType = Global.MEM_NET;
         SelectMemId = MemNList[SelectMemIndexInList].Id;
     }
 
@@ -2946,17 +2946,17 @@ public class study : MonoBehaviour {
         {
             return;
         }
-        ClickMemButton(6);
+        ClickMemButton(Global.MEM_USER);
         if (Global.FirstUserMem == 0)
         {
             Global.FirstUserMem = 1;
 
         }
-        SetMemByType(6);
+        SetMemByType(Global.MEM_USER);
         ShowMemWin = 0;
         pMemShowU.SetActive(false);
         // Reported at the next word as type 5, the same as a shared aid.
-        UserClickMemType = 5;
+        UserClickMemType = Global.MEM_NET;
 
         // An aid not yet posted has no id to report.
         AppData.Mnemonic mem = AppData.FindMemPostByCurrentUser();
@@ -2978,7 +2978,7 @@ public class study : MonoBehaviour {
             CurrentUserMem.UserId = Global.User.UserId;
             CurrentUserMem.Used = 1;
             CurrentUserMem.OldUsed = 1;
-            CurrentUserMem.MemType = 5;
+            CurrentUserMem.MemType = Global.MEM_NET;
             CurrentUserMem.UserName = Global.User.UserName;
             CurrentUserMem.NickName = Global.User.NickName;
             AppData.CurrentWord.MemList.Add(CurrentUserMem);
@@ -3052,17 +3052,17 @@ public class study : MonoBehaviour {
 
     void NoClickMemButton(int memType)
     {
-        if (memType == 4)
+        if (memType == Global.MEM_ANALOGY)
             bMemA.interactable = true;
-        else if (memType == 2)
+        else if (memType == Global.MEM_CODING)
             bMemC.interactable = true;
-        else if (memType == 1)
+        else if (memType == Global.MEM_HOMOPHONIC)
             bMemH.interactable = true;
-        else if (memType == 3)
+        else if (memType == Global.MEM_MORPHEME)
             bMemM.interactable = true;
-        else if (memType == 5)
+        else if (memType == Global.MEM_NET)
             bMemN.interactable = true;
-        else if (memType == 6)
+        else if (memType == Global.MEM_USER)
             bMemU.interactable = true;
     }
 
@@ -3447,7 +3447,7 @@ public class study : MonoBehaviour {
         }
         // Boxes 3, 4 and 5 go straight to their exercises. Box 2 reaches the letter animation only
         // with animation enabled and a valid split.
-        if (Global.User.CurrentBoxId == 2)
+        if (Global.User.CurrentBoxId == Global.WHITEBOX)
         {
             if (Global.User.EnableAnima == 0)
             {
@@ -3460,17 +3460,17 @@ public class study : MonoBehaviour {
                 yield break;
             }
         }
-        else if (Global.User.CurrentBoxId == 3)
+        else if (Global.User.CurrentBoxId == Global.YELLOWBOX)
         {
             StateSpell();
             yield break;
         }
-        else if (Global.User.CurrentBoxId == 4)
+        else if (Global.User.CurrentBoxId == Global.GREENBOX)
         {
             StateGuess();
             yield break;
         }
-        else if (Global.User.CurrentBoxId == 5)
+        else if (Global.User.CurrentBoxId == Global.BLUEBOX)
         {
             StateFill();
             yield break;
