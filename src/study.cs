@@ -133,7 +133,7 @@ public class study : MonoBehaviour {
     /// animation.
     /// </summary>
     private int StudyState = 0;
-    private int RemainMS = 0;
+    private int RemainSec = 0;
     private int UseDivide = 0;
     private int ValidCountSec = 0;
     private int tmpMilliSec = 0;
@@ -471,15 +471,14 @@ public class study : MonoBehaviour {
             // A two-character name starting with "k" is a key, and its second character is taken
             // as the key code. This covers "ka" to "kz" from the on-screen keyboard and "k" plus
             // one typed character from Update.
-            int ki;
-            ki = (int)bName[1];
-            Global.Log("OnClick Studystate " + StudyState + " press board key is not null" + ki);
+            int keyCode = bName[1];
+            Global.Log("OnClick Studystate " + StudyState + " press board key is not null" + keyCode);
             // 65 to 90 are 'A' to 'Z', and adding 32 gives 'a' to 'z'; 'P' (80) becomes 'p' (112).
-            if (ki > 64 && ki < 91) //a~z
+            if (keyCode > 64 && keyCode < 91) //a~z
             {
-                ki = ki + 32; //把ASC码大写加上32变为小写
+                keyCode = keyCode + 32; //把ASC码大写加上32变为小写
             }
-            OnKeyClick(ki);
+            OnKeyClick(keyCode);
         }
         else if (bName == "up")
         {
@@ -789,29 +788,23 @@ public class study : MonoBehaviour {
         else
         {
             pEnd.SetActive(true);
-            float StudyMin1 = (float)Global.User.TodayStudySec / (float)60;
-            float ValidMin1 = (float)Global.User.TodayValidSec / (float)60;
-            float ExamMin1 = (float)Global.User.TodayExamSec / (float)60;
-            float StudyMin2 = ((float)Global.User.TotalStudySec + (float)Global.User.TodayStudySec) / (float)60;
-            float ValidMin2 = ((float)Global.User.TotalValidSec + (float)Global.User.TodayValidSec) / (float)60;
-            float ExamMin2 = ((float)Global.User.TotalExamSec + (float)Global.User.TodayExamSec) / (float)60;
+            float StudyMin1 = (float)Global.User.TodayStudySec / 60;
+            float ValidMin1 = (float)Global.User.TodayValidSec / 60;
+            float ExamMin1 = (float)Global.User.TodayExamSec / 60;
+            float StudyMin2 = ((float)Global.User.TotalStudySec + Global.User.TodayStudySec) / 60;
+            float ValidMin2 = ((float)Global.User.TotalValidSec + Global.User.TodayValidSec) / 60;
+            float ExamMin2 = ((float)Global.User.TotalExamSec + Global.User.TodayExamSec) / 60;
             int CompleteWord1 = Global.User.TodayCompleteWord;
             int CompleteWord2 = Global.User.TotalCompleteWord + Global.User.TodayCompleteWord;
-            float ConvertWordPerMin1 = 0;
-            if (Global.User.TodayStudySec != 0)
-                ConvertWordPerMin1 = ((float)(60 * Global.User.TodayConvertWord) / (float)Global.User.TodayStudySec);
-            float ConvertWordPerMin2 = 0;
-            if (Global.User.TotalStudySec + Global.User.TodayStudySec != 0)
-                ConvertWordPerMin2 = ((float)(60 * (Global.User.TotalConvertWord + Global.User.TodayConvertWord)) / (((float)Global.User.TotalStudySec + (float)Global.User.TodayStudySec)));
             // Focus is valid plus exam time as a share of time used: 420 s valid and 60 s exam out
             // of 600 s used give 80.0%. The zero checks leave the value at 0 instead of dividing
             // by zero.
             float ValidPercentage1 = 0;
             if (Global.User.TodayStudySec != 0)
-                ValidPercentage1 = ((float)(100 * (Global.User.TodayValidSec + Global.User.TodayExamSec)) / (float)Global.User.TodayStudySec);
+                ValidPercentage1 = ((float)(100 * (Global.User.TodayValidSec + Global.User.TodayExamSec)) / Global.User.TodayStudySec);
             float ValidPercentage2 = 0;
             if (Global.User.TotalStudySec + Global.User.TodayStudySec != 0)
-                ValidPercentage2 = ((float)(100 * (Global.User.TotalValidSec + Global.User.TotalExamSec + Global.User.TodayValidSec + Global.User.TodayExamSec)) / (float)(Global.User.TotalStudySec + Global.User.TodayStudySec));
+                ValidPercentage2 = ((float)(100 * (Global.User.TotalValidSec + Global.User.TotalExamSec + Global.User.TodayValidSec + Global.User.TodayExamSec)) / (Global.User.TotalStudySec + Global.User.TodayStudySec));
 
             tEndTip.text = "您今日使用时间为" + Math.Round(StudyMin1, 1).ToString() + "分" +
                 "\n您今日有效学习时间为" + Math.Round(ValidMin1, 1).ToString() + "分" +
@@ -852,7 +845,6 @@ public class study : MonoBehaviour {
         {
             Global.Log("Wordmem adduse ret: " + w.text.Trim());
             JSONNode result = JSON.Parse(w.text.Trim());
-            int error = result["error"].AsInt;
         }
         // The pick is cleared whether or not the request succeeded.
         SelectMemId = 0;
@@ -905,19 +897,19 @@ public class study : MonoBehaviour {
         AppData.LessonInBox.Clear();
 
         //获取Book Record
-        string url1 = Global.Server + "userstudy.php";
-        JSONStr js1 = new JSONStr();
-        js1.Add("act", "load");
-        js1.Add("id", Global.User.UserId.ToString());
-        js1.Add("pwd", Global.User.PassWord);
-        js1.Add("book", Global.User.CurrentBookId.ToString());
-        js1.Add("major_ver", Global.MajorVer.ToString());
-        js1.Add("minor_ver", Global.MinorVer.ToString());
-        js1.Add("revision_ver", Global.RevisionVer.ToString());
-        js1.Add("client_type", Global.ClinetType.ToString());
+        string url = Global.Server + "userstudy.php";
+        JSONStr js = new JSONStr();
+        js.Add("act", "load");
+        js.Add("id", Global.User.UserId.ToString());
+        js.Add("pwd", Global.User.PassWord);
+        js.Add("book", Global.User.CurrentBookId.ToString());
+        js.Add("major_ver", Global.MajorVer.ToString());
+        js.Add("minor_ver", Global.MinorVer.ToString());
+        js.Add("revision_ver", Global.RevisionVer.ToString());
+        js.Add("client_type", Global.ClinetType.ToString());
 
-        Global.Log("LoadBookRecord:" + url1);
-        www = AppData.POST(url1, js1);
+        Global.Log("LoadBookRecord:" + url);
+        www = AppData.POST(url, js);
         yield return www;
         Global.Log("LoadBookRecord return" + www.text.Trim()); 
         Global.LoadBookRecord(www.text);
@@ -967,30 +959,21 @@ public class study : MonoBehaviour {
             Global.Log("CurrentBoxId " + Global.User.CurrentBoxId + " -> Global.User.CurrentLesson.BoxId:" + Global.User.CurrentLesson.BoxId);
 
         pEnd.SetActive(true);
-        float StudyMin1 = (float)Global.User.TodayStudySec / (float)60;
-        float ValidMin1 = (float)Global.User.TodayValidSec / (float)60;
-        float ExamMin1 = (float)Global.User.TodayExamSec / (float)60;
-        float StudyMin2 = ((float)Global.User.TotalStudySec + (float)Global.User.TodayStudySec) / (float)60;
-        float ValidMin2 = ((float)Global.User.TotalValidSec + (float)Global.User.TodayValidSec) / (float)60;
-        float ExamMin2 = ((float)Global.User.TotalExamSec + (float)Global.User.TodayExamSec) / (float)60;
+        float StudyMin1 = (float)Global.User.TodayStudySec / 60;
+        float ValidMin1 = (float)Global.User.TodayValidSec / 60;
+        float ExamMin1 = (float)Global.User.TodayExamSec / 60;
+        float StudyMin2 = ((float)Global.User.TotalStudySec + Global.User.TodayStudySec) / 60;
+        float ValidMin2 = ((float)Global.User.TotalValidSec + Global.User.TodayValidSec) / 60;
+        float ExamMin2 = ((float)Global.User.TotalExamSec + Global.User.TodayExamSec) / 60;
         int CompleteWord1 = Global.User.TodayCompleteWord;
         int CompleteWord2 = Global.User.TotalCompleteWord + Global.User.TodayCompleteWord;
-        float ConvertWordPerMin1 = 0;
-
-        if (Global.User.TodayStudySec != 0)
-            ConvertWordPerMin1 = ((float)(60 * Global.User.TodayConvertWord) / (float)Global.User.TodayStudySec);
-        float ConvertWordPerMin2 = 0;
-        if (Global.User.TotalStudySec + Global.User.TodayStudySec != 0)
-            ConvertWordPerMin2 = ((float)(60 * (Global.User.TotalConvertWord + Global.User.TodayConvertWord)) / (((float)Global.User.TotalStudySec + (float)Global.User.TodayStudySec)));
-
-
 
         float ValidPercentage1 = 0;
         if (Global.User.TodayStudySec != 0)
-            ValidPercentage1 = ((float)(100 * (Global.User.TodayValidSec + Global.User.TodayExamSec)) / (float)Global.User.TodayStudySec);
+            ValidPercentage1 = ((float)(100 * (Global.User.TodayValidSec + Global.User.TodayExamSec)) / Global.User.TodayStudySec);
         float ValidPercentage2 = 0;
         if (Global.User.TotalStudySec + Global.User.TodayStudySec != 0)
-            ValidPercentage2 = ((float)(100 * (Global.User.TotalValidSec + Global.User.TotalExamSec + Global.User.TodayValidSec + Global.User.TodayExamSec)) / (float)(Global.User.TotalStudySec + Global.User.TodayStudySec));
+            ValidPercentage2 = ((float)(100 * (Global.User.TotalValidSec + Global.User.TotalExamSec + Global.User.TodayValidSec + Global.User.TodayExamSec)) / (Global.User.TotalStudySec + Global.User.TodayStudySec));
 
         tEndTip.text = "您今日使用时间为" + Math.Round(StudyMin1, 1).ToString() + "分" +
             "\n您今日有效学习时间为" + Math.Round(ValidMin1, 1).ToString() + "分" +
@@ -1265,8 +1248,8 @@ public class study : MonoBehaviour {
         pWord.SetActive(true);
         pShow.SetActive(true); //最下面那块长方形的提示框
         // A five-second countdown to decide; when it runs out, CheckRemain shows the pass screen.
-        RemainMS = Global.TIME_TO_SHOW;//倒计时
-        tSec.text = RemainMS.ToString();
+        RemainSec = Global.TIME_TO_SHOW;//倒计时
+        tSec.text = RemainSec.ToString();
         tSec.gameObject.SetActive(true);
     }
 
@@ -1280,12 +1263,12 @@ public class study : MonoBehaviour {
         {
             sA.SetActive(true);
             sA.GetComponent<Animator>().Play(se.ActionName);
-            string newStr = "";
+            string displayName = "";
             if (Global.User.NickName == "")
-                newStr = Global.User.UserName;
+                displayName = Global.User.UserName;
             else
-                newStr = Global.User.NickName;
-            tTalk.text = se.Words.Replace("%nickname%", newStr).Replace("%title%", Global.User.Title);
+                displayName = Global.User.NickName;
+            tTalk.text = se.Words.Replace("%nickname%", displayName).Replace("%title%", Global.User.Title);
         }
     }
 
@@ -1452,17 +1435,17 @@ public class study : MonoBehaviour {
     }
 
     /// <summary>
-    /// RemainMS counts whole seconds, one per CheckTime tick, and 0 means no countdown is running.
+    /// RemainSec counts whole seconds, one per CheckTime tick, and 0 means no countdown is running.
     /// In states not listed below, reaching zero has no effect.
     /// </summary>
     private void CheckRemain()
     {
-        if (RemainMS == 0)
+        if (RemainSec == 0)
             return;
 
-        RemainMS--;
-        tSec.text = RemainMS.ToString();
-        if (RemainMS == 0)
+        RemainSec--;
+        tSec.text = RemainSec.ToString();
+        if (RemainSec == 0)
         {
             if (StudyState == STATE_SPELL || StudyState == STATE_FILL || StudyState == STATE_GUESS)
             {
@@ -1543,23 +1526,23 @@ public class study : MonoBehaviour {
 
     void SetIpaExplain()
     {
-        float w = 0;
+        float wordWidth = 0;
         // In box 2 the width is the sum of WList, the character row's width; otherwise it is the
         // rendered width of tWord.
         if (Global.User.CurrentBoxId == Global.WHITEBOX)
         {
             foreach (float width in WList)
             {
-                w += width;
+                wordWidth += width;
             }
         }
         else
         {
-            w = tWord.preferredWidth;
+            wordWidth = tWord.preferredWidth;
         }
         // The phonetic text is placed at 230 plus half the word width, so a 200-wide word puts it
         // at x 330.
-        tIpa.GetComponent<RectTransform>().anchoredPosition = new Vector2(230 + w / 2, 100);
+        tIpa.GetComponent<RectTransform>().anchoredPosition = new Vector2(230 + wordWidth / 2, 100);
 
         tIpa.text = "";
         // The UK phonetic is preferred; the US one is used only when the UK one is empty.
@@ -1631,10 +1614,10 @@ public class study : MonoBehaviour {
 
         pSpell.SetActive(true);
         // Words longer than 7 characters get 50 seconds instead of 30.
-        RemainMS = Global.TIME_TO_SPELL;
+        RemainSec = Global.TIME_TO_SPELL;
         if (AppData.CurrentWord.Word.Length > 7)
-            RemainMS = 50;
-        tSec.text = RemainMS.ToString();
+            RemainSec = 50;
+        tSec.text = RemainSec.ToString();
         tSec.gameObject.SetActive(true);
         tExplain.gameObject.SetActive(true);
         tWord.gameObject.SetActive(true);
@@ -1652,10 +1635,10 @@ public class study : MonoBehaviour {
         SetWord();
 
         pSpell.SetActive(true);
-        RemainMS = Global.TIME_TO_GUESS;
+        RemainSec = Global.TIME_TO_GUESS;
         if (AppData.CurrentWord.Word.Length > 7)
-            RemainMS = 50;
-        tSec.text = RemainMS.ToString();
+            RemainSec = 50;
+        tSec.text = RemainSec.ToString();
         tSec.gameObject.SetActive(true);
         tExplain.gameObject.SetActive(true);
         tWord.gameObject.SetActive(true);
@@ -1674,10 +1657,10 @@ public class study : MonoBehaviour {
         OnClick("soundword");
 
         pSpell.SetActive(true);
-        RemainMS = Global.TIME_TO_FILL;
+        RemainSec = Global.TIME_TO_FILL;
         if (AppData.CurrentWord.Word.Length > 7)
-            RemainMS = 50;
-        tSec.text = RemainMS.ToString();
+            RemainSec = 50;
+        tSec.text = RemainSec.ToString();
         tSec.gameObject.SetActive(true);
         tExplain.gameObject.SetActive(true);
         tWord.gameObject.SetActive(true);
@@ -1747,7 +1730,7 @@ public class study : MonoBehaviour {
                 // to range - 1. For a 2-letter word range is 1, fillIndex is always 0, and both
                 // letters are hidden.
                 int fillIndex = UnityEngine.Random.Range(0, range);
-                int fillIndex2 = 0;
+                int hiddenCount = 0;
 
                 for (int i = 0; i < AppData.CurrentWord.Word.Length; i++)
                 {
@@ -1755,10 +1738,10 @@ public class study : MonoBehaviour {
                     {
                         // Non-letters are always shown and don't use up fillNum. A space or hyphen
                         // inside the run therefore pushes the remaining blanks further right.
-                        if ((i >= fillIndex) && fillIndex2 < fillNum)
+                        if ((i >= fillIndex) && hiddenCount < fillNum)
                         {
                             tWord.text = tWord.text + "_";
-                            fillIndex2++;
+                            hiddenCount++;
                         }
                         else
                         {
@@ -1912,15 +1895,15 @@ public class study : MonoBehaviour {
                 {
                     currentIndexOfSen = 0;
                    
-                    for (int findex = 0; findex < senStartIndex.Count; findex++)
+                    for (int pairIndex = 0; pairIndex < senStartIndex.Count; pairIndex++)
                     {
-                        while (currentIndexOfSen < senStartIndex[findex])
+                        while (currentIndexOfSen < senStartIndex[pairIndex])
                         {
                             tWord.text = tWord.text + selectEng[currentIndexOfSen].ToString();
                             currentIndexOfSen++;
                         }
                         currentIndexOfSen++;
-                        while (currentIndexOfSen < senEndIndex[findex])
+                        while (currentIndexOfSen < senEndIndex[pairIndex])
                         {
                             if (IsLetter(selectEng[currentIndexOfSen].ToString()))
                             {
@@ -2057,40 +2040,40 @@ public class study : MonoBehaviour {
 
     }
 
-    void OnKeyClick(int ki)
+    void OnKeyClick(int keyCode)
     {
         if (StudyState == STATE_SPELL || StudyState == STATE_GUESS || StudyState == STATE_FILL)
         {
             // Only codes 97 to 122 ('a' to 'z') are accepted. Uppercase was already folded to
             // lowercase in OnClick, and any other code is ignored.
-            if ((ki > 96) && (ki < 123)) //a--z
+            if ((keyCode > 96) && (keyCode < 123)) //a--z
             {
                 if (keySound)
                 {
                     KeyDownAudio.Play();
                 }
                 // Only the first "_" is replaced, but the loop keeps counting blanks, so
-                // spaceIndex ends as the number of blanks there were before this key. A value of 1
+                // blankCount ends as the number of blanks there were before this key. A value of 1
                 // means this key filled the last blank, and only then is the answer checked. For
                 // "a__le" the first "p" gives 2 and nothing is checked; the second gives 1 and
                 // "apple" is compared.
-                int spaceIndex = 0;
+                int blankCount = 0;
                 currentIndexOfSen = 0;
                 while (currentIndexOfSen < tWord.text.Length)
                 {
                     if (tWord.text[currentIndexOfSen] == '_')
                     {
-                        spaceIndex++;
-                        if (spaceIndex == 1)
+                        blankCount++;
+                        if (blankCount == 1)
                         {
                             tWord.text = tWord.text.Substring(0, currentIndexOfSen) +
-                                        ((char)ki).ToString() +
+                                        ((char)keyCode).ToString() +
                                         tWord.text.Substring(currentIndexOfSen + 1, tWord.text.Length - currentIndexOfSen - 1);
                         }
                     }
                     currentIndexOfSen++;
                 }
-                if (spaceIndex == 1)
+                if (blankCount == 1)
                 {
                     // The comparison ignores case. originContent is the bare word in spell and
                     // guess modes but the whole bracket-free sentence in sentence fill modes 2 and
@@ -2403,8 +2386,7 @@ public class study : MonoBehaviour {
         SetMem();
 
         tExplain.text = "";
-        string word;
-        word = AppData.CurrentWord.Word;
+        string word = AppData.CurrentWord.Word;
         UseDivide = 0;
 
         // Only box 2 builds the on-screen character row. Phrases with a space, words whose split
@@ -2487,10 +2469,10 @@ public class study : MonoBehaviour {
     void SetMemByType(int memType)
     {
         Global.Log("Mem nums :" + AppData.CurrentWord.MemList.Count);
-        AppData.Mnemonic mm = GetMemByType(Global.MEM_HOMOPHONIC);
-        if (mm != null && mm.Context != "")
+        AppData.Mnemonic mnemonic = GetMemByType(Global.MEM_HOMOPHONIC);
+        if (mnemonic != null && mnemonic.Context != "")
         {
-            tMemH.text = mm.Context;
+            tMemH.text = mnemonic.Context;
             bMemH.gameObject.SetActive(true);
         }
         else
@@ -2499,10 +2481,10 @@ public class study : MonoBehaviour {
             bMemH.gameObject.SetActive(false);
         }
 
-        mm = GetMemByType(Global.MEM_MORPHEME);
-        if (mm != null && mm.Context != "")
+        mnemonic = GetMemByType(Global.MEM_MORPHEME);
+        if (mnemonic != null && mnemonic.Context != "")
         {
-            tMemM.text = mm.Context;
+            tMemM.text = mnemonic.Context;
             bMemM.gameObject.SetActive(true);
 
         }
@@ -2512,10 +2494,10 @@ public class study : MonoBehaviour {
             bMemM.gameObject.SetActive(false);
         }
 
-        mm = GetMemByType(Global.MEM_ANALOGY);
-        if (mm != null && mm.Context != "")
+        mnemonic = GetMemByType(Global.MEM_ANALOGY);
+        if (mnemonic != null && mnemonic.Context != "")
         {
-            tMemA.text = mm.Context;
+            tMemA.text = mnemonic.Context;
             bMemA.gameObject.SetActive(true);
         }
         else
@@ -2524,10 +2506,10 @@ public class study : MonoBehaviour {
             bMemA.gameObject.SetActive(false);
         }
 
-        mm = GetMemByType(Global.MEM_CODING);
-        if (mm != null && mm.Context != "")
+        mnemonic = GetMemByType(Global.MEM_CODING);
+        if (mnemonic != null && mnemonic.Context != "")
         {
-            tMemC.text = mm.Context;
+            tMemC.text = mnemonic.Context;
             bMemC.gameObject.SetActive(true);
         }
         else
@@ -2606,38 +2588,38 @@ public class study : MonoBehaviour {
         else if (memType == 0)
         {
             // With nothing chosen, types are tried in the order 1, 3, 4, then 2.
-            mm = GetMemByType(Global.MEM_HOMOPHONIC);
-            if (mm != null)
+            mnemonic = GetMemByType(Global.MEM_HOMOPHONIC);
+            if (mnemonic != null)
             {
                 tMemTitle.text = "谐音法:";
-                tMemTip.text = mm.Context;
+                tMemTip.text = mnemonic.Context;
                 ClickMemButton(Global.MEM_HOMOPHONIC);
                 return;
             }
 
-            mm = GetMemByType(Global.MEM_MORPHEME);
-            if (mm != null)
+            mnemonic = GetMemByType(Global.MEM_MORPHEME);
+            if (mnemonic != null)
             {
                 tMemTitle.text = "词素法:";
-                tMemTip.text = mm.Context;
+                tMemTip.text = mnemonic.Context;
                 ClickMemButton(Global.MEM_MORPHEME);
                 return;
             }
 
-            mm = GetMemByType(Global.MEM_ANALOGY);
-            if (mm != null)
+            mnemonic = GetMemByType(Global.MEM_ANALOGY);
+            if (mnemonic != null)
             {
                 tMemTitle.text = "类比法:";
-                tMemTip.text = mm.Context;
+                tMemTip.text = mnemonic.Context;
                 ClickMemButton(Global.MEM_ANALOGY);
                 return;
             }
 
-            mm = GetMemByType(Global.MEM_CODING);
-            if (mm != null)
+            mnemonic = GetMemByType(Global.MEM_CODING);
+            if (mnemonic != null)
             {
                 tMemTitle.text = "联想法:";
-                tMemTip.text = mm.Context;
+                tMemTip.text = mnemonic.Context;
                 ClickMemButton(Global.MEM_CODING);
 
                 return;
@@ -2835,10 +2817,10 @@ public class study : MonoBehaviour {
     private void AddItemToMemN(int index, AppData.Mnemonic mem)
     {
         GameObject newItem = Instantiate(Resources.Load<GameObject>("MemItem"));
-        Text[] tes = newItem.GetComponentsInChildren<Text>();
-        tes[0].text = "贡献者: " + mem.UserName;
-        tes[1].text = "采纳数: " + mem.Used.ToString();
-        tes[2].text = mem.Context;
+        Text[] texts = newItem.GetComponentsInChildren<Text>();
+        texts[0].text = "贡献者: " + mem.UserName;
+        texts[1].text = "采纳数: " + mem.Used.ToString();
+        texts[2].text = mem.Context;
 
         // Items are stacked 90 units apart, so item 2 sits at y -180.
         newItem.GetComponent<RectTransform>().position = new Vector3(0, index * (-90), 0);
@@ -2902,7 +2884,7 @@ public class study : MonoBehaviour {
     {
         OnClick("memu");
         // Fills the editor from the user's own aid if there is one; a new aid defaults to shared.
-        int findFlag = 0;
+        int found = 0;
         foreach (AppData.Mnemonic mem in AppData.CurrentWord.MemList)
         {
             if (mem.UserId == Global.User.UserId)
@@ -2916,10 +2898,10 @@ public class study : MonoBehaviour {
                     toMemU.isOn = false;
                 }
                 iMemU.text = mem.Context;
-                findFlag = 1;
+                found = 1;
             }
         }
-        if (findFlag == 0)
+        if (found == 0)
         {
             iMemU.text = "";
             toMemU.isOn = true;
@@ -3101,7 +3083,7 @@ public class study : MonoBehaviour {
             Global.Warn("GenDivide : " + divide);
             divide = divide.Replace("+", "-");
             DivideList.Clear();
-            string tmp = "";
+            string segment = "";
             int isUp = 0;
             int i;
             char c;
@@ -3113,38 +3095,38 @@ public class study : MonoBehaviour {
                     // A '[' at the start or right after a ']' has no pending text, so only the
                     // raised flag is set. Otherwise the pending text is first closed as its own
                     // segment.
-                    if (tmp == "")
+                    if (segment == "")
                     {
                         isUp = 1;
                     }
                     else
                     {
                         DivideInfo d = new DivideInfo();
-                        d.Divide = tmp;
+                        d.Divide = segment;
                         d.IsUp = isUp;
                         DivideList.Add(d);
-                        tmp = "";
+                        segment = "";
                         isUp = 1;
                     }
                 }
-                else if ((c = divide[i]).ToString() == "]")
+                else if (c.ToString() == "]")
                 {
                     DivideInfo d = new DivideInfo();
-                    d.Divide = tmp;
+                    d.Divide = segment;
                     d.IsUp = isUp;
                     DivideList.Add(d);
-                    tmp = "";
+                    segment = "";
                     isUp = 0;
                 }
                 else
                 {
-                    tmp = tmp + c.ToString();
+                    segment = segment + c.ToString();
                 }
             }
-            if (tmp != "")
+            if (segment != "")
             {
                 DivideInfo d = new DivideInfo();
-                d.Divide = tmp;
+                d.Divide = segment;
                 d.IsUp = isUp;
                 DivideList.Add(d);
             }
@@ -3152,8 +3134,8 @@ public class study : MonoBehaviour {
             {
                 // A segment may carry a phonetic part written as "a/b/ipa/c". Zero or three
                 // slashes are allowed; any other count throws, and the whole split is rejected.
-                int slashNum = System.Text.RegularExpressions.Regex.Matches(d.Divide, "/").Count;
-                string dp = d.Divide;
+                int slashNum = Regex.Matches(d.Divide, "/").Count;
+                string text = d.Divide;
                 if (slashNum != 0)
                 {
                     if (slashNum == 3)
@@ -3161,10 +3143,10 @@ public class study : MonoBehaviour {
                         // IPA indices are taken from the comma-free text so they match the final
                         // comma-free Divide. For "c/a/x/t", Ipa is "x", IpaStart and IpaEnd are
                         // both 1, and the shown text becomes "cat".
-                        string[] s = d.Divide.Replace(",", "").Split('/');
-                        d.Ipa = s[2];
-                        d.IpaStart = s[0].Length;
-                        d.IpaEnd = s[0].Length + s[1].Length - 1;
+                        string[] parts = d.Divide.Replace(",", "").Split('/');
+                        d.Ipa = parts[2];
+                        d.IpaStart = parts[0].Length;
+                        d.IpaEnd = parts[0].Length + parts[1].Length - 1;
                     }
                     else
                     {
@@ -3173,57 +3155,55 @@ public class study : MonoBehaviour {
                 }
                 if (slashNum == 3)
                 {
-                    string[] ss = d.Divide.Split('/');
-                    dp = ss[0] + ss[1] + ss[3];
+                    string[] parts = d.Divide.Split('/');
+                    text = parts[0] + parts[1] + parts[3];
                 }
-                // doubleIndex is the index of the last non-comma character read, so a comma marks
+                // charIndex is the index of the last non-comma character read, so a comma marks
                 // the character before it. ",," adds that index to DoubleLine and a single ','
                 // adds it to SingleLine. "ap,ple" gives SingleLine [1] and Divide "apple"; a comma
                 // at the very start records -1.
-                int doubleIndex = -1;
-                for (int j = 0; j < dp.Length; j++)
+                int charIndex = -1;
+                for (int j = 0; j < text.Length; j++)
                 {
-                    if (dp[j] == ',')
+                    if (text[j] == ',')
                     {
-                        if ((j + 1) < dp.Length)
+                        if ((j + 1) < text.Length)
                         {
-                            if (dp[j + 1] == ',')
+                            if (text[j + 1] == ',')
                             {
-                                Global.Log("Add doubleline " + doubleIndex.ToString());
-                                d.DoubleLine.Add(doubleIndex);
+                                Global.Log("Add doubleline " + charIndex.ToString());
+                                d.DoubleLine.Add(charIndex);
                                 j++;
                             }
                             else
                             {
-                                Global.Log("Add SingleLine " + doubleIndex.ToString());
-                                d.SingleLine.Add(doubleIndex);
+                                Global.Log("Add SingleLine " + charIndex.ToString());
+                                d.SingleLine.Add(charIndex);
                             }
                         }
                         else
                         {
-                            Global.Log("Add doubleline " + doubleIndex.ToString());
-                            d.SingleLine.Add(doubleIndex);
+                            Global.Log("Add doubleline " + charIndex.ToString());
+                            d.SingleLine.Add(charIndex);
                         }
                     }
                     else
                     {
 
-                        doubleIndex++;
+                        charIndex++;
                     }
                 }
                 // Commas are removed only after their positions are recorded, so the stored
                 // indices refer to the comma-free text.
-                d.Divide = dp.Replace(",", "");
+                d.Divide = text.Replace(",", "");
             }
-            int ret = DivideList.Count;
-            string s2 = ret.ToString() + ": ";
+            string summary = DivideList.Count.ToString() + ": ";
             foreach (DivideInfo d in DivideList)
             {
-                s2 += d.Divide;
-                s2 = s2 + " - " + d.IsUp + ";";
+                summary += d.Divide;
+                summary = summary + " - " + d.IsUp + ";";
             }
-            Global.Warn(s2);
-            ret = 0;
+            Global.Warn(summary);
         }
         catch (Exception e)
         {
@@ -3253,7 +3233,7 @@ public class study : MonoBehaviour {
             }
             pWord.SetActive(false);
 
-            float aa = 0;
+            float totalWidth = 0;
 
             if (UseDivide == 0)
             {
@@ -3264,13 +3244,13 @@ public class study : MonoBehaviour {
                     d.IsUp = 0;
                     goList.Add(AddCharacter(i, "Word" + i, d));
                     // Spaces take the fixed BLANK_WIDTH instead of their object's measured width.
-                    float a2 = BLANK_WIDTH;
+                    float itemWidth = BLANK_WIDTH;
                     if (word[i].ToString() != " ")
                     {
-                        a2 = goList[i].GetComponent<RectTransform>().sizeDelta.x;
+                        itemWidth = goList[i].GetComponent<RectTransform>().sizeDelta.x;
                     }
-                    aa += a2;
-                    WList.Add(a2);
+                    totalWidth += itemWidth;
+                    WList.Add(itemWidth);
                 }
             }
             else if (UseDivide == 1)
@@ -3278,21 +3258,20 @@ public class study : MonoBehaviour {
                 for (int i = 0; i < DivideList.Count; i++)
                 {
                     goList.Add(AddCharacter(i, "Word" + i, DivideList[i]));
-                    float a2 = 0;
-                    a2 += goList[i].GetComponent<RectTransform>().sizeDelta.x;
-                    aa += a2;
-                    WList.Add(a2);
+                    float itemWidth = goList[i].GetComponent<RectTransform>().sizeDelta.x;
+                    totalWidth += itemWidth;
+                    WList.Add(itemWidth);
                 }
             }
 
             Global.Log("word.Length:" + word.Length);
-            Global.Log("w:" + aa);
+            Global.Log("w:" + totalWidth);
 
 
             // The row is centred on x = 0. Placement starts at minus half the total width, steps
             // half a width to each centre, then half again past it. Widths 20, 30 and 20 give a
             // total of 70 and centres at -25, 0 and 25.
-            float beginX = -(aa / 2);
+            float beginX = -(totalWidth / 2);
 
             for (int i = 0; i < goList.Count; i++)
             {
@@ -3338,8 +3317,8 @@ public class study : MonoBehaviour {
         //单音节还有双音节，现在音标也要显示
         GameObject newGameObject = Instantiate(Resources.Load<GameObject>("Char"));
         newGameObject.name = name;
-        float w = 0;
-        float ws = 0;
+        float x = 0;
+        float ipaX = 0;
         for (int i = 0; i < di.Divide.Length; i++)
         {
             int isSingle = 0;
@@ -3372,30 +3351,30 @@ public class study : MonoBehaviour {
                 newText = Instantiate(Resources.Load<Text>("StudyChar"));
 
             newText.text = di.Divide[i].ToString();
-            float w2 = newText.GetComponent<Text>().preferredWidth + 2;
-            newText.GetComponent<RectTransform>().sizeDelta = new Vector2(w2, 100);
-            newText.GetComponent<RectTransform>().anchoredPosition = new Vector2(w, 0);
+            float charWidth = newText.GetComponent<Text>().preferredWidth + 2;
+            newText.GetComponent<RectTransform>().sizeDelta = new Vector2(charWidth, 100);
+            newText.GetComponent<RectTransform>().anchoredPosition = new Vector2(x, 0);
             newText.GetComponent<RectTransform>().SetParent(newGameObject.transform.GetComponent<RectTransform>(), false);
 
             if (i == di.IpaStart)
             {
-                ws = w;
+                ipaX = x;
             }
-            w += w2;
+            x += charWidth;
         }
         // The phonetic label is placed at the x offset of the first IPA character, 30 units up.
         if (di.Ipa != "")
         {
             Text newText = Instantiate(Resources.Load<Text>("StudyIpa"));
             newText.text = "/" + di.Ipa + "/";
-            float w2 = newText.GetComponent<Text>().preferredWidth + 2;
-            newText.GetComponent<RectTransform>().sizeDelta = new Vector2(w2, 100);
-            newText.GetComponent<RectTransform>().anchoredPosition = new Vector2(ws, 30);
+            float charWidth = newText.GetComponent<Text>().preferredWidth + 2;
+            newText.GetComponent<RectTransform>().sizeDelta = new Vector2(charWidth, 100);
+            newText.GetComponent<RectTransform>().anchoredPosition = new Vector2(ipaX, 30);
             newText.GetComponent<RectTransform>().SetParent(newGameObject.transform.GetComponent<RectTransform>(), false);
         }
         // The group's width is the sum of its character widths, which AddWord reads back into
         // WList.
-        newGameObject.GetComponent<RectTransform>().sizeDelta = new Vector2(w, 0);
+        newGameObject.GetComponent<RectTransform>().sizeDelta = new Vector2(x, 0);
 
         return newGameObject;
     }
@@ -3483,9 +3462,9 @@ public class study : MonoBehaviour {
         // STATE_ANIMA is set only now, so Update's any-key skip applies during the letter
         // animation and not during the 1.1-second point.
         StudyState = STATE_ANIMA;
-        GameObject[] DestroyItem2 = GameObject.FindGameObjectsWithTag("CAnima");
-        Global.Log("CAnima items before destroy:" + DestroyItem2.Length);
-        foreach (GameObject item in DestroyItem2)
+        GameObject[] DestroyItem = GameObject.FindGameObjectsWithTag("CAnima");
+        Global.Log("CAnima items before destroy:" + DestroyItem.Length);
+        foreach (GameObject item in DestroyItem)
         {
             Destroy(item);
         }
@@ -3562,7 +3541,7 @@ public class study : MonoBehaviour {
             ret.GetComponent<RectTransform>().anchoredPosition = new Vector3(pos, 60, 0);
         }
         ret.name = name;
-        float w = 0;
+        float x = 0;
         for (int i = 0; i < di.Divide.Length; i++)
         {
 
@@ -3596,11 +3575,11 @@ public class study : MonoBehaviour {
                 newText = Instantiate(Resources.Load<Text>("StudyChar"));
 
             newText.text = di.Divide[i].ToString();
-            float w2 = newText.GetComponent<Text>().preferredWidth + 2;
-            newText.GetComponent<RectTransform>().sizeDelta = new Vector2(w2, 100);
-            newText.GetComponent<RectTransform>().anchoredPosition = new Vector2(w, 0);
+            float charWidth = newText.GetComponent<Text>().preferredWidth + 2;
+            newText.GetComponent<RectTransform>().sizeDelta = new Vector2(charWidth, 100);
+            newText.GetComponent<RectTransform>().anchoredPosition = new Vector2(x, 0);
             newText.GetComponent<RectTransform>().SetParent(ret.transform.GetComponent<RectTransform>(), false);
-            w += w2;
+            x += charWidth;
         }
         ret.GetComponent<RectTransform>().localScale = new Vector3(1f, 1f, 1f);
         ret.GetComponent<RectTransform>().sizeDelta = new Vector2(width + 5, 100);
@@ -3680,13 +3659,13 @@ public class study : MonoBehaviour {
     /// <summary>
     /// Appends every position of the character to the list without clearing it first.
     /// </summary>
-    void GetIndexOfSen(List<int> strSenLeftIndex, string strSen, char charBrack)
+    void GetIndexOfSen(List<int> positions, string sentence, char bracket)
     {
-        for (int i = 0; i < strSen.Length; i++)
+        for (int i = 0; i < sentence.Length; i++)
         {
-            if (strSen[i] == charBrack)
+            if (sentence[i] == bracket)
             {
-                strSenLeftIndex.Add(i);
+                positions.Add(i);
             }
         }
     }
