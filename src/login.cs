@@ -309,10 +309,10 @@ public class login : MonoBehaviour
         Md5Word = aNode["md5_word"].Value;
         Md5Ipa = aNode["md5_ipa"].Value;
         SpriteAct.GenScriptList();
-        SpriteAct.SetScript("AssistantFuzi","Welcome", tUrlFuzi);
-        SpriteAct.SetScript("AssistantBobo", "Welcome", tUrlBobo);
-        SpriteAct.SetScript("AssistantWanzi", "Welcome", tUrlWanzi);
-        SpriteAct.SetScript("AssistantLily", "Welcome", tUrlLily);
+        SpriteAct.SetScript(Global.ASSISTANT_FUZI,"Welcome", tUrlFuzi);
+        SpriteAct.SetScript(Global.ASSISTANT_BOBO, "Welcome", tUrlBobo);
+        SpriteAct.SetScript(Global.ASSISTANT_WANZI, "Welcome", tUrlWanzi);
+        SpriteAct.SetScript(Global.ASSISTANT_LILY, "Welcome", tUrlLily);
 
         if (update == 2)
         {
@@ -357,8 +357,7 @@ public class login : MonoBehaviour
         Global.Log("md5_ipa : " + Md5Ipa);
         if (File.Exists(pathIpa))
         {
-            string ipaMd5;
-            ipaMd5 = BuildFileMd5(pathIpa);
+            string ipaMd5 = BuildFileMd5(pathIpa);
             if (Md5Ipa != ipaMd5)
             {
                 NeedDownIpa = 1;
@@ -394,15 +393,15 @@ public class login : MonoBehaviour
             Global.Log("##End Decompress: " + DateTime.Now.Ticks.ToString().Insert(11, "."));
         }
         strUnzipIpa = strIpa.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-        foreach (string str11 in strUnzipIpa)
+        foreach (string line in strUnzipIpa)
         {
             AppData.WordIdInfo tmpWordId = new AppData.WordIdInfo();
-            string[] str12 = str11.Split('#');
-            tmpWordId.WordId = Int32.Parse(str12[0]);
-            tmpWordId.Word = str12[1].Trim().ToLower();
-            tmpWordId.IpaUk = str12[2];
-            tmpWordId.IpaUs = str12[3];
-            tmpWordId.Divide = str12[4];
+            string[] fields = line.Split('#');
+            tmpWordId.WordId = Int32.Parse(fields[0]);
+            tmpWordId.Word = fields[1].Trim().ToLower();
+            tmpWordId.IpaUk = fields[2];
+            tmpWordId.IpaUs = fields[3];
+            tmpWordId.Divide = fields[4];
             AppData.WordIdList.Add(tmpWordId);
         }
         Global.Log(AppData.WordIdList.Count);
@@ -411,8 +410,7 @@ public class login : MonoBehaviour
         pathWord = Application.persistentDataPath + "/w_word.dat";
         if (File.Exists(pathSen))
         {
-            string senMd5;
-            senMd5 = BuildFileMd5(pathSen);
+            string senMd5 = BuildFileMd5(pathSen);
             if (Md5Sen != senMd5)
             {
                 NeedDownSen = 1;
@@ -422,8 +420,7 @@ public class login : MonoBehaviour
             NeedDownSen = 1;
         if (File.Exists(pathWord))
         {
-            string wordMd5;
-            wordMd5 = BuildFileMd5(pathWord);
+            string wordMd5 = BuildFileMd5(pathWord);
             if (Md5Word != wordMd5)
             {
                 NeedDownWord = 1;
@@ -457,15 +454,15 @@ public class login : MonoBehaviour
             strIpa = Encoding.UTF8.GetString(ZlibStream.UncompressBuffer(Convert.FromBase64String(www.text)));
         }
         strUnzipIpa = strIpa.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-        foreach (string str12 in strUnzipIpa)
+        foreach (string line in strUnzipIpa)
         {
             try
             {
                 AppData.SenInfo tmpSen = new AppData.SenInfo();
-                string[] str13 = str12.Split('#');
-                tmpSen.SenId = Int32.Parse(str13[0]);
-                tmpSen.Chn = str13[1];
-                tmpSen.Eng = str13[2].Substring(0, 1).ToUpper() + str13[2].Substring(1);
+                string[] fields = line.Split('#');
+                tmpSen.SenId = Int32.Parse(fields[0]);
+                tmpSen.Chn = fields[1];
+                tmpSen.Eng = fields[2].Substring(0, 1).ToUpper() + fields[2].Substring(1);
                 AppData.SenList.Add(tmpSen);
             }
             catch (Exception e)
@@ -501,20 +498,20 @@ public class login : MonoBehaviour
             strIpa = Encoding.UTF8.GetString(ZlibStream.UncompressBuffer(Convert.FromBase64String(www.text)));
         }
         strUnzipIpa = strIpa.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-        foreach (string str12 in strUnzipIpa)
+        foreach (string line in strUnzipIpa)
         {
             try {
                 AppData.WordInfo tmpWord = new AppData.WordInfo();
-                string[] str13 = str12.Split('#');
-                tmpWord.WordId = Int32.Parse(str13[0]);
-                tmpWord.Word = str13[1];
-                tmpWord.Explain = str13[2].Replace("^^", "\r\n");
-                tmpWord.SenText = str13[3];
+                string[] fields = line.Split('#');
+                tmpWord.WordId = Int32.Parse(fields[0]);
+                tmpWord.Word = fields[1];
+                tmpWord.Explain = fields[2].Replace("^^", "\r\n");
+                tmpWord.SenText = fields[3];
                 AppData.WordList.Add(tmpWord);
             }
             catch (Exception e)
             {
-                Global.Error("Wordlist add id - " + AppData.WordList.Count + " context:" + str12 + " error :" + e);
+                Global.Error("Wordlist add id - " + AppData.WordList.Count + " context:" + line + " error :" + e);
             }
         }
         Global.Log("load word :" + AppData.WordList.Count);
@@ -690,8 +687,8 @@ public class login : MonoBehaviour
             modalPanel.ChoiceOne("请输入你要注册的用户名", "确定", ModalClose);
             return;
         }
-        Regex username = new Regex("^[a-z][a-z0-9_]{7,}$");
-        if (!username.IsMatch(iRegName.text.Trim()))
+        Regex nameRule = new Regex("^[a-z][a-z0-9_]{7,}$");
+        if (!nameRule.IsMatch(iRegName.text.Trim()))
         {
             modalPanel.ChoiceOne("新用户名最小8位，以小写字母开头，只能包含小写字母、数字和下划线", "确定", ModalClose);
             return;
@@ -727,8 +724,8 @@ public class login : MonoBehaviour
             modalPanel.ChoiceOne("两次密码输入请保持一致！", "确定", ModalClose);
             return;
         }
-        Regex pa = new Regex(@"^(?=.*[A-Z])(?=.*[a-z])(?=.*\d)[A-Za-z\d]{8,}$");
-        if (!pa.IsMatch(iChangeNewPwd.text.Trim()))
+        Regex pwdRule = new Regex(@"^(?=.*[A-Z])(?=.*[a-z])(?=.*\d)[A-Za-z\d]{8,}$");
+        if (!pwdRule.IsMatch(iChangeNewPwd.text.Trim()))
         {
             modalPanel.ChoiceOne("密码最小8位，需同时包含大小写字母和数字，不能包含其他字符", "确定", ModalClose);
             return;
@@ -953,13 +950,13 @@ public class login : MonoBehaviour
 
     void OnRegOkClick()
     {
-        Regex username = new Regex("^[a-z][a-z0-9_]{7,}$");
+        Regex nameRule = new Regex("^[a-z][a-z0-9_]{7,}$");
         if (iRegName.text.Trim() == "")
         {
             modalPanel.ChoiceOne("请输入您的用户名", "确定", ModalClose);
             return;
         }
-        if (!username.IsMatch(iRegName.text.Trim()))
+        if (!nameRule.IsMatch(iRegName.text.Trim()))
         {
             modalPanel.ChoiceOne("新用户名最小8位，以小写字母开头，只能包含小写字母、数字和下划线", "确定", ModalClose);
             return;
@@ -984,8 +981,8 @@ public class login : MonoBehaviour
             modalPanel.ChoiceOne("请输入密码", "确定", ModalClose);
             return;
         }
-        Regex pa = new Regex(@"^(?=.*[A-Z])(?=.*[a-z])(?=.*\d)[A-Za-z\d]{8,}$");
-        if (!pa.IsMatch(iRegPwd.text.Trim()))
+        Regex pwdRule = new Regex(@"^(?=.*[A-Z])(?=.*[a-z])(?=.*\d)[A-Za-z\d]{8,}$");
+        if (!pwdRule.IsMatch(iRegPwd.text.Trim()))
         {
             modalPanel.ChoiceOne("密码最小8位，需同时包含大小写字母和数字，不能包含其他字符", "确定", ModalClose);
             return;
@@ -1087,8 +1084,8 @@ public class login : MonoBehaviour
             return;
         }
 
-        Regex pa = new Regex(@"^(?=.*[A-Z])(?=.*[a-z])(?=.*\d)[A-Za-z\d]{8,}$");
-        if (!pa.IsMatch(iForgetPwd.text.Trim()))
+        Regex pwdRule = new Regex(@"^(?=.*[A-Z])(?=.*[a-z])(?=.*\d)[A-Za-z\d]{8,}$");
+        if (!pwdRule.IsMatch(iForgetPwd.text.Trim()))
         {
             modalPanel.ChoiceOne("密码最小8位，需同时包含大小写字母和数字，不能包含其他字符", "确定", ModalClose);
             return;
@@ -1380,8 +1377,8 @@ public class login : MonoBehaviour
         loginPar.Add("client_type", Global.ClinetType.ToString());
         loginPar.Add("device", Global.Md5(SystemInfo.deviceUniqueIdentifier));
 
-        Regex pa = new Regex(@"^(?=.*[A-Z])(?=.*[a-z])(?=.*\d)[A-Za-z\d]{8,}$");
-        if (!pa.IsMatch(iPassword.text.Trim()))
+        Regex pwdRule = new Regex(@"^(?=.*[A-Z])(?=.*[a-z])(?=.*\d)[A-Za-z\d]{8,}$");
+        if (!pwdRule.IsMatch(iPassword.text.Trim()))
             loginPar.Add("pwd_norm", "0");
         else
             loginPar.Add("pwd_norm", "1");
@@ -1434,7 +1431,6 @@ public class login : MonoBehaviour
         Global.User.LoginPoint = LoginJson["login_point"].AsInt;
         Global.User.Phone = LoginJson["phone"].Value;
         Global.User.Remark = LoginJson["remark"].Value;
-        string tmpVipStatus = LoginJson["remark"].Value;
         Global.User.Stamp = Global.Md5(Global.Md5(Global.User.UserId.ToString()) + Global.User.DiscuzSalt).Substring(16, 16);
 
         if (LoginJson["book_list"].Count == 0)
@@ -1516,7 +1512,7 @@ public class login : MonoBehaviour
         Global.User.VoiceEngine = Sound.LoadCorrectVoice(LoginJson["voice"].Value);
         Global.User.Assistant = LoginJson["assistant"].Value;
         if(Global.User.Assistant.Trim() == "")
-            Global.User.Assistant = "AssistantWanzi";
+            Global.User.Assistant = Global.ASSISTANT_WANZI;
         if (!Global.UserPermission(Global.User.CurrentBookId))
         {
             Global.User.CurrentBookId = 30001;
@@ -1666,24 +1662,24 @@ public class login : MonoBehaviour
             str = Encoding.UTF8.GetString(ZlibStream.UncompressBuffer(Convert.FromBase64String(www.text)));
         }
         strUnzip = str.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-        foreach (string str1 in strUnzip)
+        foreach (string line in strUnzip)
         {
             AppData.LessonInfo tmpLesson = new AppData.LessonInfo();
-            string[] str2 = str1.Split('#');
-            tmpLesson.LessonId = Int32.Parse(str2[0]);
-            tmpLesson.BookId = Int32.Parse(str2[1]);
-            tmpLesson.BookPosition = str2[2];
-            tmpLesson.LessonNumber = Int32.Parse(str2[3]);
-            tmpLesson.LessonName = str2[4];
+            string[] fields = line.Split('#');
+            tmpLesson.LessonId = Int32.Parse(fields[0]);
+            tmpLesson.BookId = Int32.Parse(fields[1]);
+            tmpLesson.BookPosition = fields[2];
+            tmpLesson.LessonNumber = Int32.Parse(fields[3]);
+            tmpLesson.LessonName = fields[4];
             tmpLesson.BookType = AppData.GetBookById(tmpLesson.BookId).BookType;
-            string[] str3 = str2[5].Split(',');
-            int str4 = 0;
+            string[] wordIds = fields[5].Split(',');
+            int wordId = 0;
             int i = 0;
-            while (int.TryParse(str3[i], out str4))
+            while (int.TryParse(wordIds[i], out wordId))
             {
                 i = i + 1;
                 AppData.LessonInfo.TinyWordInfo tmpWord = new AppData.LessonInfo.TinyWordInfo();
-                tmpWord.WordId = str4;
+                tmpWord.WordId = wordId;
                 tmpLesson.WordList.Add(tmpWord);
             }
             AppData.LessonList.Add(tmpLesson);
@@ -1702,7 +1698,7 @@ public class login : MonoBehaviour
             List<JSONNode> tmpLessonList = new List<JSONNode>();
             for (int i = 0; i < LoginJson["lesson_list"].Count; i++)
             {
-                int a = 0;
+                int ifPass = 0;
                 foreach (JSONNode one in tmpLessonList)
                 {
                     if (one["book_id"].AsInt == LoginJson["lesson_list"][i]["book_id"].AsInt &&
@@ -1710,12 +1706,12 @@ public class login : MonoBehaviour
                     {
                         if (one["study_loop"].AsInt > LoginJson["lesson_list"][i]["study_loop"].AsInt)
                         {
-                            a = 1;
+                            ifPass = 1;
                             break;
                         }
                         else if (one["box_id"].AsInt > LoginJson["lesson_list"][i]["box_id"].AsInt)
                         {
-                            a = 1;
+                            ifPass = 1;
                             break;
                         }
                         else
@@ -1725,7 +1721,7 @@ public class login : MonoBehaviour
                         }
                     }
                 }
-                if (a == 0)
+                if (ifPass == 0)
                 {
                     tmpLessonList.Add(LoginJson["lesson_list"][i]);
                     if (LoginJson["lesson_list"][i]["lesson_id"].AsInt == 0 && AppData.GetLessonById(LoginJson["lesson_list"][i]["lesson_id"].AsInt, LoginJson["lesson_list"][i]["book_id"].AsInt) == null)
@@ -1969,8 +1965,6 @@ public class login : MonoBehaviour
             yield break;
         }
 
-        string tmpPhone = "";
-
         JSONNode aNode = JSON.Parse(www.text.Trim());
         int error = aNode["error"].AsInt;
         if (error != 0)
@@ -1992,7 +1986,7 @@ public class login : MonoBehaviour
 
         }
         TmpUserName = Global.User.UserName;
-        TmpPhone = tmpPhone = aNode["phone"].Value;
+        TmpPhone = aNode["phone"].Value;
         Global.User.UserId = aNode["id"].AsInt;
         Global.User.DiscuzSalt = aNode["salt"].Value;
         Global.User.Phone = aNode["phone"].Value;
@@ -2010,9 +2004,7 @@ public class login : MonoBehaviour
 
         if (error == 1)
         {
-            tmpPhone = aNode["info"].Value;
-
-            modalPanel.ChoiceOne(tmpPhone, "确定", ModalContinueFunction);
+            modalPanel.ChoiceOne(aNode["info"].Value, "确定", ModalContinueFunction);
             yield break;
         }
         if (Global.User.ActiveTime == new DateTime(1, 1, 1, 0, 0, 0))
