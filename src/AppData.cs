@@ -197,11 +197,11 @@ public class AppData
     {
         foreach (TinyLessonInfo tmpInfo in LessonInBox)
         {
-            if (tmpInfo.box_id == 3 || tmpInfo.box_id == 4 || tmpInfo.box_id == 5 || tmpInfo.box_id == 6)
+            if (tmpInfo.box_id == Global.YELLOWBOX || tmpInfo.box_id == Global.GREENBOX || tmpInfo.box_id == Global.BLUEBOX || tmpInfo.box_id == Global.PURPLEBOX)
             {
                 // Global.DebugDayNum shifts today by that many days, so scheduling can be tried
                 // ahead of time.
-                DateTime today = MemoryerNow.Date.AddDays((double)Global.DebugDayNum);
+                DateTime today = MemoryerNow.Date.AddDays(Global.DebugDayNum);
                 // A lesson becomes studyable from the calendar day after it was studied. Studied
                 // at 23:00 on the 10th, it is open from 00:00 on the 11th.
                 if (today.CompareTo(tmpInfo.study_time.Date.AddDays(1)) >= 0)
@@ -341,7 +341,7 @@ public class AppData
         public string BookPosition = "";
         public string LessonName = "";
         public int LessonId;
-        public int BoxId; //new added
+        public int BoxId;
         public int BookId;
         public int LessonNumber;
         public DateTime StudyTime;
@@ -579,7 +579,7 @@ public class AppData
             int retVal = 0;
             foreach (var tmpMem in MemList)
             {
-                if (tmpMem.MemType == 5)
+                if (tmpMem.MemType == Global.MEM_NET)
                     retVal++;
             }
             return retVal;

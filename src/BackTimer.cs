@@ -58,12 +58,12 @@ public class BackTimer : MonoBehaviour
         // Checked after the increment, so 0 never triggers. At 300000 ms the status is saved; at
         // 20000 ms or 40000 ms the online check runs. A multiple of 300 s is also a multiple of 20
         // s, and the else makes the save take its place.
-        if ((mSec / 1000f) % 300 == 0)
+        if ((mSec / 1000f) % Global.UserStatus.CHECK_SAVE_USERINFO_LOOP == 0)
         {
             Global.Log("====It's time to SaveUserStatus - msec is " + mSec.ToString());
             StartCoroutine(SaveUserStatus());
         }
-        else if ((mSec / 1000f) % 20 == 0)
+        else if ((mSec / 1000f) % Global.UserStatus.CHECK_ONLINE_LOOP == 0)
         {
             Global.Log("====It's time to CheckOnlineStatus - msec is " + mSec.ToString());
             StartCoroutine(CheckOnlineStatus());
@@ -85,8 +85,7 @@ public class BackTimer : MonoBehaviour
         Global.Log("RefreshOnlineStatus return - " + www.text);
         if ((www.text.Trim() != "") && (www.text != null)) //WWW取回数据成功
         {
-            JSONNode tmpNode = null;
-            tmpNode = JSON.Parse(www.text.Trim());
+            JSONNode tmpNode = JSON.Parse(www.text.Trim());
             int retError = tmpNode["error"].AsInt;
             if (retError == 0)
             {
@@ -96,10 +95,10 @@ public class BackTimer : MonoBehaviour
                 {
                     // The message is pushed to all four assistants so whichever one is shown can
                     // speak it.
-                    SpriteAct.SetScript("AssistantFuzi", "Msg", bubbleMsg);
-                    SpriteAct.SetScript("AssistantBobo", "Msg", bubbleMsg);
-                    SpriteAct.SetScript("AssistantLily", "Msg", bubbleMsg);
-                    SpriteAct.SetScript("AssistantWanzi", "Msg", bubbleMsg);
+                    SpriteAct.SetScript(Global.ASSISTANT_FUZI, "Msg", bubbleMsg);
+                    SpriteAct.SetScript(Global.ASSISTANT_BOBO, "Msg", bubbleMsg);
+                    SpriteAct.SetScript(Global.ASSISTANT_LILY, "Msg", bubbleMsg);
+                    SpriteAct.SetScript(Global.ASSISTANT_WANZI, "Msg", bubbleMsg);
                     SpriteAct.AddEvent("Msg", 1);
                 }
 

@@ -29,7 +29,7 @@ public class Global
 	public static string VoiceServer = "http://vocabsite.oss-cn-qingdao.aliyuncs.com/";
    public static string ScoreServer = "http://203.0.113.10/api/tencent/wordscore.php";
 
-	public static string Platform = "win";
+	public static string Platform = PLATFORM_WIN;
 	public static int ClinetType = 0;
 	
 	public const int TIME_SCALE = 20;
@@ -166,7 +166,7 @@ public class Global
 		public static int EnableFree = 1;
 		
 		public static int CurrentLexiconId = LEXICON_FREE;
-		public static int CurrentBookId = 30001;
+		public static int CurrentBookId = FREE_BOOK_ID;
 		public static int CurrentBoxId = INITBOX;
 		public static AppData.LessonInfo CurrentLesson = null;
 		public static AppData.LessonInfo RecordLesson = null;
@@ -395,13 +395,13 @@ public class Global
 		newLesson.LessonName = jsonNode["lesson_name"].Value;
 		if (jsonNode["word_status"].Value != "" && jsonNode["word_status"].Value != null)
 		{
-			foreach (string tmpWordMem in jsonNode["word_status"].Value.Split(';'))
+			foreach (string tmpWordStatus in jsonNode["word_status"].Value.Split(';'))
 			{
-				if (tmpWordMem != "")
+				if (tmpWordStatus != "")
 				{
 					try
 					{
-						string[] handleStr = tmpWordMem.Split(',');
+						string[] handleStr = tmpWordStatus.Split(',');
 						
 						int wordId = int.Parse(handleStr[0]);
 						AppData.LessonInfo.TinyWordInfo tinyWordInfo = new AppData.LessonInfo.TinyWordInfo();
@@ -480,13 +480,13 @@ public class Global
 						newLessonInfo.LessonName = AppData.GetBookById(jsonNode["lesson_list"][i]["book_id"].AsInt).BookName + "难点单词汇总";
 						if (jsonNode["lesson_list"][i]["word_status"].Value != "" && jsonNode["lesson_list"][i]["word_status"].Value != null)
 						{
-							foreach (string tmpWordMem in jsonNode["lesson_list"][i]["word_status"].Value.Split(';'))
+							foreach (string tmpWordStatus in jsonNode["lesson_list"][i]["word_status"].Value.Split(';'))
 							{
-								if (tmpWordMem != "")
+								if (tmpWordStatus != "")
 								{
 									try
 									{
-										string[] handleStr = tmpWordMem.Split(',');
+										string[] handleStr = tmpWordStatus.Split(',');
 										
 										int wordId = int.Parse(handleStr[0]);
 										AppData.LessonInfo.TinyWordInfo tinyWordInfo = new AppData.LessonInfo.TinyWordInfo();
@@ -601,12 +601,12 @@ public class Global
 				}
 				if (tmpLessonInfo["word_status"].Value != "" && tmpLessonInfo["word_status"].Value != null)
 				{
-					foreach (string tmpWordMem in tmpLessonInfo["word_status"].Value.Split(';'))
+					foreach (string tmpWordStatus in tmpLessonInfo["word_status"].Value.Split(';'))
 					{
-						if (tmpWordMem != "")
+						if (tmpWordStatus != "")
 						{
 							try{
-								string[] handleStr = tmpWordMem.Split(',');
+								string[] handleStr = tmpWordStatus.Split(',');
 								
 								int wordId = int.Parse(handleStr[0]);
 								int ifFind = 0;
@@ -670,7 +670,7 @@ public class Global
 		{
 			switch (lessonInfo.BookType)
 			{
-			case 0:
+			case BOOKTYPE_FOLLOW:
 				switch (lessonInfo.BoxId)
 				{
 				case INITBOX:
@@ -686,7 +686,7 @@ public class Global
 					return 6 - (int)da.TotalDays;
 				}
 				break;
-			case 1:
+			case BOOKTYPE_QUICK:
 				switch (lessonInfo.BoxId)
 				{
 				case INITBOX:
@@ -709,7 +709,7 @@ public class Global
 		{
 			switch (lessonInfo.BookType)
 			{
-			case 0:
+			case BOOKTYPE_FOLLOW:
 				switch (lessonInfo.BoxId)
 				{
 				case INITBOX:
@@ -725,7 +725,7 @@ public class Global
 					return 6 - (int)da.TotalDays;
 				}
 				break;
-			case 1:
+			case BOOKTYPE_QUICK:
 				switch (lessonInfo.BoxId)
 				{
 				case INITBOX:
@@ -828,16 +828,16 @@ public class Global
 					List<int> list = new List<int>();
 					foreach (int tmpWordId in User.CurrentLesson.CompleteWordList)
 					{
-						int it = 0;
+						int found = 0;
 						foreach (int tmpWordId2 in list)
 						{
 							if (tmpWordId2 == tmpWordId)
 							{
-								it = 1;
+								found = 1;
 								break;
 							}
 						}
-						if (it == 0)
+						if (found == 0)
 						{
 							list.Add(tmpWordId);
 						}
@@ -852,16 +852,16 @@ public class Global
 		List<AppData.LessonInfo.TinyWordInfo> lessonWordList = new List<AppData.LessonInfo.TinyWordInfo>();
 		foreach (AppData.LessonInfo.TinyWordInfo tmpWordInfo in User.CurrentLesson.WordList)
 		{
-			int it = 0;
+			int found = 0;
 			foreach (AppData.LessonInfo.TinyWordInfo handleWordInfo in lessonWordList)
 			{
 				if (tmpWordInfo.WordId == handleWordInfo.WordId)
 				{
-					it = 1;
+					found = 1;
 					break;
 				}
 			}
-			if (it == 0)
+			if (found == 0)
 			{
 				lessonWordList.Add(tmpWordInfo);
 			}

@@ -36,8 +36,8 @@ public class Init : MonoBehaviour
     Global.RevisionVer = Int32.Parse(Application.version.Split('.')[2]);
 
     bool setRC = false;
-    Global.ClinetType = 1;
-    Global.Platform = "win";
+    Global.ClinetType = Global.CLIENT_TYPE_WIN;
+    Global.Platform = Global.PLATFORM_WIN;
     if (!Application.isEditor)
       setRC = true;
 
@@ -61,7 +61,7 @@ public class Init : MonoBehaviour
       Debug.Log("======================PlayerPrefs  DeleteAll===================");
     }
 
-    if (File.Exists(Global.DebugFile) && File.ReadAllText("config.txt").IndexOf("DEBUGMODE=1") != -1)
+    if (File.Exists(Global.DebugFile) && File.ReadAllText(Global.DebugFile).IndexOf("DEBUGMODE=1") != -1)
       Global.DebugMode = 1;
     // A line WEBSERVER=http://host:port/api/ points the client at another web server.
     if (File.Exists(Global.DebugFile) && File.ReadAllText(Global.DebugFile).IndexOf("WEBSERVER=") != -1)

@@ -1005,7 +1005,7 @@ public class study : MonoBehaviour {
     {
         if (lessonInfo.StudyLoop == 0)
         {
-            if (lessonInfo.BookType == 0)
+            if (lessonInfo.BookType == Global.BOOKTYPE_FOLLOW)
             {
                 switch (lessonInfo.BoxId)
                 {
@@ -1040,7 +1040,7 @@ public class study : MonoBehaviour {
                         break;
                 }
             }
-            else if (lessonInfo.BookType == 1)
+            else if (lessonInfo.BookType == Global.BOOKTYPE_QUICK)
             {
                 switch (lessonInfo.BoxId)
                 {
@@ -1087,7 +1087,7 @@ public class study : MonoBehaviour {
         }
         else
         {
-            if (lessonInfo.BookType == 0)
+            if (lessonInfo.BookType == Global.BOOKTYPE_FOLLOW)
             {
                 switch (lessonInfo.BoxId)
                 {
@@ -1138,7 +1138,7 @@ public class study : MonoBehaviour {
                         break;
                 }
             }
-            else if (lessonInfo.BookType == 1)
+            else if (lessonInfo.BookType == Global.BOOKTYPE_QUICK)
             {
                 switch (lessonInfo.BoxId)
                 {
