@@ -69,31 +69,31 @@ public class exam : MonoBehaviour
 		 /// </summary>
 		 void AddItem(int index, string name,string text)
 		 {
-			 var firstToggle = Instantiate(Resources.Load<Toggle>("ListItem"));
-			 firstToggle.name = name;
-			 firstToggle.GetComponentInChildren<Text>().text = text;
-			 firstToggle.GetComponent<RectTransform>().position = new Vector3(0,-42*index,0);
-			 firstToggle.GetComponent<RectTransform>().localScale = new Vector3(1,1,1);
+			 var toggle = Instantiate(Resources.Load<Toggle>("ListItem"));
+			 toggle.name = name;
+			 toggle.GetComponentInChildren<Text>().text = text;
+			 toggle.GetComponent<RectTransform>().position = new Vector3(0,-42*index,0);
+			 toggle.GetComponent<RectTransform>().localScale = new Vector3(1,1,1);
 			 // worldPositionStays is false so the position and scale set above are kept relative
 			 // to the list content.
-			 firstToggle.GetComponent<RectTransform>().SetParent(vBook.transform.GetComponent<RectTransform>(),false);
+			 toggle.GetComponent<RectTransform>().SetParent(vBook.transform.GetComponent<RectTransform>(),false);
 			 // The first row starts selected to match OnVBookClick(0), which every caller runs
 			 // after filling the list.
 			 if (index == 0) {
-                 firstToggle.isOn = true;
+                 toggle.isOn = true;
 			 } else {
-                 firstToggle.isOn = false;
+                 toggle.isOn = false;
 			 }
 			 // Only reacts when this toggle turns on; the group also fires when the previous one
 			 // turns off, and handling that too would load records twice.
-			 firstToggle.onValueChanged.AddListener((bool a)=>{
-				 if (firstToggle.isOn) {
+			 toggle.onValueChanged.AddListener((bool a)=>{
+				 if (toggle.isOn) {
                      // index is captured per row, so it must stay aligned with tmpBookList
                      // positions.
                      OnVBookClick(index);
 				 }
 			 });
-			 firstToggle.group = tgBook;
+			 toggle.group = tgBook;
 			 
 		 }
 		 void FillListBoxBook()
@@ -118,15 +118,15 @@ public class exam : MonoBehaviour
                     // Certain positions are left out of the list per lexicon; these lines hold the
                     // skip rules for lexicons 1, 5 and 2, and every other lexicon lists all of its
                     // books.
-                    if (AppData.TestLexiconId == 1 && (lessonPosition == 0 || lessonPosition == 1 || lessonPosition == 2 || lessonPosition == 20))
+                    if (AppData.TestLexiconId == Global.LEXICON_JUNIOR && (lessonPosition == 0 || lessonPosition == 1 || lessonPosition == 2 || lessonPosition == 20))
                     {
                         continue;
                     }
-                    if (AppData.TestLexiconId == 5 && (lessonPosition == 0 || lessonPosition == 1 || lessonPosition == 23 || lessonPosition == 17 || lessonPosition == 19))
+                    if (AppData.TestLexiconId == Global.LEXICON_PRIMARY && (lessonPosition == 0 || lessonPosition == 1 || lessonPosition == 23 || lessonPosition == 17 || lessonPosition == 19))
                     {
                         continue;
                     }
-                    if (AppData.TestLexiconId == 2 && lessonPosition == 9)
+                    if (AppData.TestLexiconId == Global.LEXICON_SENIOR && lessonPosition == 9)
                     {
                         continue;
                     }
@@ -166,39 +166,39 @@ public class exam : MonoBehaviour
         void SelectLexicon(int LexiconId)
         {
             AppData.TestLexiconId = LexiconId;
-            if (LexiconId == 3)
+            if (LexiconId == Global.LEXICON_FREE)
             {
                 bFree.image.overrideSprite = Resources.Load<Sprite>("book/bookfree_select");
             }
-            if (LexiconId == 5)
+            if (LexiconId == Global.LEXICON_PRIMARY)
             {
                 bPrimary.image.overrideSprite = Resources.Load<Sprite>("book/bookprimary_select");
             }
-            if (LexiconId == 1)
+            if (LexiconId == Global.LEXICON_JUNIOR)
             {
                 bJunior.image.overrideSprite = Resources.Load<Sprite>("book/bookjunior_select");
             }
-            if (LexiconId == 2)
+            if (LexiconId == Global.LEXICON_SENIOR)
             {
                 bSenior.image.overrideSprite = Resources.Load<Sprite>("book/booksenior_select");
             }
-            if (LexiconId == 4)
+            if (LexiconId == Global.LEXICON_CET4)
             {
                 bCet4.image.overrideSprite = Resources.Load<Sprite>("book/bookcet4_select");
             }
-            if (LexiconId == 6)
+            if (LexiconId == Global.LEXICON_CET6)
             {
                 bCet6.image.overrideSprite = Resources.Load<Sprite>("book/bookcet6_select");
             }
-            if (LexiconId == 9)
+            if (LexiconId == Global.LEXICON_TOEFL)
             {
                 bToefl.image.overrideSprite = Resources.Load<Sprite>("book/booktoefl_select");
             }
-            if (LexiconId == 7)
+            if (LexiconId == Global.LEXICON_POST)
             {
                 bPost.image.overrideSprite = Resources.Load<Sprite>("book/bookpost_select");
             }
-            if (LexiconId == 8)
+            if (LexiconId == Global.LEXICON_IELTS)
             {
                 bIelts.image.overrideSprite = Resources.Load<Sprite>("book/bookielts_select");
             }
@@ -207,7 +207,7 @@ public class exam : MonoBehaviour
         void OnFreeClick()
         {
             UnSelectLexicon();
-            SelectLexicon(3);
+            SelectLexicon(Global.LEXICON_FREE);
             FillListBoxBook();
             OnVBookClick(0);
         }
@@ -215,7 +215,7 @@ public class exam : MonoBehaviour
         void OnPrimaryClick()
         {
             UnSelectLexicon();
-            SelectLexicon(5);
+            SelectLexicon(Global.LEXICON_PRIMARY);
             FillListBoxBook();
             OnVBookClick(0);
         }
@@ -223,7 +223,7 @@ public class exam : MonoBehaviour
         void OnJuniorClick()
         {
             UnSelectLexicon();
-            SelectLexicon(1);
+            SelectLexicon(Global.LEXICON_JUNIOR);
             FillListBoxBook();
             OnVBookClick(0);
         }
@@ -231,7 +231,7 @@ public class exam : MonoBehaviour
         void OnSeniorClick()
         {
             UnSelectLexicon();
-            SelectLexicon(2);
+            SelectLexicon(Global.LEXICON_SENIOR);
             FillListBoxBook();
             OnVBookClick(0);
         }
@@ -239,7 +239,7 @@ public class exam : MonoBehaviour
         void OnCet4Click()
         {
             UnSelectLexicon();
-            SelectLexicon(4);
+            SelectLexicon(Global.LEXICON_CET4);
             FillListBoxBook();
             OnVBookClick(0);
         }
@@ -247,7 +247,7 @@ public class exam : MonoBehaviour
         void OnCet6Click()
         {
             UnSelectLexicon();
-            SelectLexicon(6);
+            SelectLexicon(Global.LEXICON_CET6);
             FillListBoxBook();
             OnVBookClick(0);
         }
@@ -255,7 +255,7 @@ public class exam : MonoBehaviour
         void OnToeflClick()
         {
             UnSelectLexicon();
-            SelectLexicon(9);
+            SelectLexicon(Global.LEXICON_TOEFL);
             FillListBoxBook();
             OnVBookClick(0);
         }
@@ -263,7 +263,7 @@ public class exam : MonoBehaviour
         void OnPostClick()
         {
             UnSelectLexicon();
-            SelectLexicon(7);
+            SelectLexicon(Global.LEXICON_POST);
             FillListBoxBook();
             OnVBookClick(0);
         }
@@ -271,7 +271,7 @@ public class exam : MonoBehaviour
         void OnIeltsClick()
         {
             UnSelectLexicon();
-            SelectLexicon(8);
+            SelectLexicon(Global.LEXICON_IELTS);
             FillListBoxBook();
             OnVBookClick(0);
         }
@@ -318,14 +318,14 @@ public class exam : MonoBehaviour
                 {
                     // Percent right across all three parts; e.g. 8+9+7 right out of 10+10+10 gives
                     // 24/30*100 = 80. If all three counts are zero the result is NaN.
-                    double d = (double)(test.word_right + test.explain_right + test.listen_right) / (double)(test.word_num + test.explain_num + test.listen_num) * 100;
-                    d = System.Math.Round(d, 0);
+                    double d = (double)(test.word_right + test.explain_right + test.listen_right) / (test.word_num + test.explain_num + test.listen_num) * 100;
+                    d = Math.Round(d, 0);
                     tBook1.text = "第一次测试" + "   " + "时间:" + test.test_time.ToString("yyyy-MM-dd HH:mm") + "   " + "正确率:" + d.ToString()+"%";
                 }
                 else if (test.test_id == BookRecordList.Count-1)
                 {
-                    double d = (double)(test.word_right + test.explain_right + test.listen_right) / (double)(test.word_num + test.explain_num + test.listen_num) * 100;
-                    d = System.Math.Round(d, 0);
+                    double d = (double)(test.word_right + test.explain_right + test.listen_right) / (test.word_num + test.explain_num + test.listen_num) * 100;
+                    d = Math.Round(d, 0);
                     tBook2.text = "最新一次测试" + "   " + "时间:" + test.test_time.ToString("yyyy-MM-dd HH:mm") + "   " + "正确率:" + d.ToString()+"%";
                 }
             }
@@ -410,7 +410,7 @@ public class exam : MonoBehaviour
             pMain.SetActive(false);
             modalWaitting.ClosePanel();
             UnSelectLexicon();
-            SelectLexicon(3);
+            SelectLexicon(Global.LEXICON_FREE);
             FillListBoxBook();
             OnVBookClick(0);
 		 }
@@ -420,7 +420,7 @@ public class exam : MonoBehaviour
             // scene.
             if (AppData.TestLexiconId != 0 && AppData.TestBookId!= 0)
             {
-                AppData.TestKind = 0;
+                AppData.TestKind = AppData.TEST_BOOK;
                 Application.LoadLevel("examword");
             }
         }
@@ -524,13 +524,13 @@ public class exam : MonoBehaviour
                 if (test.test_id == 0)
                 {
                     // Same scoring as the book view; zero question counts give NaN.
-                    double d = (double)(test.word_right + test.explain_right + test.listen_right) / (double)(test.word_num + test.explain_num + test.listen_num) * 100;
+                    double d = (double)(test.word_right + test.explain_right + test.listen_right) / (test.word_num + test.explain_num + test.listen_num) * 100;
                     d = Math.Round(d, 0);
                     tLesson1.text = "第一次测试" + "时间:" + test.test_time.ToString("yyyy-MM-dd HH:mm") + "正确率:" + d.ToString()+"%";
                 }
                 else if (test.test_id == list.Count-1)
                 {
-                    double d = (double)(test.word_right + test.explain_right + test.listen_right) / (double)(test.word_num + test.explain_num + test.listen_num) * 100;
+                    double d = (double)(test.word_right + test.explain_right + test.listen_right) / (test.word_num + test.explain_num + test.listen_num) * 100;
                     d = Math.Round(d, 0);
                     tLesson2.text = "最新一次测试" + "时间:" + test.test_time.ToString("yyyy-MM-dd HH:mm") + "正确率:" + d.ToString()+"%";
                 }
@@ -575,30 +575,30 @@ public class exam : MonoBehaviour
         }
         void AddLesson(int index, string name, string text)
         {
-            var firstToggle = Instantiate(Resources.Load<Toggle>("ListItem"));
-            firstToggle.name = name;
-            firstToggle.GetComponentInChildren<Text>().text = text;
-            firstToggle.GetComponent<RectTransform>().position = new Vector3(0, -42 * index, 0);
-            firstToggle.GetComponent<RectTransform>().localScale = new Vector3(1, 1, 1);
+            var toggle = Instantiate(Resources.Load<Toggle>("ListItem"));
+            toggle.name = name;
+            toggle.GetComponentInChildren<Text>().text = text;
+            toggle.GetComponent<RectTransform>().position = new Vector3(0, -42 * index, 0);
+            toggle.GetComponent<RectTransform>().localScale = new Vector3(1, 1, 1);
             // Lesson rows are widened to 481 while the content is 278 wide, so the rows extend
             // beyond it.
-            firstToggle.GetComponent<RectTransform>().sizeDelta = new Vector2(481, 42);
-            firstToggle.GetComponent<RectTransform>().SetParent(vLesson.transform.GetComponent<RectTransform>(), false);
+            toggle.GetComponent<RectTransform>().sizeDelta = new Vector2(481, 42);
+            toggle.GetComponent<RectTransform>().SetParent(vLesson.transform.GetComponent<RectTransform>(), false);
             if (index == 0)
             {
-                firstToggle.isOn = true;
+                toggle.isOn = true;
             }
             else
             {
-                firstToggle.isOn = false;
+                toggle.isOn = false;
             }
-            firstToggle.onValueChanged.AddListener((bool a) => {
-                if (firstToggle.isOn)
+            toggle.onValueChanged.AddListener((bool a) => {
+                if (toggle.isOn)
                 {
                     OnVLessonClick(index);
                 }
             });
-            firstToggle.group = tgLesson;
+            toggle.group = tgLesson;
 
         }
         void OnLessonStartClick()
@@ -608,7 +608,7 @@ public class exam : MonoBehaviour
             AppData.TestBookId = Global.User.CurrentBookId;
             if (AppData.TestLessonId != 0)
             {
-                AppData.TestKind = 1;
+                AppData.TestKind = AppData.TEST_LESSON;
                 Application.LoadLevel("examword");
             }
         }
