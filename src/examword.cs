@@ -115,16 +115,16 @@ public class examword : MonoBehaviour
         // Adds each test word once to the download queue, skipping any already queued.
         foreach (int s in TestWordList)
         {
-            int yes = 0;
+            int queued = 0;
             foreach (int t in Sound.WordIdQueue)
             {
                 if (t == s)
                 {
-                    yes = 1;
+                    queued = 1;
                     break;
                 }
             }
-            if (yes == 0)
+            if (queued == 0)
                 Sound.WordIdQueue.Add(s);
         }
         Sound.IsDownComplete = false;
@@ -167,7 +167,7 @@ public class examword : MonoBehaviour
         PageList.Clear();
 
         PageInfo pi = new PageInfo();
-        if (AppData.TestKind == 0)
+        if (AppData.TestKind == AppData.TEST_BOOK)
         {
             pi.Word = "程序将对您进行一次测试，\n以判断您对本册书单词的掌握情况。\n" +
                       "题目全部为听写填空题，使用键盘填入正确答案\n"+
@@ -176,14 +176,14 @@ public class examword : MonoBehaviour
                       "按空格键开始测试";
 
         }
-        else if (AppData.TestKind == 1)
+        else if (AppData.TestKind == AppData.TEST_LESSON)
         {
             pi.Word = "程序将对您进行一次测试，\n以判断您对本课程单词的掌握情况。\n" +
                       "题目全部为填空题，使用键盘填入正确答案\n" +
                       "测试过程中您可以随时按Esc键退出。\n" +
                       "按空格键开始测试";
         }
-        pi.PageMode = 0;
+        pi.PageMode = MODE_PRESS;
         PageList.Add(pi);
 
         // Builds an intro page, then one question page and one result page per word, then a final
@@ -191,16 +191,16 @@ public class examword : MonoBehaviour
         for (int i = 0; i < TestWordList.Count; i++)
         {
             pi = GenPageInfo(TestWordList[i]);
-            pi.PageMode = 1;
+            pi.PageMode = MODE_WORD;
             PageList.Add(pi);
 
             pi = new PageInfo();
-            pi.PageMode = 2;
+            pi.PageMode = MODE_RESULT;
             pi.Sec = SHOW_RESULT_SEC;
             PageList.Add(pi);
         }
         pi = new PageInfo();
-        pi.PageMode = 3;
+        pi.PageMode = MODE_END;
         PageList.Add(pi);
 
     }
@@ -225,7 +225,7 @@ public class examword : MonoBehaviour
             if (pageAudio.isPlaying)
                 yield return new WaitForSeconds(Sound.Length(pageAudio.clip, 10.0f));
             RemainSec--;
-            if (PageList[PageId].PageMode == 1)
+            if (PageList[PageId].PageMode == MODE_WORD)
             {
                 ValidExamSec++;
             }
@@ -233,7 +233,7 @@ public class examword : MonoBehaviour
         }
         // Running out of time on a question page marks it wrong and shows the full answer before
         // moving on to the result page.
-        if (PageList[PageId].PageMode == 1)
+        if (PageList[PageId].PageMode == MODE_WORD)
         {
             tWord.text = PageList[PageId].originContent;
             AnswerWrong();
@@ -242,7 +242,7 @@ public class examword : MonoBehaviour
         PageId++;
         // Passes 3 (timeout) to ShowPage. On a result page the same call just moves forward,
         // because the result text only reads this value on pages with PageMode 2.
-        ShowPage(3);
+        ShowPage(RESULT_OUTTIME);
     }
 
     PageInfo GenPageInfo(int wordId)
@@ -434,38 +434,38 @@ public class examword : MonoBehaviour
         StopCoroutine("SecCount");
         HideAll();
 
-        if (PageList[PageId].PageMode == 0)
+        if (PageList[PageId].PageMode == MODE_PRESS)
         {
             tIntro.gameObject.SetActive(true);
             tIntro.text = PageList[PageId].Word;
         }
-        else if (PageList[PageId].PageMode == 3)
+        else if (PageList[PageId].PageMode == MODE_END)
         {
             tIntro.gameObject.SetActive(true);
             int totalNum = WordNum + ExplainNum + ListenNum;
             int rightNum = WordRight + ExplainRight + ListenRight;
             // If no words were tested, totalNum is 0 and the rate becomes NaN rather than
             // throwing.
-            float rate = (float)rightNum / (float)totalNum;
+            float rate = (float)rightNum / totalNum;
 
             tIntro.text = "总计测试单词数量为：" + totalNum + "个\n" + "其中正确数量为：" + rightNum + "个\n" + "正确率为：" + rate.ToString("P1") + "\n" + "按ESC或空格键结束测试";
 
         }
 
-        else if (PageList[PageId].PageMode == 2)
+        else if (PageList[PageId].PageMode == MODE_RESULT)
         {
             AppData.WordInfo wi = AppData.GetWordById(TestWordList[TestWordId]);
-            if (result == 2)
+            if (result == RESULT_WRONG)
                 tIntro.text = "错误！正确答案是：\n" +
                     "\n" +
                     "\n" +
                      "";
-            else if (result == 3)
+            else if (result == RESULT_OUTTIME)
                 tIntro.text = "超时！正确答案是：\n" +
                      "\n" +
                     "\n" +
                     "";
-            else if (result == 1)
+            else if (result == RESULT_RIGHT)
                 tIntro.text = "正确！\n" +
                     "\n" +
                     "\n" +
@@ -480,7 +480,7 @@ public class examword : MonoBehaviour
             RemainSec = SHOW_RESULT_SEC;
             StartCoroutine("SecCount");
         }
-        else if (PageList[PageId].PageMode == 1)
+        else if (PageList[PageId].PageMode == MODE_WORD)
         {
             PageInfo pi = PageList[PageId];
 
@@ -531,8 +531,7 @@ public class examword : MonoBehaviour
             tWord.gameObject.SetActive(true);
             tExplain.gameObject.SetActive(true);
             tSec.gameObject.SetActive(true);
-            int t = TestWordId + 1;
-            tCount.text = "题目 - " + t.ToString() + "/" + TestWordList.Count.ToString();
+            tCount.text = "题目 - " + (TestWordId + 1).ToString() + "/" + TestWordList.Count.ToString();
             tCount.gameObject.SetActive(true);
 
             StartCoroutine("SecCount");
@@ -566,7 +565,7 @@ public class examword : MonoBehaviour
 
         int testWord = 0;
         //生成测试的单词
-        if (AppData.TestKind == 0)
+        if (AppData.TestKind == AppData.TEST_BOOK)
         {
             // A book test takes at most 30 shuffled unique words from the book. If the book has
             // fewer, it uses them all.
@@ -580,7 +579,7 @@ public class examword : MonoBehaviour
                 TestWordList.Add(AllWordList[i]);
             }
         }
-        else if (AppData.TestKind == 1)
+        else if (AppData.TestKind == AppData.TEST_LESSON)
         {
             AppData.LessonInfo li = AppData.GetLessonById(AppData.TestLessonId, 0);
             foreach (AppData.LessonInfo.TinyWordInfo twi in li.WordList)
@@ -644,13 +643,13 @@ public class examword : MonoBehaviour
                 }
                 // Only question and result pages have a countdown to restart. ShowQuit stopped it
                 // without changing RemainSec, so it resumes where it left off.
-                if (PageList[PageId].PageMode == 2 || PageList[PageId].PageMode == 1)
+                if (PageList[PageId].PageMode == MODE_RESULT || PageList[PageId].PageMode == MODE_WORD)
                     StartCoroutine("SecCount");
             }
             return;
         }
 
-        if (PageList[PageId].PageMode == 1)
+        if (PageList[PageId].PageMode == MODE_WORD)
         {
             if (Input.GetKeyDown(KeyCode.Escape))
             {
@@ -664,32 +663,32 @@ public class examword : MonoBehaviour
             {
                 // Only the first character typed this frame is used; any further characters in the
                 // same frame are ignored.
-                int s = (int)Input.inputString[0];
+                int keyCode = Input.inputString[0];
                 // Folds uppercase A–Z (65–90) to lowercase by adding 32, so 'A' (65) becomes 'a'
                 // (97); only 97–122 then count as letter input.
-                if (64 < s && s < 91)
-                    s = s + 32;
-                if (96 < s && s < 123)
+                if (64 < keyCode && keyCode < 91)
+                    keyCode = keyCode + 32;
+                if (96 < keyCode && keyCode < 123)
                 {
                     //第一个下划线用用户输入的字母来取代
-                    int tmp = 0;
+                    int blankCount = 0;
                     currentIndexOfSen = 0;
                     while (currentIndexOfSen < tWord.text.Length)
                     {
                         if (tWord.text[currentIndexOfSen] == '_')
                         {
-                            tmp++;
-                            if (tmp == 1)
+                            blankCount++;
+                            if (blankCount == 1)
                             {
                                 // Only the first '_' from the left is replaced, but the scan runs
-                                // on so tmp ends as the count of blanks before this keystroke.
-                                tWord.text = tWord.text.Substring(0, currentIndexOfSen) + ((char)s).ToString() + tWord.text.Substring(currentIndexOfSen + 1, tWord.text.Length - currentIndexOfSen - 1);
+                                // on so blankCount ends as the count of blanks before this keystroke.
+                                tWord.text = tWord.text.Substring(0, currentIndexOfSen) + ((char)keyCode).ToString() + tWord.text.Substring(currentIndexOfSen + 1, tWord.text.Length - currentIndexOfSen - 1);
                             }
                         }
                         currentIndexOfSen++;
                     }
                     //检查是否填满，看结果
-                    if (tmp == 1)
+                    if (blankCount == 1)
                     {
                         PlaySound(0);
                         // Grading ignores case. The filled text must match originContent letter
@@ -700,19 +699,19 @@ public class examword : MonoBehaviour
                             tWord.text = pi.originContent;
                             AnswerRight();
                             PageId++;
-                            ShowPage(1);
+                            ShowPage(RESULT_RIGHT);
                         }
                         else
                         {
                             tWord.text = pi.originContent;
                             AnswerWrong();
                             PageId++;
-                            ShowPage(2);
+                            ShowPage(RESULT_WRONG);
 
                         }
                     }
                 }
-                else if (s == 8)//退格
+                else if (keyCode == 8)//退格
                 {
                     Global.UserStatus.UseShortKey = 1;
                     currentIndexOfSen = tWord.text.Length - 1;
@@ -730,13 +729,13 @@ public class examword : MonoBehaviour
                         currentIndexOfSen--;
                     }
                 }
-                else if (s == 32)//播放空素
+                else if (keyCode == 32)//播放空素
                 {
                     Global.Log("Update Studystate 6 - press space");
                     PlaySound(1);
                 }
 
-                else if (s == 13)//回车自动写入
+                else if (keyCode == 13)//回车自动写入
                 {
                     Global.Log("Update Studystate 7 - press return");
                     Global.UserStatus.UseShortKey = 1;
@@ -746,19 +745,19 @@ public class examword : MonoBehaviour
                     {
                         AnswerRight();
                         PageId++;
-                        ShowPage(1);
+                        ShowPage(RESULT_RIGHT);
                     }
                     else
                     {
                         AnswerWrong();
                         PageId++;
-                        ShowPage(2);
+                        ShowPage(RESULT_WRONG);
                     }
 
                 }
             }
         }
-        else if (PageList[PageId].PageMode == 2)
+        else if (PageList[PageId].PageMode == MODE_RESULT)
         {
             if (Input.GetKeyDown(KeyCode.Escape))
             {
@@ -766,7 +765,7 @@ public class examword : MonoBehaviour
                 return;
             }
         }
-        else if (PageList[PageId].PageMode == 0)
+        else if (PageList[PageId].PageMode == MODE_PRESS)
         {
             if (Input.GetKeyDown(KeyCode.Space))
             {
@@ -787,7 +786,7 @@ public class examword : MonoBehaviour
             }
 
         }
-        else if (PageList[PageId].PageMode == 3)
+        else if (PageList[PageId].PageMode == MODE_END)
         {
             // SaveExam stops the exam clock, so a key pressed while it saves starts no second save.
             if (StartCountExamSec != 0 && (Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Space)))
@@ -804,7 +803,7 @@ public class examword : MonoBehaviour
         tIntro.text = "正在保存数据，请稍候....";
         StartCountExamSec = 0;
         //测验结果
-        if (AppData.TestKind == 1)
+        if (AppData.TestKind == AppData.TEST_LESSON)
         {
             AppData.LessonTestInfo lti = new AppData.LessonTestInfo();
             //整理数据
@@ -851,8 +850,7 @@ public class examword : MonoBehaviour
 
             Global.Log("SaveExamLesson:" + url);
 
-            WWW www;
-            www = AppData.POST(url, postData);
+            WWW www = AppData.POST(url, postData);
             yield return www;
             if (!string.IsNullOrEmpty(www.error))
             {
@@ -868,8 +866,7 @@ public class examword : MonoBehaviour
                 Application.LoadLevel("main");
                 yield break;
             }
-            JSONNode node;
-            node = SimpleJSON.JSON.Parse(www.text.Trim());
+            JSONNode node = SimpleJSON.JSON.Parse(www.text.Trim());
             int error = node["error"].AsInt;
             // Error -1 and any other non-zero code are logged, and the scene returns to main.
             if (error == -1)//异地登录
@@ -884,7 +881,7 @@ public class examword : MonoBehaviour
                 Global.Log("SaveExamLesson error - " + www.text.Trim());
             }
         }
-        else if (AppData.TestKind == 0)
+        else if (AppData.TestKind == AppData.TEST_BOOK)
         {
             AppData.BookTestInfo bti = new AppData.BookTestInfo();
             //整理数据
@@ -926,8 +923,7 @@ public class examword : MonoBehaviour
 
             Global.Log("SaveExamBook:" + url);
 
-            WWW www;
-            www = AppData.POST(url, postData);
+            WWW www = AppData.POST(url, postData);
             yield return www;
             if (!string.IsNullOrEmpty(www.error))
             {
@@ -942,8 +938,7 @@ public class examword : MonoBehaviour
                 Application.LoadLevel("main");
                 yield break;
             }
-            JSONNode node;
-            node = SimpleJSON.JSON.Parse(www.text.Trim());
+            JSONNode node = SimpleJSON.JSON.Parse(www.text.Trim());
             int error = node["error"].AsInt;
             if (error == -1)//异地登录
             {
@@ -998,40 +993,40 @@ public class examword : MonoBehaviour
     }
 
 
-    void GetIndexOfSen(List<int> strSenLeftIndex, string strSen, char charBrack)
+    void GetIndexOfSen(List<int> positions, string sentence, char bracket)
     {
-        for (int i = 0; i < strSen.Length; i++)
+        for (int i = 0; i < sentence.Length; i++)
         {
-            if (strSen[i] == charBrack)
-                strSenLeftIndex.Add(i);
+            if (sentence[i] == bracket)
+                positions.Add(i);
         }
     }
     //检查[}括号是否完整对应。
     int CheckSenBracket(string sen)
     {
-        int ls = 0;//左符号个数
+        int openCount = 0;//左符号个数
         for (int i = 0; i < sen.Length; i++)
         {
             char sym = sen[i];
             if (sym == '[')
             {
-                if (ls == 0)
-                    ls = 1;
+                if (openCount == 0)
+                    openCount = 1;
                 else
                     return -1;
             }
             if (sym == ']')
             {
-                if (ls == 1)
+                if (openCount == 1)
                 {
-                    ls = 0;
+                    openCount = 0;
                 }
                 else
                     return -2;
             }
 
         }
-        if (ls == 1)
+        if (openCount == 1)
             return -3;
 
         return 0;
