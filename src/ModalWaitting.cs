@@ -10,19 +10,19 @@ public class ModalWaitting : MonoBehaviour {
     /// Singleton cache. It works the same way as in ModalPanel and has the same need for an active
     /// object at lookup.
     /// </summary>
-    private static ModalWaitting modalPanel;
+    private static ModalWaitting instance;
 
     // 获取唯一实例 ，单例模式
     public static ModalWaitting Instance()
     {
-        if (!modalPanel)
+        if (!instance)
         {
-            modalPanel = FindObjectOfType(typeof(ModalWaitting)) as ModalWaitting;
-            if (!modalPanel)
+            instance = FindObjectOfType(typeof(ModalWaitting)) as ModalWaitting;
+            if (!instance)
                 Global.Error("There needs to be one active ModalPanel script on a GameObject in your scene.");
         }
 
-        return modalPanel;
+        return instance;
     }
 
     //显示等待面板

@@ -6,11 +6,11 @@ public class MouseEnter : MonoBehaviour
     /// Scale recorded at Start. Exit restores this value rather than dividing the enlarged one, so
     /// repeated enter/exit does not drift.
     /// </summary>
-    private Vector3 oldVet;
+    private Vector3 baseScale;
 
     private void Start()
     {
-        oldVet = transform.localScale;
+        baseScale = transform.localScale;
     }
 
     private void Update()
@@ -20,11 +20,11 @@ public class MouseEnter : MonoBehaviour
     private void OnMouseEnter()
     {
         // Hover enlarges by 1.3 on every axis. For example, a scale of 1 becomes 1.3.
-        transform.localScale = new Vector3(oldVet.x*1.3f, oldVet.y*1.3f, oldVet.z*1.3f);
+        transform.localScale = new Vector3(baseScale.x*1.3f, baseScale.y*1.3f, baseScale.z*1.3f);
     }
 
     private void OnMouseExit()
     {
-        transform.localScale = new Vector3(oldVet.x, oldVet.y, oldVet.z);
+        transform.localScale = new Vector3(baseScale.x, baseScale.y, baseScale.z);
     }
 }

@@ -3,7 +3,7 @@ using UnityEngine;
 public class Rotate : MonoBehaviour {
 
 	// Use this for initialization
-	UnityEngine.Vector3 angle;
+	Vector3 angle;
 	/// <summary>
 	/// Keeps its own angle copy instead of rereading eulerAngles every frame.
 	/// </summary>
@@ -14,7 +14,7 @@ public class Rotate : MonoBehaviour {
 	// Update is called once per frame
 	void Update () {
 		// Spins about Y at 100 degrees per second, independent of frame rate.
-		angle.y += UnityEngine.Time.deltaTime * 100;
+		angle.y += Time.deltaTime * 100;
 		transform.eulerAngles = angle;
 	}
 }

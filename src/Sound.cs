@@ -70,12 +70,12 @@ public class Sound
     /// 返回语音长度
     /// </summary>
     /// <param name="clip"></param>
-    /// <param name="f"></param>
+    /// <param name="defaultLength"></param>
     /// <returns></returns>
-    public static float Length(AudioClip clip, float f = 0f)
+    public static float Length(AudioClip clip, float defaultLength = 0f)
     {
         if (clip == null)
-            return f;
+            return defaultLength;
 
         return clip.length;
     }
@@ -157,11 +157,10 @@ public class Sound
                 try
                 {
                     //保存到本地路径
-                    string f;
-                    f = Application.persistentDataPath + "/" + info.Path + wordId + ".mp3";
-                    Global.Log("保存：" + f); 
+                    string localPath = Application.persistentDataPath + "/" + info.Path + wordId + ".mp3";
+                    Global.Log("保存：" + localPath); 
 
-                    FileStream fileStream = new FileStream(f, FileMode.Create);
+                    FileStream fileStream = new FileStream(localPath, FileMode.Create);
                     fileStream.Write(www.bytes, 0, www.bytes.Length);
                     fileStream.Flush();
                     fileStream.Close();
@@ -216,7 +215,7 @@ public class Sound
             word = word.ToLower();
             int wordId = 0;
 
-            foreach (AppData.WordIdInfo info in (AppData.WordIdList))
+            foreach (AppData.WordIdInfo info in AppData.WordIdList)
             {
                 if (info.Word == word)
                 {
@@ -250,7 +249,7 @@ public class Sound
             string type = "normal";
             // Slow is used only when EnableVoiceSlow is 1. Any other value, including 2, uses
             // normal.
-            if ((Global.User.EnableVoiceSlow != 0))
+            if (Global.User.EnableVoiceSlow != 0)
             {
                 if (Global.User.EnableVoiceSlow == 1)
                     type = "slow";
@@ -307,7 +306,7 @@ public class Sound
 
             //普通、慢速语音
             string type = "normal";
-            if ((Global.User.EnableVoiceSlow != 0))
+            if (Global.User.EnableVoiceSlow != 0)
             {
                 if (Global.User.EnableVoiceSlow == 1)
                     type = "slow";

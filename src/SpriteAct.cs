@@ -12,7 +12,7 @@ public class SpriteAct
         public string Words;
     }
 
-    private static readonly string[] AssistantList = { "AssistantFuzi", "AssistantBobo", "AssistantLily", "AssistantWanzi" };
+    private static readonly string[] AssistantList = { Global.ASSISTANT_FUZI, Global.ASSISTANT_BOBO, Global.ASSISTANT_LILY, Global.ASSISTANT_WANZI };
 
     //助手 -> 事件 -> 台词
     private static Dictionary<string, Dictionary<string, SpriteEvent>> ScriptList = new Dictionary<string, Dictionary<string, SpriteEvent>>();

@@ -8,9 +8,9 @@ public class UICircle : Graphic {
 	public bool fill = true;
 	public int thikness = 5;
 
-	public void SetPercent(int TmpPercent)
+	public void SetPercent(int percent)
 	{
-		fillPercent = TmpPercent;
+		fillPercent = percent;
 		this.SetVerticesDirty();
 	}
 
@@ -39,7 +39,7 @@ public class UICircle : Graphic {
 		for (int i = 0; i < iLoop; i++) {
 			UIVertex[] quad = new UIVertex[4];
 			
-			float rad = Mathf.Deg2Rad * (i);
+			float rad = Mathf.Deg2Rad * i;
 			float c = Mathf.Cos (rad);
 			float s = Mathf.Sin (rad);
 			

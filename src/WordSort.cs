@@ -32,10 +32,10 @@ public class WordSort
 	}
 
 	// 初始化
-	public static int InitWord(LessonInfo ctLesson, int mEngine)
+	public static int InitWord(LessonInfo lesson, int engine)
 	{
-		CurrentLesson = ctLesson;
-		MemoryEngine = mEngine;
+		CurrentLesson = lesson;
+		MemoryEngine = engine;
 		
 		WordQueue = new List<int> ();
 		TmpWordList = new List<TmpWordInfo> ();
@@ -239,16 +239,16 @@ public class WordSort
 					if (tinyWordInfo.WrongTimes == 1)
 					{
 						// 放入难词单词
-						int alin = 0;
+						int alreadyListed = 0;
 						foreach (int tinyWordId in CurrentLesson.DifficultVocabulary)
 						{
 							if (tinyWordId == inputwordid)
 							{
-								alin = 1;
+								alreadyListed = 1;
 							}
 						}
 						
-						if (alin == 0)
+						if (alreadyListed == 0)
 						{
 							CurrentLesson.DifficultVocabulary.Add(inputwordid);
 						}

@@ -30,22 +30,22 @@ public class assistant : MonoBehaviour
         b3.onClick.AddListener(OnB3Click);
         b4.onClick.AddListener(OnB4Click);
         // Any unknown or empty stored name falls back to Wanzi and is written back to the user.
-        if (Global.User.Assistant == "AssistantBobo")
+        if (Global.User.Assistant == Global.ASSISTANT_BOBO)
         {
             SetBobo();
-        } else if (Global.User.Assistant == "AssistantFuzi")
+        } else if (Global.User.Assistant == Global.ASSISTANT_FUZI)
         {
             SetFuzi();
-        } else if(Global.User.Assistant == "AssistantLily")
+        } else if(Global.User.Assistant == Global.ASSISTANT_LILY)
         {
             SetLily();
-        } else if (Global.User.Assistant == "AssistantWanzi")
+        } else if (Global.User.Assistant == Global.ASSISTANT_WANZI)
         {
             SetWanzi();
         }
         else
         {
-            Global.User.Assistant = "AssistantWanzi";
+            Global.User.Assistant = Global.ASSISTANT_WANZI;
             SetWanzi();
         }
     }
@@ -88,8 +88,7 @@ public class assistant : MonoBehaviour
         // A nonzero error code is only logged; the app still returns to the main scene.
         if ((www.text.Trim() != "") && (www.text != null)) //WWW取回数据成功
         {
-            JSONNode tmpNode = null;
-            tmpNode = JSON.Parse(www.text.Trim());
+            JSONNode tmpNode = JSON.Parse(www.text.Trim());
             int retError = tmpNode["error"].AsInt;
             if (retError != 0)
             {
@@ -126,7 +125,7 @@ public class assistant : MonoBehaviour
     /// </summary>
     void SetBobo()
     {
-        this.assistantName = "AssistantBobo";
+        this.assistantName = Global.ASSISTANT_BOBO;
         this.iMain.overrideSprite = Resources.Load<Sprite>("assistant/BoboBig");
         this.tAssistantName.text = "Bobo";
         this.tMsg.text = "自小患有严重口吃但克服重重困难，成为一名优秀的高中班主任，受到学生们的普遍信赖。";
@@ -134,7 +133,7 @@ public class assistant : MonoBehaviour
 
     void SetFuzi()
     {
-        this.assistantName = "AssistantFuzi";
+        this.assistantName = Global.ASSISTANT_FUZI;
         this.iMain.overrideSprite = Resources.Load<Sprite>("assistant/FuziBig");
         this.tAssistantName.text = "夫子";
         this.tMsg.text = "自称是孔子的后代，狼爸的暴脾气，喜羊羊的内心。";
@@ -142,14 +141,14 @@ public class assistant : MonoBehaviour
 
     void SetLily()
     {
-        this.assistantName = "AssistantLily";
+        this.assistantName = Global.ASSISTANT_LILY;
         this.iMain.overrideSprite = Resources.Load<Sprite>("assistant/LilyBig");
         this.tAssistantName.text = "Lily";
         this.tMsg.text = "毕业于卫斯理女子学院，倡导开明、自由又严格的教学方法。";
     }
     void SetWanzi()
     {
-        this.assistantName = "AssistantWanzi";
+        this.assistantName = Global.ASSISTANT_WANZI;
         this.iMain.overrideSprite = Resources.Load<Sprite>("assistant/WanziBig");
         this.tAssistantName.text = "丸子";
         this.tMsg.text = "自幼接受过专业训练的天才美少女，具有照相机般的短时记忆力。";

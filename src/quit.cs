@@ -57,7 +57,7 @@ public class quit : MonoBehaviour {
         }
 
         //也可能是用户主动退出，需要完成登出验证
-        string text = Global.Server + "userinfo.php";
+        string url = Global.Server + "userinfo.php";
         JSONStr json = new JSONStr();
         json.Add("act", "logout");
         json.Add("id",Global.User.UserId.ToString());
@@ -70,8 +70,8 @@ public class quit : MonoBehaviour {
         json.Add("client_type",Global.ClinetType.ToString());
         json.Add("device", Global.Md5(SystemInfo.deviceUniqueIdentifier));
 
-        Global.Log("WaitAndQuit Logout:" + text);
-        WWW www = AppData.POST(text, json);
+        Global.Log("WaitAndQuit Logout:" + url);
+        WWW www = AppData.POST(url, json);
         yield return www;
         if (!string.IsNullOrEmpty(www.error))
         {

@@ -348,10 +348,10 @@ public class setting : MonoBehaviour {
         json.Add("ipa", Global.User.Ipa.ToString());
 
         
-        string text = Global.Server + "userconfig.php";
-        Global.Log("SaveConfig:" + text);
+        string url = Global.Server + "userconfig.php";
+        Global.Log("SaveConfig:" + url);
 
-        WWW www = AppData.POST(text, json);
+        WWW www = AppData.POST(url, json);
         yield return www;
         if (!string.IsNullOrEmpty(www.error))
         {
