@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Jobs 21-22: the test lists of the exam scene and the word test of examword.</summary>
+/// <summary>The test lists of the exam scene and the word test of examword.</summary>
 public class ExamTests
 {
     static void Enter(Game game)

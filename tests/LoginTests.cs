@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 
-/// <summary>Jobs 2-9: the login scene's log in, remembered users, register, forgotten password, activation,
+/// <summary>The login scene's log in, remembered users, register, forgotten password, activation,
 /// forced password change, quit and LogClick.</summary>
 public class LoginTests
 {

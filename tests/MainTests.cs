@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Jobs 10-15: the main scene after a login, and the background timer.</summary>
+/// <summary>The main scene after a login, and the background timer.</summary>
 public class MainTests
 {
     /// <summary>learner01 as the server stand-in keeps it in its state file.</summary>

@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Jobs 23-26: the book chooser, the dictionary, the settings and the assistant chooser.</summary>
+/// <summary>The book chooser, the dictionary, the settings and the assistant chooser.</summary>
 public class OtherSceneTests
 {
     static string Sprite(Game game, string button) => game.Find(button).GetComponent<Image>().overrideSprite.name;

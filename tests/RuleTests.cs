@@ -5,7 +5,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>The rules the study jobs rest on, called as the scripts call them.</summary>
+/// <summary>The rules the study scene rests on, called as the scripts call them.</summary>
 public class RuleTests
 {
     static AppData.LessonInfo Lesson(params int[] wordIds)

@@ -9,7 +9,7 @@ using UnityStandIn;
 using Xunit;
 using ZenFulcrum.EmbeddedBrowser;
 
-/// <summary>Jobs 27-31: the study report, the forced quit, the profile, the intro pages and the test scene.</summary>
+/// <summary>The study report, the forced quit, the profile, the intro pages and the test scene.</summary>
 public class SmallSceneTests
 {
     [Fact]
@@ -145,7 +145,7 @@ public class SmallSceneTests
     }
 }
 
-/// <summary>Job 32: the small behaviours, each on an object of its own with the message the stand-in delivers.</summary>
+/// <summary>The small behaviours, each on an object of its own with the message the stand-in delivers.</summary>
 public class SmallBehaviourTests : IDisposable
 {
     public SmallBehaviourTests() => Engine.Reset();

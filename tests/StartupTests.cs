@@ -2,7 +2,7 @@ using System.IO;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Job 1: start-up, version check, word data download and cache, debug mode.</summary>
+/// <summary>Start-up, version check, word data download and cache, debug mode.</summary>
 public class StartupTests
 {
     [Fact]

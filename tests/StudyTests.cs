@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Jobs 16-20: the study scene, reached from main with the free book's first lesson.</summary>
+/// <summary>The study scene, reached from main with the free book's first lesson.</summary>
 public class StudyTests
 {
     [Fact]
